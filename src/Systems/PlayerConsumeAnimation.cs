@@ -1,0 +1,62 @@
+using HarmonyLib;
+using Il2CppScheduleOne.AvatarFramework;
+using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.Product;
+using UnityEngine;
+using OpioidMod.Visuals;
+
+namespace OpioidMod.Systems
+{
+    // A player's own tablet consume animation, copied from the game's
+    // mushroom one (ShroomConsumeAnimation) without its third-person
+    // equippable.
+    internal static class PlayerConsumeAnimation
+    {
+        // Name of the game's mushroom consume animation used as the template.
+        private const string ShroomAnimation = "ShroomConsumeAnimation";
+
+        private static ProductConsumeAnimation tablet;
+        private static bool logged;
+        private static bool warned;
+
+        /// <summary>
+        /// Built once and cached. When the template isn't found, this returns null and searches
+        /// again on the next call.
+        /// </summary>
+        private static ProductConsumeAnimation TabletAnimation()
+        {
+            if (tablet != null)
+            {
+                return tablet;
+            }
+            ProductConsumeAnimation template = null;
+            // FindObjectsOfTypeAll also finds inactive objects and prefab assets, which a scene
+            // search would miss.
+            foreach (var candidate in Resources.FindObjectsOfTypeAll<ProductConsumeAnimation>())
+            {
+                if (candidate != null && candidate.gameObject.name == ShroomAnimation)
+                {
+                    template = candidate;
+                    break;
+                }
+            }
+            if (template == null)
+            {
+                return null;
+            }
+            var go = VisualKit.CopyPrefab(template.gameObject, "OpioidMod_TabletConsumeAnimation");
+            var animation = go.GetComponent<ProductConsumeAnimation>();
+            if (animation == null)
+            {
+                // Discards a copy that has no animation component, so no useless object is left
+                // behind.
+                Object.Destroy(go);
+                return null;
+            }
+            // No mushroom in the hand.
+            animation._thirdPersonEquippable = null;
+            tablet = animation;
+            return tablet;
+        }
+    }
+}
