@@ -2,6 +2,7 @@ using HarmonyLib;
 using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.Product;
 using UnityEngine;
+using Random = UnityEngine.Random;
 
 namespace OpioidMod.Systems;
 

@@ -56,8 +56,8 @@ internal static class TextRules
     /// </summary>
     public static string StageUpKey(DependenceStage stage, DependenceStage reached, float preference)
     {
-        // Customer never announces a rung. The empty key finds no pool.
-        if (stage == DependenceStage.Customer)
+        // Curious never announces a rung. The empty key finds no pool.
+        if (stage == DependenceStage.Curious)
         {
             return string.Empty;
         }
@@ -106,7 +106,7 @@ internal static class TextRules
 
     /// <summary>
     /// Both parts must be known or nothing is sent. For example, wanted 2 at Hooked gives
-    /// "blocked.oxy.hooked", while wanted 2 at Customer gives the empty key.
+    /// "blocked.oxy.hooked", while wanted 2 at Curious gives the empty key.
     /// </summary>
     public static string BlockedKey(int wanted, DependenceStage stage)
     {
@@ -130,7 +130,7 @@ internal static class TextRules
         stage >= DependenceStage.Hooked ? "counter.hooked" : "counter.calm";
 
     /// <summary>
-    /// Any stage other than Dependent gets the hooked wording, Customer and Regular included. Step
+    /// Any stage other than Dependent gets the hooked wording, Curious and Regular included. Step
     /// 3 is shared by both.
     /// </summary>
     public static string WithdrawalKey(int step, DependenceStage from)

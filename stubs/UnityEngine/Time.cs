@@ -1,0 +1,23 @@
+// Stand-in for UnityEngine.Time: the clock moves only when the host's frame loop advances it.
+namespace UnityEngine
+{
+    public static class Time
+    {
+        public static float time { get; private set; }
+        public static float deltaTime { get; private set; }
+        public static float unscaledTime { get; private set; }
+        public static float unscaledDeltaTime { get; private set; }
+        public static float timeScale { get; set; } = 1f;
+        public static int frameCount { get; private set; }
+
+        /// <summary>Not Unity's: the stand-in's frame loop moves the clock one frame on.</summary>
+        public static void Advance(float seconds)
+        {
+            unscaledDeltaTime = seconds;
+            unscaledTime += seconds;
+            deltaTime = seconds * timeScale;
+            time += deltaTime;
+            frameCount++;
+        }
+    }
+}
