@@ -414,7 +414,7 @@ namespace OpioidMod
                 .WithProperties(effects)
                 .WithLegalStatus(LegalStatus.ControlledSubstance)
                 .WithBaseAddictiveness(addictiveness)
-                .WithDefaultQuality(Quality.Standard)
+                .WithDefaultQuality(S1API.Items.Quality.Quality.Standard)
                 .WithValidPackaging(packaging)
                 // Borrows cocaine's representations.
                 .WithRepresentationsFrom(template);

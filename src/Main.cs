@@ -5,6 +5,9 @@ using S1API.Lifecycle;
 using Il2CppFishNet;
 using OpioidMod.Visuals;
 
+[assembly: MelonInfo(typeof(OpioidMod.Main), "Opioid Mod", OpioidMod.Main.Version, "Opioid Mod authors")]
+[assembly: MelonGame("TVGS", "Schedule I")]
+
 namespace OpioidMod
 {
     public sealed class Main : MelonMod

@@ -11,8 +11,6 @@ using Il2CppScheduleOne.Noise;
 using Il2CppScheduleOne.Tools;
 using Il2CppScheduleOne.Vision;
 using UnityEngine;
-using OpioidMod.Content;
-using OpioidMod.Integration;
 using OpioidMod.Systems;
 using Avatar = Il2CppScheduleOne.AvatarFramework.Avatar;
 

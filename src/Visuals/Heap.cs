@@ -19,7 +19,7 @@ internal sealed class HeapShape
     /// </summary>
     private readonly float[] phase = new float[5];
 
-    public HeapShape(uint seed, float lump, float rough, float plateau = 0)
+    public HeapShape(uint seed, float rim, float sigma, float rimRadius = 0)
     {
         // The same seed always gives the same phases, and so the same heap.
         Rng rng = new(seed);
@@ -28,9 +28,9 @@ internal sealed class HeapShape
             phase[k] = rng.Range(0, Mathf.PI * 2);
         }
 
-        this.lump = lump;
-        this.rough = rough;
-        this.plateau = plateau;
+        lump = rim;
+        rough = sigma;
+        plateau = rimRadius;
     }
 
     /// <summary>

@@ -67,7 +67,7 @@ internal sealed class LoadingSounds : IDisposable
             set = Clips.PowderPour;
             pitch = OntoSurface(rule) ? 0.8f : 1f;  // lower onto a surface
         }
-        sfx.Loop("pour", set, 1f, pitch, falloff: 6f, at: into);
+        sfx.Loop("pour", set, 1f, pitch, rate: 6f, at: into);
     }
 
     /// <summary>
