@@ -10,8 +10,8 @@ namespace OpioidMod.Machines
     internal static class Patch_BotanistWork
     {
         /// <summary>
-        /// When Before returns false, the game's UpdateBehaviour and its Postfix are both skipped
-        /// for this frame.
+        /// When Before returns false, the game's UpdateBehaviour is skipped for this frame; the
+        /// Postfix still runs.
         /// </summary>
         private static bool Prefix(Botanist __instance) => OperatorWork.Before(__instance);
         private static void Postfix(Botanist __instance) => OperatorWork.After(__instance, Operator.Botanist);
