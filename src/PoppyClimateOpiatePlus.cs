@@ -68,5 +68,19 @@ namespace OpioidMod
         /// Read from config "PoppyHeatHalving" with default 5 and bounds 1 to 40.
         /// </summary>
         public static float Halving => Cfg.Number("PoppyHeatHalving", 5f, 1f, 40f);
+
+        /// <summary>
+        /// Harmony hooks the native method, and a method a class inherits is the same native
+        /// method for every class that shares it, so the wrapper handed in as __instance is no
+        /// proof that the object is a pot. The native object's own class is checked against Pot's
+        /// (a class derived from Pot counts as a pot). Pot's class is looked up once.
+        /// </summary>
+        private static bool IsReallyPot(System.IntPtr pointer)
+        {
+            if (pointer == System.IntPtr.Zero) return false;
+            if (potClass == 0) potClass = Il2CppInterop.Runtime.Il2CppClassPointerStore<Il2CppScheduleOne.ObjectScripts.Pot>.NativeClassPtr;
+            nint objectClass = Il2CppInterop.Runtime.IL2CPP.il2cpp_object_get_class(pointer);
+            return objectClass != 0 && Il2CppInterop.Runtime.IL2CPP.il2cpp_class_is_assignable_from(potClass, objectClass);
+        }
     }
 }

@@ -1340,7 +1340,7 @@ namespace OpioidMod.Effects
 
             if (bloomC != null && Mathf.Abs(bloom) > 0.01f)
             {
-                bloomFx.Set(bloomC, Mathf.Max(0f, FxMath.Boost(bloomC.DefaultValue, bloom)), 20);
+                bloomFx.Set(bloomC, Mathf.Max(0f, FxMath.Boost(bloomC.DefaultValue, bloom, 4f)), 20);
             }
             else
             {

@@ -579,5 +579,48 @@ namespace OpioidMod.Machines
             var first = ingredient.Items.Count > 0 ? ingredient.Items[0] : null;
             return first != null ? first.Name : "its ingredients";
         }
+
+        // After the employee's own update: when it found nothing for them to do, their machines get a turn.
+        public static void After(Employee employee, Operator op)
+        {
+            // Harmony runs this even when Before skipped the game's update; only the update Before
+            // let through for this very employee counts.
+            var pointer = employee.Pointer;
+            if (pointer != probing) return;
+            var idle = saidIdle;
+            probing = IntPtr.Zero;
+            saidIdle = false;
+
+            // The game gave no reason not to work, or started something after all.
+            if (!idle || Busy(employee)) return;
+
+            try
+            {
+                Work(employee, op);
+            }
+            catch (Exception e)
+            {
+                Operators.Once("work", $"Couldn't put an employee to work on the machines: {e.Message}", true);
+            }
+        }
+
+        // Every no-work reason on its way in: one the game gives during the update Before let through
+        // marks the employee as idle.
+        public static void OnNoWork(Employee employee, ref string reason, ref string fix)
+        {
+            // The reasons Work submits itself are passed on untouched.
+            if (submitting) return;
+
+            if (employee.Pointer == probing) saidIdle = true;
+
+            // The game never sees a handler's machines, so a handler who runs only machines would be
+            // told they have nothing assigned.
+            if (reason == HandlerUnassigned &&
+                Operators.Assigned(Operators.SelectedOf(employee), Operator.Handler).Count > 0)
+            {
+                reason = NothingToDo;
+                fix = "Load the machines I run, or give me more stations or routes with your management clipboard.";
+            }
+        }
     }
 }

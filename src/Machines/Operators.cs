@@ -391,6 +391,91 @@ internal static partial class Operators
     /// Keys seen by Once; a key that has been used silences every later message under it.
     /// </summary>
     private static readonly HashSet<string> once = [];
+
+    // ---- Clipboard decisions -----------------------------------------------------------------
+
+    /// <summary>
+    /// Why an employee of <paramref name="op"/>'s job may not take this station, or null when they may.
+    /// Chemists keep every stock station; botanists and handlers take none. One of our machines goes
+    /// only to its own operator's job, and, when <paramref name="self"/> is given, only while no one
+    /// else has it.
+    /// </summary>
+    internal static string Refusal(ChemistryStation station, Operator op, Il2CppScheduleOne.NPCs.NPC self)
+    {
+        if (!Machines.TryGetType(station, out var type))
+            return op == Operator.Chemist ? null : $"{JobPlural(op)} don't run chemistry stations.";
+
+        if (type.Operator != op)
+            return $"A {Job(type.Operator)} is supposed to run the {type.Name}.";
+
+        // Without an employee to judge for (the chemist's check, where the game has already looked
+        // at the assignment), the job alone decides.
+        if (self == null) return null;
+        var assigned = station.stationConfiguration?.AssignedChemist?.SelectedNPC;
+        if (assigned != null && assigned.Pointer != self.Pointer)
+            return "Already assigned to " + assigned.FullName;
+        return null;
+    }
+
+    /// <summary>
+    /// A botanist's or handler's station list accepts only the kinds of object in its type
+    /// requirements, and chemistry stations aren't among them; this adds them, so the machines can be
+    /// picked. Which station each employee may really take is then up to <see cref="Refusal"/>.
+    /// </summary>
+    internal static void AllowMachines(ObjectListField field)
+    {
+        var parent = field?.ParentConfig;
+        if (parent == null) return;
+
+        // Only the botanist's assignments and the handler's stations; any other list is left as it is.
+        var botanist = parent.TryCast<BotanistConfiguration>();
+        var packager = parent.TryCast<PackagerConfiguration>();
+        var list = botanist != null ? botanist.Assigns : packager?.Stations;
+        if (list == null || list.Pointer != field.Pointer) return;
+
+        var types = field.TypeRequirements;
+        if (types == null) return;
+        var wanted = Il2CppType.Of<ChemistryStation>();
+        // Types are compared by full name, so the station type is added only once.
+        for (var i = 0; i < types.Count; i++)
+            if (types[i] != null && types[i].FullName == wanted.FullName) return;
+        types.Add(wanted);
+    }
+
+    /// <summary>
+    /// Marks the machines of <paramref name="op"/>'s job in <paramref name="selected"/> as run by
+    /// <paramref name="npc"/>, and lets go of the machines they had that are no longer in it, so
+    /// <see cref="Refusal"/> tells the others who has which.
+    /// </summary>
+    internal static void Claim(Il2CppSystem.Collections.Generic.List<BuildableItem> selected,
+        Il2CppScheduleOne.NPCs.NPC npc, Operator op)
+    {
+        if (npc == null) return;
+        var mine = Assigned(selected, op);
+
+        foreach (var (station, type) in mine)
+        {
+            var field = station.stationConfiguration?.AssignedChemist;
+            if (field == null) continue;
+            var current = field.SelectedNPC;
+            if (current != null && current.Pointer == npc.Pointer) continue;
+            // Not networked: every player's game runs this same change of the list.
+            field.SetNPC(npc, false);
+            Log.Msg($"{npc.FullName}: runs the {type.Name} now.");
+        }
+
+        foreach (var view in Machines.Placed)
+        {
+            var station = view.Station;
+            if (station == null || view.Type.Operator != op) continue;
+            var field = station.stationConfiguration?.AssignedChemist;
+            var current = field?.SelectedNPC;
+            if (current == null || current.Pointer != npc.Pointer) continue;
+            if (mine.Exists(m => m.station.Pointer == station.Pointer)) continue;
+            field.SetNPC(null, false);
+            Log.Msg($"{npc.FullName}: no longer runs the {view.Type.Name}.");
+        }
+    }
 }
 
 // ---- Clipboard checks --------------------------------------------------------------------------

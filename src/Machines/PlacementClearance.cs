@@ -261,6 +261,100 @@ internal static partial class PlacementClearance
             if (d > max) max = d;
         }
     }
+
+    /// <summary>
+    /// Refuses the spot a machine's ghost is at when its footprint runs into another placed item within
+    /// reach on the same floor: placed machines by their whole footprint, other items by their tiles.
+    /// The verdict is worked out again only once the ghost has moved or turned.
+    /// </summary>
+    internal static void Apply(BuildUpdate_Grid handler)
+    {
+        try
+        {
+            if (handler == null || !Machines.IsMachine(handler.ItemInstance?.Definition?.ID)) return;
+            GridItem item = handler.BuildableItemClass;
+            if (item == null) return;
+            var root = ((UnityEngine.Component)item).transform;
+            nint handlerPtr = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)handler).Pointer;
+            nint itemPtr = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)item).Pointer;
+
+            // A new handler starts a new round of building; tiles and shapes noted before may belong to
+            // items removed since, whose pointers can come back for other objects.
+            if (handlerPtr != session)
+            {
+                session = handlerPtr;
+                tilesOf.Clear();
+                placedShapes.Clear();
+                lastHandler = IntPtr.Zero;
+            }
+
+            if (handlerPtr != lastHandler || root.position != lastPos || root.rotation != lastRot)
+            {
+                lastHandler = handlerPtr;
+                lastPos = root.position;
+                lastRot = root.rotation;
+                lastBlocker = null;
+
+                // The ghost's own shape is measured once; a ghost with neither model nor tiles blocks
+                // nothing and is measured again next time.
+                if (ghostPtr != itemPtr || ghostShape == null)
+                {
+                    ghostPtr = itemPtr;
+                    ghostShape = MachineShape(root, FindHolder(root));
+                }
+
+                if (ghostShape != null)
+                {
+                    Vector2[] mine = World(root, ghostShape.Value);
+                    seen.Clear();
+                    // The ghost never counts against itself.
+                    seen.Add(itemPtr);
+
+                    foreach (MachineView view in Machines.Placed)
+                    {
+                        GridItem other = view.Station;
+                        if (other == null || other.WasCollected) continue;
+                        var at = other.transform.position;
+                        if ((at - root.position).sqrMagnitude > Reach * Reach ||
+                            UnityEngine.Mathf.Abs(at.y - root.position.y) > FloorGap) continue;
+                        Vector2[] theirs = PlacedShape(view);
+                        // A machine that can't be measured yet is left to the tile check below.
+                        if (theirs == null) continue;
+                        seen.Add(((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)other).Pointer);
+                        if (Overlap(theirs, mine) && !CanShare(item, other))
+                        {
+                            lastBlocker = Name(other);
+                            break;
+                        }
+                    }
+
+                    // An item with several colliders is reached once per collider; Check tests it once.
+                    if (lastBlocker == null)
+                    {
+                        foreach (UnityEngine.Collider collider in UnityEngine.Physics.OverlapSphere(root.position, Reach, -1,
+                            UnityEngine.QueryTriggerInteraction.Collide))
+                        {
+                            GridItem other = collider != null ? collider.GetComponentInParent<GridItem>() : null;
+                            lastBlocker = Check(item, root, mine, other);
+                            if (lastBlocker != null) break;
+                        }
+                    }
+                }
+            }
+
+            if (lastBlocker == null) return;
+            Block(handler, item);
+            lastFrame = UnityEngine.Time.frameCount;
+        }
+        catch (System.Exception e)
+        {
+            if (!warned)
+            {
+                warned = true;
+                Log.Warning("Placement: couldn't check a machine's clearance (" + e.Message + "); only the game's own check applies.");
+            }
+        }
+    }
 }
 
 [HarmonyPatch(typeof(BuildUpdate_Grid), nameof(BuildUpdate_Grid.CheckIntersections))]

@@ -543,6 +543,58 @@ namespace OpioidMod.Systems
         /// The game's warps held back for later, one per NPC pointer; Reset clears it on a load.
         /// </summary>
         private static readonly Dictionary<nint, Deferred> deferred = new Dictionary<nint, Deferred>();
+
+        // Makes a refused warp once they're out of Range of every player,
+        // if they're still at what they were doing when it was wanted: the
+        // same behaviour and the same scheduled action. One kept longer than
+        // DeferredForSeconds, or whose behaviour or action has moved on, is
+        // dropped, since the game has had them do something else since.
+        private static void ReplayDeferred(float now)
+        {
+            if (deferred.Count == 0) return;
+            List<nint> done = null;
+            float range = Range;
+            foreach (KeyValuePair<nint, Deferred> pair in deferred)
+            {
+                Deferred entry = pair.Value;
+                bool finished = true;
+                try
+                {
+                    NPCMovement movement = entry.Movement;
+                    NPC npc = movement != null ? movement._npc : null;
+                    if (npc != null && now - entry.Since <= DeferredForSeconds)
+                    {
+                        NPCBehaviour behaviour = npc.Behaviour;
+                        Il2CppScheduleOne.NPCs.Behaviour.Behaviour active = behaviour != null ? behaviour.activeBehaviour : null;
+                        NPCAction action = ActionOf(npc);
+                        bool stillAtIt = (active != null ? active.Pointer : IntPtr.Zero) == entry.Behaviour
+                            && (action != null ? action.Pointer : IntPtr.Zero) == entry.Action;
+                        if (stillAtIt)
+                        {
+                            float near = ClosestPlayer(npc.transform.position);
+                            if (near > range)
+                            {
+                                warping = true;
+                                // finally clears the flag even if Warp throws, or every later warp
+                                // would pass unchecked.
+                                try { movement.Warp(entry.To, entry.Rotation); }
+                                finally { warping = false; }
+                                Log.Msg("No teleporting away: " + npc.FullName + " is out of range now ("
+                                    + near.ToString("0") + " m from you), so the teleport held back "
+                                    + (now - entry.Since).ToString("0") + " s ago happens.");
+                            }
+                            else finished = false;
+                        }
+                    }
+                }
+                catch (Exception e) { Warn("replaying a teleport", e); }
+                // As in SwitchBack: keys are removed after the loop, and a failed entry is removed
+                // too, so it can't fail again on every tick.
+                if (finished) (done ?? (done = new List<nint>())).Add(pair.Key);
+            }
+            if (done == null) return;
+            foreach (nint key in done) deferred.Remove(key);
+        }
     }
 
     // NPCMovement.SetAgentType, the game's walking-map switch: see AllowAgentSwitch.

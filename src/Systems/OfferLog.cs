@@ -86,6 +86,50 @@ namespace OpioidMod.Systems
             if (Judging(customer) && final < 0f) final = chance;
         }
 
+        /// <summary>
+        /// True for the customer whose offer Begin opened and End hasn't logged yet.
+        /// </summary>
+        private static bool Judging(Customer customer)
+        {
+            return judging != IntPtr.Zero && customer != null && customer.Pointer == judging;
+        }
+
+        /// <summary>
+        /// The customer hands the offered items back, so the offer being judged was not taken.
+        /// </summary>
+        public static void ItemsReturned()
+        {
+            if (judging != IntPtr.Zero) returned = true;
+        }
+
+        /// <summary>
+        /// Logs the offer Begin opened, once: who, what for how much, whether it was taken, and
+        /// the chances behind it.
+        /// </summary>
+        public static void End(Customer customer, List<ItemInstance> items, float price)
+        {
+            if (!Judging(customer)) return;
+            // Cleared first, so the same offer can't be logged twice.
+            judging = IntPtr.Zero;
+            try
+            {
+                string id = customer.NPC?.ID, name = customer.NPC?.FullName ?? id ?? "?";
+                // Items handed back mean a no: refused when a product was too weak for them, else
+                // turned down, as for a counteroffer.
+                string result = !returned ? "accepted" : tooWeak.Length > 0 ? "refused" : "turned down";
+                var factors = new System.Collections.Generic.List<string>();
+                // A chance still at -1 was never worked out for this offer and is left out.
+                if (final >= 0f) factors.Add($"chance {Pct(final)}");
+                if (inputs >= 0f) factors.Add($"the game's {Pct(inputs)}");
+                if (without >= 0f) factors.Add($"{Pct(without)} without this mod");
+                if (premium > 0f) factors.Add($"price felt like ${DemandRules.FeltPrice(price, premium):0}, +{Pct(premium)}");
+                if (tooWeak.Length > 0) factors.Add($"{tooWeak} too weak at tolerance {points:0.00}");
+                string why = factors.Count > 0 ? " (" + string.Join("; ", factors) + ")" : "";
+                Log.Msg($"Offer ({kind}): {name} ({who}): {what} for ${price:0} -> {result}{why}.");
+            }
+            catch (Exception e) { Warn(e); }
+        }
+
         public static void Counteroffer(Customer customer, ProductDefinition product, int quantity,
             float feltPrice, bool accepted)
         {

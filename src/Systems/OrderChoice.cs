@@ -108,7 +108,7 @@ internal static partial class OrderChoice
         var id = customer.NPC?.ID;
         var points = Tolerance.PointsOf(id);
         // When dependence or withdrawal is switched off, the target gets no push from it.
-        var stage = Dependence.On ? Dependence.StageOf(id) : DependenceStage.Healthy;
+        var stage = Dependence.On ? Dependence.StageOf(id) : DependenceStage.Curious;
         var withdrawal = Withdrawal.On ? Withdrawal.StepOf(id) : 0;
         var preference = OpioidPreference.Score(customer);
         var s = Settings();
@@ -172,6 +172,25 @@ internal static partial class OrderChoice
         public int Days;
         public readonly List<Candidate> Opioids = new List<Candidate>();
         public float Weekly = float.NaN;
+    }
+
+    /// <summary>
+    /// Writes the product id into the entry's ProductID field, looked up once in the game's class,
+    /// and reads it back. False when the field isn't found or the id didn't take, so the caller
+    /// leaves the contract alone.
+    /// </summary>
+    private static bool SetProductId(ProductList.Entry entry, string id)
+    {
+        if (productIdField == 0)
+            productIdField = Il2CppInterop.Runtime.IL2CPP.GetIl2CppField(
+                Il2CppInterop.Runtime.Il2CppClassPointerStore<ProductList.Entry>.NativeClassPtr, nameof(ProductList.Entry.ProductID));
+        if (productIdField == 0) return false;
+        // The new string is stored at the field's offset in the entry, through the garbage
+        // collector's write barrier, as any store of a reference into a game object must be.
+        var offset = (int)Il2CppInterop.Runtime.IL2CPP.il2cpp_field_get_offset(productIdField);
+        Il2CppInterop.Runtime.IL2CPP.il2cpp_gc_wbarrier_set_field(entry.Pointer, entry.Pointer + offset,
+            Il2CppInterop.Runtime.IL2CPP.ManagedStringToIl2Cpp(id));
+        return string.Equals(entry.ProductID, id, StringComparison.Ordinal);
     }
 }
 

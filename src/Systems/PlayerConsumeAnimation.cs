@@ -19,6 +19,55 @@ namespace OpioidMod.Systems
         private static bool logged;
         private static bool warned;
 
+        // The mod's tablets, which the player swallows instead of snorting.
+        private static readonly string[] Tablets = { "opioidmod:oxycodone", "opioidmod:percocet" };
+
+        /// <summary>
+        /// Gives the tablets the tablet consume animation. Run after the products are registered
+        /// and again once the save has loaded, since the template may only be there by then.
+        /// </summary>
+        public static void Apply()
+        {
+            try
+            {
+                var animation = TabletAnimation();
+                if (animation == null)
+                {
+                    if (!warned)
+                    {
+                        warned = true;
+                        Log.Warning("Your own use animation for tablets: the game's " + ShroomAnimation
+                            + " wasn't found, so tablets keep the animation they have until it is.");
+                    }
+                    return;
+                }
+                int set = 0;
+                foreach (var id in Tablets)
+                {
+                    var definition = Il2CppScheduleOne.Registry.GetItem(id)?.TryCast<ProductDefinition>();
+                    if (definition == null)
+                    {
+                        continue;
+                    }
+                    definition.ConsumeAnimation = animation;
+                    set++;
+                }
+                if (set > 0 && !logged)
+                {
+                    logged = true;
+                    Log.Msg("Your own use animation: tablets are swallowed with the eating animation (the shroom one, without the mushroom).");
+                }
+            }
+            catch (System.Exception e)
+            {
+                if (!warned)
+                {
+                    warned = true;
+                    Log.Warning("Your own use animation for tablets failed: " + e.Message);
+                }
+            }
+        }
+
         /// <summary>
         /// Built once and cached. When the template isn't found, this returns null and searches
         /// again on the next call.

@@ -122,7 +122,7 @@ namespace OpioidMod.Systems
 
         public static string SteppedUpKey(string npcId, int level)
         {
-            DependenceStage stage = On ? Dependence.StageOf(npcId) : DependenceStage.None;
+            DependenceStage stage = On ? Dependence.StageOf(npcId) : DependenceStage.Curious;
             if (stage >= DependenceStage.Hooked)
             {
                 texts.Stamp(npcId, Time.time);
@@ -152,6 +152,32 @@ namespace OpioidMod.Systems
             string line = RefusalRules.OfferLine(RefusalRules.ShortName(refused), RefusalRules.Wanted(points), stage);
             customer.NPC?.ShowWorldSpaceDialogue(line, 5f);
             Log.Msg($"Refusal: {NameOf(customer, id)} ({stage}) refused your offer of {RefusalRules.ShortName(refused)} (tolerance {points:0.00}): \"{line}\"");
+        }
+
+        public static void JudgeOffer(S1Customer customer, Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.ItemFramework.ItemInstance> items, ref float chance)
+        {
+            if (!On || customer == null || items == null)
+            {
+                return;
+            }
+            float points = Points(customer);
+            for (int i = 0; i < items.Count; i++)
+            {
+                string offered = items[i]?.ID;
+                if (!RefusalRules.TooWeak(points, Opioids.Strength(offered)))
+                {
+                    continue;
+                }
+                // One product too weak for their tolerance and they won't take the offer at all.
+                chance = 0f;
+                // Only the offer being made in person gets the line from OfferJudged; any other
+                // asking for the chance is just zeroed.
+                if (offerCustomer != IntPtr.Zero && customer.Pointer == offerCustomer)
+                {
+                    refusedOffer = offered;
+                }
+                return;
+            }
         }
 
         public static void JudgeCounteroffer(S1Customer customer, Il2CppScheduleOne.Product.ProductDefinition product, ref bool accepted)

@@ -216,6 +216,55 @@ internal static partial class DocContact
     }
 
     private static int nameOffset = -1;
+
+    /// <summary>
+    /// Writes the name into the conversation's own contactName field, the name the game gives his
+    /// entry and header. The native string made for a name is kept, so putting the name back after
+    /// the game has written its own makes no new string each time.
+    /// </summary>
+    private static void SetName(MSGConversation conversation, string want)
+    {
+        var current = conversation.contactName;
+        if (current == want)
+        {
+            return;
+        }
+
+        // The field's place in the native object is looked up once.
+        if (nameOffset < 0)
+        {
+            var field = IL2CPP.GetIl2CppField(Il2CppClassPointerStore<MSGConversation>.NativeClassPtr, "contactName");
+            if (field == IntPtr.Zero)
+            {
+                throw new InvalidOperationException("the game's conversation has no contactName field");
+            }
+
+            nameOffset = (int)IL2CPP.il2cpp_field_get_offset(field);
+        }
+
+        // A new name gets its native string. The handle keeps that string alive after the game
+        // has replaced it in the field, so it can be written back.
+        if (name != want || namePtr == IntPtr.Zero)
+        {
+            namePtr = IL2CPP.ManagedStringToIl2Cpp(want);
+            IL2CPP.il2cpp_gchandle_new(namePtr, false);
+            name = want;
+        }
+
+        // Written through the collector's write barrier, as the game's own field writes are.
+        IL2CPP.il2cpp_gc_wbarrier_set_field(conversation.Pointer, conversation.Pointer + nameOffset, namePtr);
+        rewrites++;
+
+        // The first write and the first time the game renamed him back are logged.
+        if (rewrites == 1)
+        {
+            Log.Msg($"Doc's conversation is named \"{want}\" (it was \"{current}\").");
+        }
+        else if (rewrites == 2)
+        {
+            Log.Msg($"Doc's conversation was named \"{current}\" again, so \"{want}\" is put back whenever that happens.");
+        }
+    }
 }
 
 [HarmonyPatch(typeof(MessagesApp), nameof(MessagesApp.SetCurrentConversation))]

@@ -403,6 +403,39 @@ internal static partial class DocDeliveries
             Log.Warning("Deliveries app: couldn't refresh the delivery list: " + reason);
         }
     }
+
+    /// <summary>
+    /// Gives Doc's entry in the app's shop list his own colour and line. Runs on every check, and
+    /// only what differs is written.
+    /// </summary>
+    private static void Dress(DeliveryApp.DeliveryShopElement element, DeliveryShop shop)
+    {
+        if (!IsDocStore(shop.MatchingShopInterfaceName))
+        {
+            return;
+        }
+
+        // The entry is the button in the app's shop list: its background takes the colour and its
+        // "Description" label the line.
+        var entry = element.Button.transform;
+        var found = 0;
+        var missing = 0;
+        Count(SetColor(entry.GetComponent<Image>()), ref found, ref missing);
+        Count(SetText(entry.Find("Description"), DocLine), ref found, ref missing);
+
+        // Each is logged once, and the parts that were found are dressed either way.
+        if (missing > 0 && !partsWarned)
+        {
+            partsWarned = true;
+            Log.Warning($"Deliveries app: {missing} part(s) of Doc's entry weren't found, so they keep the look S1API gave them.");
+        }
+
+        if (found > 0 && !dressLogged)
+        {
+            dressLogged = true;
+            Log.Msg($"Deliveries app: Doc's entry shows his colour and \"{DocLine}\".");
+        }
+    }
 }
 
 // The card of a pending order.
