@@ -234,6 +234,59 @@ internal static class Machines
         return holder.gameObject;
     }
 
+    // ---------------- Registration ----------------
+    // Every machine, retired ones too (so saved ones still load), becomes a copy of the chemistry
+    // station's definition with the machine's id, name, description, price and rank. Its station
+    // item is a copy of the chemistry station's built item with the machine's model in it, so the
+    // ghost the game shows while placing it is the machine; once placed, MachineView hides that
+    // model along with the station's own meshes and puts up a live one. Runs once per session; a
+    // machine already in the registry is left as it is.
+    public static void Register()
+    {
+        if (registered) return;
+
+        // Without the chemistry station there is nothing to copy; registered stays false, so the
+        // next load tries again.
+        var template = Il2CppScheduleOne.Registry.GetItem("chemistrystation")?.TryCast<BuildableItemDefinition>();
+        if (template == null)
+            throw new InvalidOperationException("The base-game item 'chemistrystation' is not available yet.");
+
+        // The front has to be known before the first model is placed, ghosts included.
+        LearnFront(template);
+
+        foreach (var type in All)
+        {
+            if (Il2CppScheduleOne.Registry.ItemExists(type.Id)) continue;
+
+            var item = UnityEngine.Object.Instantiate(template);
+            item.ID = type.Id;
+            item.Name = type.Name;
+            item.Description = type.Description;
+            item.BasePurchasePrice = type.Price();
+            // The settings name an S1API rank; the game's own ranks come in the same order.
+            var rank = type.Rank();
+            item.RequiresLevelToPurchase = rank.HasValue;
+            if (rank.HasValue)
+                item.RequiredRank = new Il2CppScheduleOne.Levelling.FullRank(
+                    (Il2CppScheduleOne.Levelling.ERank)(int)rank.Value.Rank, rank.Value.Tier);
+            // Same as the seed copy: the object is named by its id, and HideAndDontSave keeps it
+            // out of the scene and alive between scenes.
+            item.name = type.Id;
+            item.hideFlags = HideFlags.HideAndDontSave;
+
+            // The machine's own station item, kept under the inactive template root.
+            var built = VisualKit.CopyPrefab(template.BuiltItem.gameObject, type.Id + "_BuiltItem");
+            try { GhostVisual(type, built.transform); }
+            catch (Exception ex) { Log.Warning($"{type.Name}: couldn't put its model on the placement ghost, "
+                + "so it looks like a chemistry station until it is placed. " + ex.Message); }
+            item.BuiltItem = built.GetComponent<ChemistryStation>();
+
+            Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Registry>.Instance.AddToRegistry(item);
+            Log.Msg($"Registered machine {type.Name} ({type.Id}).");
+        }
+        registered = true;
+    }
+
     // ---------------- Recipe lists ----------------
     // Each machine shows only its own recipes. A stock station doesn't show any
     // machine recipe; the basic shortcut recipes follow the setting, and every

@@ -787,6 +787,84 @@ internal static class VisualKit
     }
 
     /// <summary>
+    /// Shrinks a model standing on a jar's floor, its origin at the floor's centre, until every
+    /// vertex is inside the jar: within WallRadius of the middle, leaning in over the top Chamfer
+    /// to RimRadius at the rim, and no higher than Height. A model that already fits is left as
+    /// it is; the model never grows.
+    /// </summary>
+    /// <remarks>
+    /// The model's children are scaled about its origin rather than the model itself, so the
+    /// shrink survives a bake into the model's own space and a caller resetting the model's scale.
+    /// </remarks>
+    /// <returns>The factor applied (1 when it already fits), or -1 when no mesh could be measured.</returns>
+    public static float ContainInJar(GameObject model, JarInside inside)
+    {
+        var toModel = model.transform.worldToLocalMatrix;
+        // How far the wall leans in per unit of height above the shoulder, where the chamfer
+        // starts. A rim of 0.066 on a wall of 0.073 over a 0.016 chamfer leans in 0.4375 per unit.
+        var lean = inside.Chamfer > 0.00001f ? (inside.WallRadius - inside.RimRadius) / inside.Chamfer : 0f;
+        var shoulder = inside.Height - inside.Chamfer;
+        var factor = 1f;
+        var measured = false;
+        foreach (var renderer in model.GetComponentsInChildren<MeshRenderer>(true))
+        {
+            var meshFilter = renderer.GetComponent<MeshFilter>();
+            var mesh = meshFilter != null ? meshFilter.sharedMesh : null;
+            if (mesh == null)
+            {
+                continue;
+            }
+
+            var matrix = toModel * renderer.transform.localToWorldMatrix;
+            // Read once per mesh; each getter call copies the whole array.
+            var vertices = mesh.vertices;
+            for (var i = 0; i < vertices.Length; i++)
+            {
+                var p = matrix.MultiplyPoint3x4(vertices[i]);
+                measured = true;
+                var across = Mathf.Sqrt(p.x * p.x + p.z * p.z);
+                // Scaled by s, the point is at height s·y and s·across from the middle.
+                if (p.y > 0.00001f)
+                {
+                    factor = Mathf.Min(factor, inside.Height / p.y);
+                }
+
+                if (across > 0.00001f)
+                {
+                    factor = Mathf.Min(factor, inside.WallRadius / across);
+                }
+
+                // Above the shoulder the room is WallRadius - lean·(s·y - shoulder), so
+                // s·(across + lean·y) may be at most WallRadius + lean·shoulder. Below the
+                // shoulder this asks less than the wall above, so it holds everywhere.
+                var leaning = across + lean * p.y;
+                if (leaning > 0.00001f)
+                {
+                    factor = Mathf.Min(factor, (inside.WallRadius + lean * shoulder) / leaning);
+                }
+            }
+        }
+
+        if (!measured)
+        {
+            return -1f;
+        }
+
+        if (factor < 1f)
+        {
+            var root = model.transform;
+            for (var i = 0; i < root.childCount; i++)
+            {
+                var child = root.GetChild(i);
+                child.localPosition *= factor;
+                child.localScale *= factor;
+            }
+        }
+
+        return factor;
+    }
+
+    /// <summary>
     /// Infinity means an axis with no size adds no limit to Min; if all three axes are that way,
     /// the result becomes 1.
     /// </summary>
