@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Color: an RGBA colour in floats.
+// Stand-in for UnityEngine.Color, Color32 and ColorUtility: RGBA colours in floats and in bytes, and as HTML hex.
 namespace UnityEngine
 {
     public struct Color : IEquatable<Color>
@@ -29,5 +29,29 @@ namespace UnityEngine
         public override bool Equals(object obj) => obj is Color c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
         public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
+    }
+
+    public struct Color32
+    {
+        public byte r, g, b, a;
+
+        public Color32(byte r, byte g, byte b, byte a)
+        {
+            this.r = r;
+            this.g = g;
+            this.b = b;
+            this.a = a;
+        }
+
+        public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
+    }
+
+    public static class ColorUtility
+    {
+        /// <summary>"RRGGBB" from the colour's channels clamped to 0..1.</summary>
+        public static string ToHtmlStringRGB(Color color)
+            => $"{Byte(color.r):X2}{Byte(color.g):X2}{Byte(color.b):X2}";
+
+        private static byte Byte(float channel) => (byte)Mathf.RoundToInt(Mathf.Clamp01(channel) * 255f);
     }
 }

@@ -10,9 +10,11 @@ namespace UnityEngine
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
 
-        /// <summary>Not Unity's: the stand-in's frame loop moves the clock one frame on.</summary>
+        /// <summary>Not Unity's: the stand-in's frame loop moves the clock one frame on, after the
+        /// frame that ends has carried out its due Object.Destroy calls.</summary>
         public static void Advance(float seconds)
         {
+            Object.EndOfFrame();
             unscaledDeltaTime = seconds;
             unscaledTime += seconds;
             deltaTime = seconds * timeScale;
