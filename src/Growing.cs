@@ -6,7 +6,6 @@ using Il2CppScheduleOne.Equipping;
 using Il2CppScheduleOne.Growing;
 using Il2CppScheduleOne.ItemFramework;
 using OpioidMod.Visuals;
-using Object = UnityEngine.Object;
 
 namespace OpioidMod
 {
