@@ -4,10 +4,12 @@ using Il2CppScheduleOne.Growing;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Management;
 using Il2CppScheduleOne.UI.Management;
-using Il2CppSystem.Collections.Generic;
 
 namespace OpioidMod
 {
+    // Inside the namespace, so List is the game's rather than the implicitly imported one.
+    using Il2CppSystem.Collections.Generic;
+
     /// <summary>
     /// The growing clipboard plants what you pick from its seed list: the ManagementUtilities
     /// asset's "Seeds" collection plus every ItemField option of type SeedDefinition.

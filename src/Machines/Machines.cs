@@ -24,7 +24,7 @@ namespace OpioidMod.Machines;
 // wiring - all game-side, so multiplayer, saving and the built-in UI just work.
 internal static class Machines
 {
-    public static readonly MachineType BotanicalProcessor = new(
+    public static readonly MachineType BotanicalProcessor = new MachineType(
         "opioidmod_botanicalprocessor", "Botanical Processor",
         "Extracts a botanical batch from Opium Poppy and Botanical Processing Agent. Load it, "
         + "choose the program, press Begin. Ingredients from Doc.",
@@ -43,7 +43,7 @@ internal static class Machines
         "opioidmod:purify-oxycodone", "opioidmod:purify-percocet", "opioidmod:purify-fentanyl",
         "opioidmod:purify-lacedheroin");
 
-    public static readonly MachineType IndustrialRefinery = new(
+    public static readonly MachineType IndustrialRefinery = new MachineType(
         "opioidmod_industrialrefinery", "Industrial Refinery",
         "Refines 5 unpackaged morphine with a Refinery Processing Agent into a Refined Batch. "
         + "Finish it at the Finishing Station.",
@@ -51,7 +51,7 @@ internal static class Machines
         () => IndustrialRefineryRig.Make(),
         "opioidmod:refined-refinery").WithRank("HeroinLineRank", Rank.Bagman);
 
-    public static readonly MachineType PharmaMixer = new(
+    public static readonly MachineType PharmaMixer = new MachineType(
         "opioidmod_pharmamixer", "Pharmaceutical Mixer",
         "Blends Pharmaceutical Base and Tablet Filler into a Tablet Blend for the Tablet Press.",
         () => Cfg.MachinePrice("PharmaMixerPrice", 2000f),
@@ -60,22 +60,22 @@ internal static class Machines
     private const string PressDescription =
         "A rotary press: turns a Tablet Blend into a batch of Oxycodone Tablets.";
 
-    public static readonly MachineType TabletPress1 = new(
+    public static readonly MachineType TabletPress1 = new MachineType(
         "opioidmod_tabletpress1", "Tablet Press", PressDescription,
         () => Cfg.MachinePrice("TabletPressPrice", 5000f), () => TabletPressRig.Make(),
         "opioidmod:oxy-press1").WithRank("OxyLineRank", Rank.Enforcer).RunBy(Operator.Handler);
 
-    public static readonly MachineType TabletPress2 = new(
+    public static readonly MachineType TabletPress2 = new MachineType(
         "opioidmod_tabletpress2", "Tablet Press", PressDescription,
         () => Cfg.MachinePrice("TabletPressPrice", 5000f), () => TabletPressRig.Make(),
         "opioidmod:oxy-press1").WithRank("OxyLineRank", Rank.Enforcer).Retired().RunBy(Operator.Handler);
 
-    public static readonly MachineType TabletPress3 = new(
+    public static readonly MachineType TabletPress3 = new MachineType(
         "opioidmod_tabletpress3", "Tablet Press", PressDescription,
         () => Cfg.MachinePrice("TabletPressPrice", 5000f), () => TabletPressRig.Make(),
         "opioidmod:oxy-press1").WithRank("OxyLineRank", Rank.Enforcer).Retired().RunBy(Operator.Handler);
 
-    public static readonly MachineType CombinationMachine = new(
+    public static readonly MachineType CombinationMachine = new MachineType(
         "opioidmod_combinationmachine", "Combination Formulation Machine",
         "Programmable formulation. Percocet: 4 unpackaged Oxycodone Tablets + Acetaminophen. "
         + "Laced Heroin: 4 heroin + 1 fentanyl.",
@@ -83,7 +83,7 @@ internal static class Machines
         "opioidmod:percocet-combination", "opioidmod:lacedheroin-combination")
         .WithRank("PercocetLineRank", Rank.ShotCaller);
 
-    public static readonly MachineType IndustrialLab = new(
+    public static readonly MachineType IndustrialLab = new MachineType(
         "opioidmod_industriallab", "Industrial Laboratory",
         "A sealed, automated laboratory. Runs the fentanyl program from Synthetic Feedstock and "
         + "a Synthetic Processing Agent.",

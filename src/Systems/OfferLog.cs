@@ -4,11 +4,13 @@ using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.UI.Handover;
-using Il2CppSystem.Collections.Generic;
 using UnityEngine;
 
 namespace OpioidMod.Systems
 {
+    // Inside the namespace, so List is the game's rather than the implicitly imported one.
+    using Il2CppSystem.Collections.Generic;
+
     // One line per offer: who the buyer is, what was offered, and the
     // chances the game worked out for it. A counteroffer prints its own
     // line when the player sets one.
