@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's renderers, materials, shaders, lights, cameras and particle systems: they hold what is set on them and draw nothing.
+// Stand-in for UnityEngine's renderers, materials, shaders, lights and cameras (particle systems are in ParticleSystem.cs): they hold what is set on them and draw nothing.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine.Rendering;
 
@@ -196,42 +196,5 @@ namespace UnityEngine
 
         /// <summary>The first enabled camera on an active object tagged MainCamera, or null.</summary>
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.gameObject.tag == "MainCamera");
-    }
-
-    /// <summary>Holds its emission settings and whether it plays; emits nothing.</summary>
-    public sealed class ParticleSystem : Component
-    {
-        private MinMaxCurve rate = new(10f);
-
-        public bool isPlaying { get; private set; }
-        public EmissionModule emission => new(this);
-
-        public void Play() => isPlaying = true;
-
-        public readonly struct EmissionModule
-        {
-            private readonly ParticleSystem system;
-
-            internal EmissionModule(ParticleSystem system)
-            {
-                this.system = system;
-            }
-
-            public MinMaxCurve rateOverTime
-            {
-                get => system.rate;
-                set => system.rate = value;
-            }
-        }
-
-        public readonly struct MinMaxCurve
-        {
-            public MinMaxCurve(float constant)
-            {
-                this.constant = constant;
-            }
-
-            public float constant { get; }
-        }
     }
 }
