@@ -1,4 +1,4 @@
-// Stand-in support (no game counterpart): native lists held by engine objects, copied with the object as Unity copies serialized lists.
+// Stand-in for the native lists that engine objects hold: a copy of the object (Object.Instantiate) gets lists of its own, as Unity copies serialized lists.
 using Il2CppInterop.Runtime.InteropTypes;
 
 namespace Il2CppSystem.Collections.Generic

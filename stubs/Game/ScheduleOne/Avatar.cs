@@ -159,7 +159,7 @@ namespace Il2CppScheduleOne.AvatarFramework
             return equippable;
         }
 
-        /// <summary>Builds a body under the parent: bones at a person's heights, and the face's parts.</summary>
+        /// <summary>Not the game's (its bodies come from prefabs): builds a body under the parent: bones at a person's heights, and the face's parts.</summary>
         public static Avatar Build(Transform parent)
         {
             var go = new GameObject("Avatar");

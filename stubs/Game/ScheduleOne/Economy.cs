@@ -120,6 +120,7 @@ namespace Il2CppScheduleOne.Product
 
             DiscoveredProducts.Add(product);
             SetProductListed(productID, true);
+            PlayerSingleton<Il2CppScheduleOne.UI.Phone.ProductManagerApp.ProductManagerApp>.Instance?.CreateEntry(product);
         }
 
         public void SetProductListed(string productID, bool listed)
@@ -230,7 +231,7 @@ namespace Il2CppScheduleOne.Economy
         /// <summary>Not the game's: whether the last offer in person was taken.</summary>
         public bool? LastOfferAccepted { get; private set; }
 
-        /// <summary>Sets the customer up on an NPC's object, locked or unlocked, with its own affinities copied from the data's.</summary>
+        /// <summary>Not the game's (its customers come from prefabs): sets the customer up on an NPC's object, locked or unlocked, with its own affinities copied from the data's.</summary>
         public static Customer Attach(NPC npc, CustomerData data, bool unlocked)
         {
             var customer = npc.gameObject.AddComponent<Customer>();

@@ -294,7 +294,14 @@ namespace Il2CppScheduleOne.Employees
         public bool IsIdle { get; private set; } = true;
         public bool IsWorking { get; private set; }
         public float CurrentWorkSpeed { get; set; } = 1f;
-        public MoveItemBehaviour MoveItemBehaviour { get; set; }
+        private MoveItemBehaviour moveItemBehaviour;
+
+        /// <summary>Carries items along routes (made with the employee's other behaviours).</summary>
+        public MoveItemBehaviour MoveItemBehaviour
+        {
+            get => moveItemBehaviour ??= MakeBehaviour<MoveItemBehaviour>("Move items", 50);
+            set => moveItemBehaviour = value;
+        }
         public string NoWorkReason { get; private set; }
         public string NoWorkFix { get; private set; }
         public Dictionary<string, bool> AnimationBools { get; } = new();

@@ -86,7 +86,7 @@ namespace Il2CppScheduleOne.NPCs
             }
         }
 
-        /// <summary>Sets up a character on a new object: avatar, health, movement, awareness,
+        /// <summary>Not the game's (its characters come from prefabs): sets up a character on a new object: avatar, health, movement, awareness,
         /// behaviours, dialogue, voice and schedule, and registers it.</summary>
         public static T Create<T>(string id, string firstName, string lastName, Vector3 position) where T : NPC
         {
@@ -435,10 +435,24 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
         }
     }
 
-    /// <summary>A customer walking up to the player to ask for a deal.</summary>
+    /// <summary>A customer walking up to the player to ask for a deal; once close enough, the dialogue opens.</summary>
     public class RequestProductBehaviour : Behaviour
     {
         public Il2CppScheduleOne.PlayerScripts.Player TargetPlayer { get; private set; }
+
+        private void Update()
+        {
+            if (Enabled && CanStartDialogue())
+            {
+                if (Npc.DialogueHandler != null)
+                {
+                    Npc.DialogueHandler.IsDialogueInProgress = true;
+                }
+
+                Npc.Movement?.Stop();
+                Disable();
+            }
+        }
 
         public void AssignTarget(Il2CppScheduleOne.PlayerScripts.Player target) => TargetPlayer = target;
 
@@ -448,10 +462,34 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
             && Vector3.Distance(Npc.transform.position, TargetPlayer.transform.position) < 3f;
     }
 
-    /// <summary>A character using a product: the use routine plays, then the product's effects apply.</summary>
+    /// <summary>
+    /// A character using a product: the use routine plays, then the product's effects apply, and
+    /// they wear off (ClearEffectsFromNPC) after the product's NPC effect duration.
+    /// </summary>
     public class ConsumeProductBehaviour : Behaviour
     {
+        private readonly List<(ProductItemInstance Product, float Until)> wearing = new();
+
         public ProductItemInstance ConsumedProduct { get; private set; }
+
+        internal void Wear(ProductItemInstance product)
+            => wearing.Add((product, Time.time + ((product.Definition as ProductDefinition)?.NPCEffectDuration ?? 180)));
+
+        private void Update()
+        {
+            for (int i = wearing.Count - 1; i >= 0; i--)
+            {
+                if (Time.time >= wearing[i].Until)
+                {
+                    var product = wearing[i].Product;
+                    wearing.RemoveAt(i);
+                    if (Npc != null)
+                    {
+                        product.ClearEffectsFromNPC(Npc);
+                    }
+                }
+            }
+        }
 
         /// <summary>Starts using the product, unless one is already being used.</summary>
         public void SendProduct(ProductItemInstance product)
@@ -531,6 +569,7 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
                             if (npc != null)
                             {
                                 use.product.ApplyEffectsToNPC(npc);
+                                behaviour.Wear(use.product);
                                 if (npc.Avatar?.CurrentEquippable != null)
                                 {
                                     Object.Destroy(npc.Avatar.CurrentEquippable.gameObject);

@@ -30,7 +30,34 @@ namespace Il2CppScheduleOne.PlayerScripts
         /// <summary>Not the game's: the effects of the products the player has used that are still on.</summary>
         public List<Effect> ActiveEffects { get; } = new();
 
-        /// <summary>Sets up the local player at a place: body, health, movement, camera and inventory.</summary>
+        private readonly List<(Il2CppScheduleOne.Product.ProductItemInstance Product, float Until)> wearing = new();
+
+        /// <summary>Uses the product: its effects apply, and wear off (ClearEffectsFromPlayer) after its player effect duration.</summary>
+        public void ConsumeProduct(Il2CppScheduleOne.Product.ProductItemInstance product)
+        {
+            if (product == null)
+            {
+                return;
+            }
+
+            product.ApplyEffectsToPlayer(this);
+            wearing.Add((product, Time.time + ((product.Definition as Il2CppScheduleOne.Product.ProductDefinition)?.PlayerEffectDuration ?? 180)));
+        }
+
+        private void Update()
+        {
+            for (int i = wearing.Count - 1; i >= 0; i--)
+            {
+                if (Time.time >= wearing[i].Until)
+                {
+                    var product = wearing[i].Product;
+                    wearing.RemoveAt(i);
+                    product.ClearEffectsFromPlayer(this);
+                }
+            }
+        }
+
+        /// <summary>Not the game's (it spawns players over the network): sets up the local player at a place: body, health, movement, camera and inventory.</summary>
         public static Player CreateLocal(Vector3 position)
         {
             var go = new GameObject("Player (local)");

@@ -456,13 +456,24 @@ namespace Il2CppScheduleOne.ObjectScripts
     /// <summary>Mixes a product with an ingredient.</summary>
     public class MixingStation : GridItem
     {
-        public ItemSlot ProductSlot { get; private set; }
-        public ItemSlot MixerSlot { get; private set; }
+        private ItemSlot productSlot;
+        private ItemSlot mixerSlot;
+        private IntPtr slotsOwner;
 
-        private void Awake()
+        /// <summary>The slot for the product to mix (each station its own, a copy included).</summary>
+        public ItemSlot ProductSlot => OwnSlots().productSlot;
+        public ItemSlot MixerSlot => OwnSlots().mixerSlot;
+
+        private MixingStation OwnSlots()
         {
-            ProductSlot ??= new ItemSlot(this);
-            MixerSlot ??= new ItemSlot(this);
+            if (slotsOwner != Pointer)
+            {
+                productSlot = new ItemSlot(this);
+                mixerSlot = new ItemSlot(this);
+                slotsOwner = Pointer;
+            }
+
+            return this;
         }
 
         /// <summary>Whether a mix can start: a product and a mixer are loaded.</summary>
@@ -474,10 +485,44 @@ namespace Il2CppScheduleOne.ObjectScripts
     {
     }
 
-    /// <summary>A pot a plant grows in; the tiles' temperature speeds or slows growth.</summary>
+    /// <summary>A pot a plant grows in; each game minute the plant grows at the pot's temperature factor.</summary>
     public class Pot : GridItem
     {
+        private int lastMinute = -1;
+
         public Plant Plant { get; set; }
+
+        /// <summary>Sows the seed: its plant starts growing in the pot.</summary>
+        public Plant PlantSeed(SeedDefinition seed)
+        {
+            if (seed?.PlantPrefab == null || Plant != null)
+            {
+                return Plant;
+            }
+
+            var grown = Object.Instantiate(seed.PlantPrefab.gameObject, transform, false);
+            Plant = grown.GetComponent<Plant>();
+            Plant.SeedDefinition = seed;
+            Plant.MinPass(0);
+            return Plant;
+        }
+
+        private void Update()
+        {
+            var clock = NetworkSingleton<TimeManager>.Instance;
+            if (Plant == null || clock == null)
+            {
+                return;
+            }
+
+            int minute = clock.ElapsedDays * 24 * 60 + clock.MinutesOfDay;
+            if (lastMinute >= 0 && minute > lastMinute)
+            {
+                Plant.MinPass(minute - lastMinute, GetTemperatureGrowthMultiplier());
+            }
+
+            lastMinute = minute;
+        }
 
         /// <summary>Not the game's: the temperature (°C) at the pot's tiles, as the world's air conditioning sets it.</summary>
         public float TileTemperature { get; set; } = 20f;
@@ -495,16 +540,39 @@ namespace Il2CppScheduleOne.ObjectScripts
     /// <summary>A rack items hang on to dry.</summary>
     public class DryingRack : GridItem
     {
-        public ItemSlot InputSlot { get; private set; }
+        private ItemSlot inputSlot;
+        private IntPtr inputSlotOwner;
+
+        /// <summary>The rack's slot, which takes only what can be dried (each rack its own, a copy included).</summary>
+        public ItemSlot InputSlot
+        {
+            get
+            {
+                if (inputSlotOwner != Pointer)
+                {
+                    inputSlot = new ItemSlot(this);
+                    inputSlot.HardFilters.Add(new ItemFilter_Dryable());
+                    inputSlotOwner = Pointer;
+                }
+
+                return inputSlot;
+            }
+        }
         private Il2CppSystem.Collections.Generic.List<Transform> _hangingVisuals;
         private IntPtr _hangingVisualsOwner;
 
         public Il2CppSystem.Collections.Generic.List<Transform> HangingVisuals => Il2CppSystem.Collections.Generic.OwnedList.Own(this, ref _hangingVisuals, ref _hangingVisualsOwner);
 
-        private void Awake()
+        private ItemInstance shown;
+
+        /// <summary>Redraws the hanging items when what is on the rack changes.</summary>
+        private void Update()
         {
-            InputSlot ??= new ItemSlot(this);
-            InputSlot.HardFilters.Add(new ItemFilter_Dryable());
+            if (!ReferenceEquals(shown, InputSlot?.ItemInstance))
+            {
+                shown = InputSlot?.ItemInstance;
+                RefreshHangingVisuals();
+            }
         }
 
         /// <summary>Shows one hanging model for each stack on the rack (under the rack's own object).</summary>
@@ -578,7 +646,7 @@ namespace Il2CppScheduleOne.UI.Stations
             foreach (var recipe in Recipes)
             {
                 var row = new GameObject(recipe.RecipeTitle);
-                row.UiRect();
+                row.UiRect().sizeDelta = new Vector2(300f, 40f);
                 row.transform.SetParent(RecipeContainer, false);
                 var entry = row.AddComponent<StationRecipeEntry>();
                 entry.Recipe = recipe;
@@ -691,7 +759,7 @@ namespace Il2CppScheduleOne.UI.Stations
             Close();
         }
 
-        /// <summary>Builds the screen: the title, the recipe list in a scroll view, Begin and its labels. Closed at first.</summary>
+        /// <summary>Not the game's (its screens come from the scene): builds the screen: the title, the recipe list in a scroll view, Begin and its labels. Closed at first.</summary>
         public static ChemistryStationInterface Build()
         {
             var root = new GameObject("ChemistryStationInterface");

@@ -379,7 +379,7 @@ namespace Il2CppScheduleOne.UI.Shop
             listingUI.Add(ui);
         }
 
-        /// <summary>Builds a shop's window (rows go under its listing container) and lists it among the shops.</summary>
+        /// <summary>Not the game's (its shops come from the scene): builds a shop's window (rows go under its listing container) and lists it among the shops.</summary>
         public static ShopInterface Build(string shopName)
         {
             var go = new GameObject(shopName);
