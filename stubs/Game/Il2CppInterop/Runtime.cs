@@ -66,13 +66,15 @@ namespace Il2CppInterop.Runtime
 
             if (objects.TryGetValue(pointer, out var weak) && weak.TryGetTarget(out var known) && known.Pointer == pointer)
             {
-                return known;
+                // A destroyed engine object is gone from the native side.
+                return known is UnityEngine.Object engineObject && engineObject == null ? null : known;
             }
 
             foreach (var live in UnityEngine.Resources.FindObjectsOfTypeAll<UnityEngine.Object>())
             {
                 if (live.Pointer == pointer)
                 {
+                    RegisterObject(live);
                     return live;
                 }
             }

@@ -1,4 +1,4 @@
-// Stand-in for the game's item framework (Il2CppScheduleOne.Core.Items.Framework and Il2CppScheduleOne.ItemFramework): definitions as assets, instances as stacks, and the slots that hold them.
+// Stand-in for the game's item framework (Il2CppScheduleOne.Core.Items.Framework and Il2CppScheduleOne.ItemFramework): definitions as assets, instances as stacks, the slots that hold them and the player's filters on slots.
 using Il2CppScheduleOne.Equipping;
 using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.Levelling;
@@ -22,11 +22,11 @@ namespace Il2CppScheduleOne.Core.Items.Framework
     /// <summary>A stack of one item: its definition and how many.</summary>
     public class BaseItemInstance : Il2CppSystem.Object
     {
-        public BaseItemDefinition BaseDefinition { get; protected set; }
-        public int Quantity { get; set; } = 1;
+        private protected BaseItemDefinition definition;
 
-        public string ID => BaseDefinition?.ID;
-        public string Name => BaseDefinition?.Name;
+        public int Quantity { get; set; } = 1;
+        public string ID => definition?.ID;
+        public string Name => definition?.Name;
     }
 }
 
@@ -95,11 +95,11 @@ namespace Il2CppScheduleOne.ItemFramework
 
         public ItemInstance(ItemDefinition definition, int quantity)
         {
-            BaseDefinition = definition;
+            this.definition = definition;
             Quantity = quantity;
         }
 
-        public ItemDefinition Definition => BaseDefinition as ItemDefinition;
+        public ItemDefinition Definition => definition as ItemDefinition;
         public int StackLimit => Definition?.StackLimit ?? 0;
         public Sprite Icon => Definition?.Icon;
 
@@ -251,5 +251,26 @@ namespace Il2CppScheduleOne.ItemFramework
 
             return true;
         }
+    }
+
+    /// <summary>The player's own filter on a slot: which items it takes.</summary>
+    public class SlotFilter : Il2CppSystem.Object
+    {
+        public enum EType
+        {
+            None = 0,
+            Whitelist = 1,
+            Blacklist = 2,
+        }
+
+        public EType Type { get; set; }
+        public Il2CppSystem.Collections.Generic.List<string> ItemIDs { get; set; } = new();
+
+        public bool DoesItemMatchFilter(ItemInstance instance) => Type switch
+        {
+            EType.Whitelist => instance != null && ItemIDs.Contains(instance.ID),
+            EType.Blacklist => instance == null || !ItemIDs.Contains(instance.ID),
+            _ => true,
+        };
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's screens (Il2CppScheduleOne.UI and below, .Messaging, .Delivery): HUD text, notifications, item slots and filters, shops, the phone's apps and the handover screen, holding their data and drawing nothing.
+// Stand-in for the game's screens (Il2CppScheduleOne.UI and below, .Messaging, .Delivery): HUD text, notifications, slot filter screens, shops, the phone's apps and the handover screen, holding their data and drawing nothing.
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Delivery;
 using Il2CppScheduleOne.Dialogue;
@@ -10,30 +10,6 @@ using Il2CppScheduleOne.UI.Shop;
 using Il2CppTMPro;
 using UnityEngine;
 using UnityEngine.UI;
-
-namespace Il2CppScheduleOne.ItemFramework
-{
-    /// <summary>The player's own filter on a slot: which items it takes.</summary>
-    public class SlotFilter : Il2CppSystem.Object
-    {
-        public enum EType
-        {
-            None = 0,
-            Whitelist = 1,
-            Blacklist = 2,
-        }
-
-        public EType Type { get; set; }
-        public Il2CppSystem.Collections.Generic.List<string> ItemIDs { get; set; } = new();
-
-        public bool DoesItemMatchFilter(ItemInstance instance) => Type switch
-        {
-            EType.Whitelist => instance != null && ItemIDs.Contains(instance.ID),
-            EType.Blacklist => instance == null || !ItemIDs.Contains(instance.ID),
-            _ => true,
-        };
-    }
-}
 
 namespace Il2CppScheduleOne.Messaging
 {

@@ -109,6 +109,23 @@ namespace Il2CppScheduleOne.Persistence
             var utility = managers.AddComponent<PropertyUtility>();
             BuildEffects(utility);
             BuildItems(managers.GetComponent<Registry>(), utility);
+            BuildSounds();
+        }
+
+        /// <summary>Some of the game's sound effects, by their names (half a second, silent).</summary>
+        private static void BuildSounds()
+        {
+            string[] names =
+            {
+                "Liquid fill", "Sand pour", "Liquid stirring", "Pot of liquid boil loop", "Pour water onto surface",
+                "Gentle running water LOOPED", "Electric motor start", "Electric motor loop", "Electric motor stop",
+                "Oven ding", "Light switch on", "Light switch off", "Tick 1", "Tick 2", "Tick 3", "Twig Crunch", "Snort 1",
+            };
+            foreach (var name in names)
+            {
+                var clip = AudioClip.Create(name, 11025, 1, 22050, false);
+                clip.hideFlags = HideFlags.DontUnloadUnusedAsset;
+            }
         }
 
         private static void BuildEffects(PropertyUtility utility)
@@ -324,6 +341,12 @@ namespace Il2CppScheduleOne.Persistence
             lamp.transform.localPosition = new Vector3(0f, 1.3f, 0f);
             lamp.AddComponent<Light>();
             built.AddComponent<AudioSource>();
+            var steam = new GameObject("Steam");
+            steam.transform.SetParent(built.transform, false);
+            steam.transform.localPosition = new Vector3(0.2f, 1.3f, 0f);
+            var main = steam.AddComponent<ParticleSystem>().main;
+            main.loop = true;
+            steam.GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Steam" };
         }
 
         /// <summary>Makes the scene of a load: managers, screens, the player, customers and shops.</summary>
