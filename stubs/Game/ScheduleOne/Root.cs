@@ -1,7 +1,6 @@
-// Stand-in for the game's root namespace (Il2CppScheduleOne): the item Registry, GameInput and the developer Console.
+// Stand-in for the game's root namespace (Il2CppScheduleOne): the item Registry and GameInput.
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ItemFramework;
-using Il2CppScheduleOne.PlayerScripts;
 using UnityEngine;
 
 namespace Il2CppScheduleOne
@@ -89,81 +88,6 @@ namespace Il2CppScheduleOne
             else
             {
                 held.Remove(buttonCode);
-            }
-        }
-    }
-
-    /// <summary>
-    /// The game's developer console: a command word, then its arguments, separated by spaces.
-    /// "give &lt;item ID&gt; [quantity]" puts items into the local player's hotbar.
-    /// </summary>
-    public class Console : Singleton<Console>
-    {
-        /// <summary>The commands by their word (without regard to case).</summary>
-        public static readonly Dictionary<string, ConsoleCommand> commands = new(StringComparer.OrdinalIgnoreCase)
-        {
-            ["give"] = new AddItemToInventoryCommand(),
-        };
-
-        /// <summary>What the console printed, oldest first.</summary>
-        public static List<string> Output { get; } = new();
-
-        public static void Log(object message) => Output.Add(message?.ToString() ?? "null");
-
-        public static void LogWarning(object message) => Output.Add("Warning: " + message);
-
-        /// <summary>Runs a command line, such as "give cocaine 5".</summary>
-        public static void SubmitCommand(string args)
-            => SubmitCommand(new Il2CppSystem.Collections.Generic.List<string>(args.Split(' ', StringSplitOptions.RemoveEmptyEntries)));
-
-        public static void SubmitCommand(Il2CppSystem.Collections.Generic.List<string> args)
-        {
-            if (args.Count == 0)
-            {
-                return;
-            }
-
-            if (!commands.TryGetValue(args[0], out var command))
-            {
-                LogWarning($"Command '{args[0]}' not found.");
-                return;
-            }
-
-            var rest = new Il2CppSystem.Collections.Generic.List<string>(args.Skip(1));
-            command.Execute(rest);
-        }
-
-        public abstract class ConsoleCommand : Il2CppSystem.Object
-        {
-            public abstract string CommandWord { get; }
-
-            public abstract void Execute(Il2CppSystem.Collections.Generic.List<string> args);
-        }
-
-        /// <summary>"give &lt;item ID&gt; [quantity]".</summary>
-        public class AddItemToInventoryCommand : ConsoleCommand
-        {
-            public override string CommandWord => "give";
-
-            public override void Execute(Il2CppSystem.Collections.Generic.List<string> args)
-            {
-                var item = args.Count > 0 ? Registry.GetItem(args[0]) : null;
-                if (item == null)
-                {
-                    LogWarning($"Unrecognized item code '{(args.Count > 0 ? args[0] : "")}'.");
-                    return;
-                }
-
-                int quantity = args.Count > 1 && int.TryParse(args[1], out var q) ? Math.Max(1, q) : 1;
-                var inventory = PlayerSingleton<PlayerInventory>.Instance;
-                if (inventory == null)
-                {
-                    LogWarning("No player to give items to.");
-                    return;
-                }
-
-                inventory.AddItemToInventory(item.GetDefaultInstance(quantity));
-                Log($"Added {quantity}x {item.Name} to inventory.");
             }
         }
     }
