@@ -146,6 +146,9 @@ namespace Il2CppScheduleOne.AvatarFramework
         public Transform HeadBone { get; set; }
         public Transform LeftShoulder { get; set; }
         public Transform RightShoulder { get; set; }
+        /// <summary>Where a held item goes.</summary>
+        internal Transform RightHand { get; set; }
+
         public bool Ragdolled { get; set; }
         public bool IsCulled { get; set; }
 
@@ -179,10 +182,25 @@ namespace Il2CppScheduleOne.AvatarFramework
             avatar.UpperSpine = Bone("Spine2", avatar.MiddleSpine, 0.15f);
             var neck = Bone("Neck", avatar.UpperSpine, 0.2f);
             avatar.HeadBone = Bone("Head", neck, 0.1f);
-            avatar.LeftShoulder = Bone("LeftShoulder", avatar.UpperSpine, 0.15f);
-            avatar.LeftShoulder.localPosition += new Vector3(-0.15f, 0f, 0f);
-            avatar.RightShoulder = Bone("RightShoulder", avatar.UpperSpine, 0.15f);
-            avatar.RightShoulder.localPosition += new Vector3(0.15f, 0f, 0f);
+            foreach (var (side, x) in new[] { ("Left", -1f), ("Right", 1f) })
+            {
+                // Clavicle, then the upper arm out to the side, the forearm and the hand hanging down.
+                var shoulder = Bone(side + "Shoulder", avatar.UpperSpine, 0.15f);
+                shoulder.localPosition += new Vector3(0.05f * x, 0f, 0f);
+                var arm = Bone(side + "Arm", shoulder, 0f);
+                arm.localPosition = new Vector3(0.12f * x, 0f, 0f);
+                var foreArm = Bone(side + "ForeArm", arm, -0.28f);
+                var hand = Bone(side + "Hand", foreArm, -0.25f);
+                if (x < 0f)
+                {
+                    avatar.LeftShoulder = shoulder;
+                }
+                else
+                {
+                    avatar.RightShoulder = shoulder;
+                    avatar.RightHand = hand;
+                }
+            }
             avatar.Animation = go.AddComponent<AvatarAnimation>();
             avatar.Animation._animator = go.AddComponent<Animator>();
             avatar.Animation._animator.MapBone(HumanBodyBones.Head, avatar.HeadBone);

@@ -426,6 +426,15 @@ namespace Il2CppScheduleOne.Economy
         }
     }
 
+    /// <summary>A place where customers meet the player for a deal.</summary>
+    public class DeliveryLocation : MonoBehaviour
+    {
+        public string LocationName { get; set; } = "";
+
+        /// <summary>Where the customer stands.</summary>
+        public Transform CustomerStandPoint { get; set; }
+    }
+
     /// <summary>Sells on the player's behalf from its own stock.</summary>
     public class Dealer : NPC
     {

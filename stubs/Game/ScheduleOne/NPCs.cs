@@ -520,7 +520,7 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
             /// <summary>
             /// The use routine. State 0 picks the animation from the product's first drug type
             /// (eating for shrooms, snorting for cocaine, smoking otherwise) and puts the item in the
-            /// hand; state 1 waits; state 2 applies the effects and empties the hand.
+            /// hand; state 1 waits a second; state 2 applies the effects and empties the hand.
             /// </summary>
             public sealed class _ConsumeRoutine_d__0 : Il2CppSystem.Object, System.Collections.IEnumerator
             {
@@ -549,12 +549,12 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
                             if (npc?.Avatar != null)
                             {
                                 var held = new GameObject("Held " + use.product.Name);
-                                held.transform.SetParent(npc.Avatar.RightShoulder ?? npc.Avatar.transform, false);
+                                held.transform.SetParent(npc.Avatar.RightHand ?? npc.Avatar.transform, false);
                                 held.AddComponent<MeshRenderer>();
                                 npc.Avatar.SetEquippable(held.AddComponent<Il2CppScheduleOne.AvatarFramework.AvatarEquippable>());
                             }
 
-                            until = Time.time + 2f;
+                            until = Time.time + 1f;
                             __1__state = 1;
                             return true;
                         case 1:

@@ -389,6 +389,7 @@ namespace Il2CppScheduleOne.Persistence
             Screen<FilterConfigPanel>("FilterConfigPanel");
             BuildPhone();
             Player.CreateLocal(new Vector3(0f, 0f, -3f));
+            BuildDeliveryLocations();
             BuildCustomers();
             BuildShops();
         }
@@ -460,6 +461,22 @@ namespace Il2CppScheduleOne.Persistence
             shop.ItemContainer.sizeDelta = new Vector2(400f, 300f);
             list.AddComponent<VerticalLayoutGroup>().spacing = 4f;
             order.SetActive(false);
+        }
+
+        /// <summary>Where customers meet the player for deals, each with the spot the customer stands on.</summary>
+        private static void BuildDeliveryLocations()
+        {
+            foreach (var (name, at) in new[] { ("Next to Medical Center", new Vector3(-52f, 0f, 64f)), ("Behind the Laundromat", new Vector3(20f, 0f, -15f)), ("Town Hall Steps", new Vector3(-5f, 0f, 30f)) })
+            {
+                var go = new GameObject(name);
+                go.transform.position = at;
+                var location = go.AddComponent<DeliveryLocation>();
+                location.LocationName = name;
+                var stand = new GameObject("CustomerStandPoint");
+                stand.transform.SetParent(go.transform, false);
+                stand.transform.localPosition = new Vector3(1f, 0f, 0f);
+                location.CustomerStandPoint = stand.transform;
+            }
         }
 
         /// <summary>Four customers (three unlocked), with their tastes, budgets and order days.</summary>
