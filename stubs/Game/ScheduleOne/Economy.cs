@@ -231,6 +231,30 @@ namespace Il2CppScheduleOne.Economy
         /// <summary>Not the game's: whether the last offer in person was taken.</summary>
         public bool? LastOfferAccepted { get; private set; }
 
+        private int lastOrderDay = -1;
+        private int lastCheckedMinute = -1;
+
+        /// <summary>An unlocked customer orders once on each order day, at their order time, unless an
+        /// order is pending; checked once a game minute.</summary>
+        private void Update()
+        {
+            var clock = NetworkSingleton<TimeManager>.Instance;
+            if (clock == null || clock.MinutesOfDay == lastCheckedMinute)
+            {
+                return;
+            }
+
+            lastCheckedMinute = clock.MinutesOfDay;
+            if (lastOrderDay == clock.ElapsedDays || !UnlockedCustomers.Contains(this)
+                || OfferedContractInfo != null || CurrentContract != null || !IsDealTime())
+            {
+                return;
+            }
+
+            lastOrderDay = clock.ElapsedDays;
+            TryGenerateContract(null);
+        }
+
         /// <summary>Not the game's (its customers come from prefabs): sets the customer up on an NPC's object, locked or unlocked, with its own affinities copied from the data's.</summary>
         public static Customer Attach(NPC npc, CustomerData data, bool unlocked)
         {

@@ -329,13 +329,16 @@ namespace Il2CppScheduleOne.UI.Shop
             }
         }
 
-        /// <summary>Gets each listing ready and makes its row.</summary>
+        /// <summary>Gets each listing ready and makes its row (one a listing).</summary>
         public void Start()
         {
             foreach (var listing in Listings)
             {
                 listing.Initialize(this);
-                CreateListingUI(listing);
+                if (!listingUI.Any(row => row != null && ReferenceEquals(row.Listing, listing)))
+                {
+                    CreateListingUI(listing);
+                }
             }
         }
 
