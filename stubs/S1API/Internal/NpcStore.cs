@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Text.Json;
 using MelonLoader;
 using S1API.Entities;
-using UnityEngine;
 using GameNPC = Il2CppScheduleOne.NPCs.NPC;
 using GameSupplier = Il2CppScheduleOne.Economy.Supplier;
 
@@ -110,7 +109,7 @@ namespace S1API.Internal
                 var state = new NpcState
                 {
                     Unlocked = native.RelationData.Unlocked,
-                    UnlockType = (int)native.RelationData.UnlockType,
+                    UnlockType = (int)NPCRelationship.UnlockTypeOf(native.RelationData),
                     Delta = native.RelationData.RelationDelta,
                 };
                 if (npc.Supplier != null)
@@ -127,31 +126,23 @@ namespace S1API.Internal
             System.IO.File.WriteAllText(file, JsonSerializer.Serialize(all, SaveableStore.Json));
         }
 
-        /// <summary>Makes the game NPC for a mod NPC from its builder.</summary>
+        /// <summary>Makes the game NPC for a mod NPC from its builder, registered with the game's NPC manager.</summary>
         private static GameNPC Make(NPC npc, NPCPrefabBuilder builder)
         {
-            var go = new GameObject(builder.Id);
-            go.SetActive(false);
-            GameNPC native = npc.IsSupplier ? go.AddComponent<GameSupplier>() : go.AddComponent<GameNPC>();
-            native.ID = builder.Id;
-            native.FirstName = builder.FirstName;
-            native.LastName = builder.LastName;
-            go.transform.position = builder.SpawnPosition;
+            GameNPC native = npc.IsSupplier
+                ? GameNPC.Create<GameSupplier>(builder.Id, builder.FirstName, builder.LastName, builder.SpawnPosition)
+                : GameNPC.Create<GameNPC>(builder.Id, builder.FirstName, builder.LastName, builder.SpawnPosition);
+            native.gameObject.name = builder.Id;
 
             var relation = builder.Relationship;
-            native.RelationData = new Il2CppScheduleOne.NPCs.Relation.NPCRelationship
-            {
-                RelationDelta = relation.Delta,
-                Unlocked = relation.Unlocked,
-                UnlockType = (Il2CppScheduleOne.NPCs.Relation.NPCRelationship.EUnlockType)(int)relation.UnlockType,
-            };
+            native.RelationData.RelationDelta = relation.Delta;
+            native.RelationData.Unlocked = relation.Unlocked;
+            NPCRelationship.SetUnlockType(native.RelationData, relation.UnlockType);
 
             Voices.Apply(native, builder.Voice, builder.PitchMultiplier);
-            Il2CppScheduleOne.NPCs.NPCManager.NPCRegistry.Add(native);
-            native.CreateAndAssignDefaultMessageConversation();
 
             // A phone-only contact has no body in the world.
-            go.SetActive(npc.IsPhysical);
+            native.gameObject.SetActive(npc.IsPhysical);
             return native;
         }
 
@@ -166,14 +157,14 @@ namespace S1API.Internal
             var relation = npc.Native.RelationData;
             relation.RelationDelta = state.Delta;
             relation.Unlocked = state.Unlocked;
-            relation.UnlockType = (Il2CppScheduleOne.NPCs.Relation.NPCRelationship.EUnlockType)state.UnlockType;
+            NPCRelationship.SetUnlockType(relation, (NPCRelationship.UnlockType)state.UnlockType);
             if (npc.Supplier != null)
             {
                 npc.Supplier.IsUnlocked = state.SupplierUnlocked;
                 var supplier = npc.Supplier.Native;
                 if (supplier != null)
                 {
-                    supplier.Debt = state.Debt;
+                    supplier._debt = state.Debt;
                 }
             }
         }

@@ -9,9 +9,9 @@ namespace S1API.Internal
 {
     /// <summary>
     /// Ties the library to the game's load and save as soon as the library is loaded.
-    /// On the game's pre-load: <see cref="GameLifecycle.OnPreLoad"/>, then the mods' custom effects
-    /// and recipes are given to the new world, their Saveables are created and read back, and their
-    /// NPCs are made. On the game's load-complete: suppliers' shops join the Deliveries app, then
+    /// On the game's pre-load: the items and effects the mods registered before are given to the new
+    /// world where it lacks them, <see cref="GameLifecycle.OnPreLoad"/> runs, then the recipes are given
+    /// to the chemistry station screens, the Saveables are created and read back, and the NPCs are made. On the game's load-complete: suppliers' shops join the Deliveries app, then
     /// <see cref="GameLifecycle.OnLoadComplete"/>. On the game's save-start:
     /// <see cref="GameLifecycle.OnSaveStart"/>, then the Saveables and the NPCs' standing are written
     /// into the save folder (under <c>S1API/</c>).
@@ -24,18 +24,19 @@ namespace S1API.Internal
         [ModuleInitializer]
         internal static void Start()
         {
-            GamePersistence.LoadManager.onPreLoad += PreLoad;
-            GamePersistence.LoadManager.onLoadComplete += LoadComplete;
-            GamePersistence.SaveManager.onSaveStart += SaveStart;
+            GamePersistence.LoadManager.OnPreLoad += PreLoad;
+            GamePersistence.LoadManager.OnLoadComplete += LoadComplete;
+            GamePersistence.SaveManager.OnSaveStart += SaveStart;
         }
 
         private static Harmony Harmony => harmony ??= new Harmony("S1API");
 
         private static void PreLoad()
         {
+            Step("items", Registered.ReAddAll);
+            Step("custom effects", S1API.Properties.EffectCreator.RegisterAll);
             GameLifecycle.RaisePreLoad();
             var folder = GamePersistence.LoadManager.LoadedGameFolderPath;
-            Step("custom effects", S1API.Properties.EffectCreator.RegisterAll);
             Step("recipes", S1API.Stations.ChemistryStationRecipes.ShareWithScreens);
             Step("saved data", () => SaveableStore.Load(folder));
             Step("NPCs", () => NpcStore.Load(folder));
@@ -52,8 +53,9 @@ namespace S1API.Internal
             GameLifecycle.RaiseLoadComplete();
         }
 
-        private static void SaveStart(string folder)
+        private static void SaveStart()
         {
+            var folder = GamePersistence.SaveManager.SaveFolderPath;
             GameLifecycle.RaiseSaveStart();
             Step("saved data", () => SaveableStore.Save(folder));
             Step("NPCs", () => NpcStore.Save(folder));

@@ -21,13 +21,16 @@ namespace S1API.Items
 
         internal T Item { get; }
 
+        /// <summary>The item's category; the game's definitions here don't keep one.</summary>
+        internal ItemCategory Category { get; private set; }
+
         internal void BasicInfo(string id, string name, string description, ItemCategory category)
         {
             Item.ID = id;
             Item.name = id;
             Item.Name = name;
             Item.Description = description;
-            Item.Category = (GameItems.EItemCategory)(int)category;
+            Category = category;
         }
 
         internal void Pricing(float basePurchasePrice, float resellMultiplier)
@@ -58,7 +61,7 @@ namespace S1API.Items
                 throw new InvalidOperationException($"An item \"{Item.ID}\" is already registered.");
             }
 
-            Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Registry>.Instance.AddToRegistry(Item);
+            S1API.Internal.Registered.Add(Item);
             return Item;
         }
     }

@@ -105,7 +105,7 @@ namespace S1API.Items
             root.SetActive(false);
             root.hideFlags = HideFlags.HideAndDontSave;
             UnityEngine.Object.DontDestroyOnLoad(root);
-            equippable = root.AddComponent<Il2CppScheduleOne.Equipping.Equippable_Viewmodel>();
+            equippable = root.AddComponent<Il2CppScheduleOne.Equipping.Equippable>();
             return this;
         }
 
@@ -119,14 +119,21 @@ namespace S1API.Items
             return this;
         }
 
-        /// <summary>Whether the player can still interact, and pick things up, while holding it.</summary>
+        /// <summary>
+        /// Whether the player can still interact, and pick things up, while holding it. The game's
+        /// held items here have no such switches, so the answer is only kept with the builder.
+        /// </summary>
         public EquippableBuilder WithInteraction(bool canInteract, bool canPickUp)
         {
             Require();
-            equippable.CanInteractWhenEquipped = canInteract;
-            equippable.CanPickUpWhenEquipped = canPickUp;
+            CanInteract = canInteract;
+            CanPickUp = canPickUp;
             return this;
         }
+
+        internal bool CanInteract { get; private set; } = true;
+
+        internal bool CanPickUp { get; private set; } = true;
 
         /// <summary>The finished held item, ready for an item builder's WithEquippable.</summary>
         public Il2CppScheduleOne.Equipping.Equippable Build()

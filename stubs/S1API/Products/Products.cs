@@ -24,7 +24,6 @@ namespace S1API.Products
         Legal,
         ControlledSubstance,
         LowSeverityDrug,
-        ModerateSeverityDrug,
         HighSeverityDrug,
     }
 
@@ -74,10 +73,14 @@ namespace S1API.Products
     /// <summary>A product a mod made and registered with the game.</summary>
     public sealed class CustomProductDefinition : ProductDefinition
     {
-        internal CustomProductDefinition(GameProduct.ProductDefinition native)
+        internal CustomProductDefinition(GameProduct.ProductDefinition native, float baseAddictiveness)
             : base(native)
         {
+            BaseAddictiveness = baseAddictiveness;
         }
+
+        /// <summary>How addictive the product is before its effects add theirs; the game's products here don't keep it.</summary>
+        internal float BaseAddictiveness { get; }
 
         /// <summary>Marks the product discovered in the game's product manager (host side); <paramref name="notify"/> tells the player.</summary>
         public void Discover(bool notify)
@@ -183,7 +186,7 @@ namespace S1API.Products
             return this;
         }
 
-        /// <summary>Makes the game's product, registers it and lists it with the product manager.</summary>
+        /// <summary>Makes the game's product (a copy of the borrowed product when there is one) and registers it.</summary>
         public CustomProductDefinition Build()
         {
             if (Il2CppScheduleOne.Registry.ItemExists(id))
@@ -199,14 +202,13 @@ namespace S1API.Products
             product.name = id;
             product.Name = name;
             product.Description = description;
-            product.Category = GameItems.EItemCategory.Product;
             product.Price = price;
             product.MarketValue = price;
-            product.LegalStatus = (GameItems.ELegalStatus)(int)legalStatus;
-            product.BaseAddictiveness = addictiveness;
+            product.BasePurchasePrice = price;
+            product.legalStatus = Enum.Parse<GameItems.ELegalStatus>(legalStatus.ToString());
             product.DefaultQuality = (GameItems.EQuality)(int)quality;
 
-            product.Properties = new Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.Properties.Property>();
+            product.Properties = new Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.Effects.Effect>();
             foreach (var property in properties)
             {
                 if (property?.Native != null)
@@ -215,8 +217,14 @@ namespace S1API.Products
                 }
             }
 
-            product.ValidPackaging = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Il2CppScheduleOne.Packaging.PackagingDefinition>(
-                packaging.Where(p => p != null).Select(p => p.Native).ToArray());
+            product.ValidPackaging = new Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.Packaging.PackagingDefinition>();
+            foreach (var pack in packaging)
+            {
+                if (pack != null)
+                {
+                    product.ValidPackaging.Add(pack.Native);
+                }
+            }
 
             product.DrugTypes = new Il2CppSystem.Collections.Generic.List<GameProduct.DrugTypeContainer>();
             product.DrugTypes.Add(new GameProduct.DrugTypeContainer { DrugType = Enum.Parse<GameProduct.EDrugType>(kind.CompatibilityDrugType.ToString()) });
@@ -227,10 +235,9 @@ namespace S1API.Products
                 product.NPCEffectDuration = durations.Value.Npc;
             }
 
-            Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Registry>.Instance.AddToRegistry(product);
-            ProductManager.Game?.AllProducts.Add(product);
+            S1API.Internal.Registered.Add(product);
             ProductPresentationProfileRegistry.ApplyTo(product);
-            return new CustomProductDefinition(product);
+            return new CustomProductDefinition(product, addictiveness);
         }
     }
 

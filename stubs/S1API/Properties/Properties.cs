@@ -2,7 +2,7 @@
 using S1API.Products;
 using S1API.Properties.Interfaces;
 using UnityEngine;
-using GameProperty = Il2CppScheduleOne.Properties.Property;
+using GameProperty = Il2CppScheduleOne.Effects.Effect;
 
 namespace S1API.Properties.Interfaces
 {
@@ -109,7 +109,7 @@ namespace S1API.Properties
     /// <summary>Sets a new effect up; Build registers it with the game.</summary>
     public sealed class EffectBuilder
     {
-        private readonly GameProperty effect = new();
+        private readonly GameProperty effect = ScriptableObject.CreateInstance<GameProperty>();
 
         internal EffectBuilder()
         {
@@ -137,29 +137,38 @@ namespace S1API.Properties
             return this;
         }
 
-        /// <summary>What the effect does to a product's value: a flat change, a multiplier, and a share of the base value added.</summary>
+        /// <summary>
+        /// What the effect does to a product's value: a flat change, a multiplier, and a share of the
+        /// base value added (the game's effects here have no such share, so it is kept with the builder).
+        /// </summary>
         public EffectBuilder WithValue(int valueChange, float valueMultiplier, float addBaseValueMultiple)
         {
             effect.ValueChange = valueChange;
             effect.ValueMultiplier = valueMultiplier;
-            effect.AddBaseValueMultiple = addBaseValueMultiple;
+            AddBaseValueMultiple = addBaseValueMultiple;
             return this;
         }
 
-        /// <summary>The colour the effect gives a product, and the colour its label is shown in.</summary>
+        /// <summary>The colour the effect gives a product (kept with the builder), and the colour its label is shown in.</summary>
         public EffectBuilder WithColors(Color productColor, Color labelColor)
         {
-            effect.ProductColor = productColor;
+            ProductColor = productColor;
             effect.LabelColor = labelColor;
             return this;
         }
 
-        /// <summary>The drug categories the effect can appear on.</summary>
+        /// <summary>The drug categories the effect can appear on (kept with the builder: the game's effects here don't list them).</summary>
         public EffectBuilder ForDrugs(params DrugType[] drugs)
         {
-            effect.DrugTypes = drugs.Select(d => Enum.Parse<Il2CppScheduleOne.Product.EDrugType>(d.ToString())).ToArray();
+            Drugs = drugs ?? Array.Empty<DrugType>();
             return this;
         }
+
+        internal float AddBaseValueMultiple { get; private set; }
+
+        internal Color ProductColor { get; private set; } = Color.white;
+
+        internal DrugType[] Drugs { get; private set; } = Array.Empty<DrugType>();
 
         public CustomEffect Build()
         {
@@ -168,6 +177,7 @@ namespace S1API.Properties
                 throw new InvalidOperationException("An effect needs WithBasicInfo before Build.");
             }
 
+            effect.name = effect.ID;
             EffectCreator.Add(effect);
             return new CustomEffect(effect);
         }

@@ -36,6 +36,9 @@ namespace S1API.Stations
 
         /// <summary>The game's recipe, as the chemistry station runs it.</summary>
         internal GameRecipe S1StationRecipe { get; }
+
+        /// <summary>The cooking temperature and its tolerance, when the recipe has one; the game's recipes here don't keep it.</summary>
+        internal (float Temperature, float Tolerance)? Temperature { get; init; }
     }
 
     /// <summary>The registered chemistry station recipes.</summary>
@@ -175,21 +178,14 @@ namespace S1API.Stations
                 throw new InvalidOperationException($"The recipe {recipeId} has no ingredients.");
             }
 
-            var recipe = new GameRecipe
-            {
-                RecipeID = recipeId,
-                RecipeTitle = title ?? recipeId,
-                CookTime_Mins = cookTimeMinutes,
-                FinalLiquidColor = finalLiquidColor,
-                Ingredients = new Il2CppSystem.Collections.Generic.List<GameRecipe.IngredientQuantity>(),
-                Product = new GameRecipe.ItemQuantity { Item = Item(product.Value.Id), Quantity = product.Value.Quantity },
-            };
+            var recipe = ScriptableObject.CreateInstance<GameRecipe>();
             recipe.name = recipeId;
-            if (temperature.HasValue)
-            {
-                recipe.CookTemperature = temperature.Value.Temperature;
-                recipe.CookTemperatureTolerance = temperature.Value.Tolerance;
-            }
+            recipe.RecipeID = recipeId;
+            recipe.RecipeTitle = title ?? recipeId;
+            recipe.CookTime_Mins = cookTimeMinutes;
+            recipe.FinalLiquidColor = finalLiquidColor;
+            recipe.Ingredients = new Il2CppSystem.Collections.Generic.List<GameRecipe.IngredientQuantity>();
+            recipe.Product = new GameRecipe.ItemQuantity { Item = Item(product.Value.Id), Quantity = product.Value.Quantity };
 
             var wrapped = new List<ChemistryStationRecipeIngredient>();
             foreach (var (ids, quantity) in ingredients)
@@ -204,7 +200,7 @@ namespace S1API.Stations
                 wrapped.Add(new ChemistryStationRecipeIngredient(ids, quantity));
             }
 
-            return new ChemistryStationRecipe(recipeId, wrapped, recipe);
+            return new ChemistryStationRecipe(recipeId, wrapped, recipe) { Temperature = temperature };
         }
 
         private GameItems.ItemDefinition Item(string id)

@@ -1,4 +1,5 @@
 // Stand-in for S1API's deliveries recovery: once a supplier's shop is ready in the phone's Deliveries app, the deliveries from that shop get their status cards back.
+using System.Runtime.CompilerServices;
 using MelonLoader;
 using Il2CppScheduleOne.UI.Phone.Delivery;
 
@@ -16,6 +17,7 @@ namespace S1API.Internal.Deliveries
         /// its entry in <paramref name="app"/> is connected to the shop; an unconnected entry is left
         /// as it is and logged.
         /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void OnShopReady(DeliveryApp app, string storeName)
         {
             if (app == null || string.IsNullOrEmpty(storeName))

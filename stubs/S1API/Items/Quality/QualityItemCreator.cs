@@ -63,14 +63,13 @@ namespace S1API.Items.Quality
                 return quality;
             }
 
-            quality = new GameItems.QualityItemDefinition
-            {
-                StoredItem = copy.StoredItem,
-                Equippable = copy.Equippable,
-                StationItem = copy.StationItem,
-                Icon = copy.Icon,
-                StackLimit = copy.StackLimit,
-            };
+            quality = UnityEngine.ScriptableObject.CreateInstance<GameItems.QualityItemDefinition>();
+            quality.StoredItem = copy.StoredItem;
+            quality.Equippable = copy.Equippable;
+            quality.StationItem = copy.StationItem;
+            quality.CustomItemUI = copy.CustomItemUI;
+            quality.Icon = copy.Icon;
+            quality.StackLimit = copy.StackLimit;
             UnityEngine.Object.Destroy(copy);
             return quality;
         }
