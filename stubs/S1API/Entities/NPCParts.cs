@@ -42,15 +42,22 @@ namespace S1API.Entities
         internal bool IsUnlocked { get; set; }
 
         /// <summary>
-        /// Opens the supplier to the player: the relationship is unlocked (as a recommendation)
-        /// when it isn't yet, and the supplier's shop joins the Deliveries app.
+        /// Opens the supplier to the player: the relationship is unlocked (as a recommendation) when
+        /// it isn't yet, one of the player's customers texts the recommendation message, and the
+        /// supplier's shop joins the Deliveries app. Unlocking an open supplier changes nothing.
         /// </summary>
         public void Unlock()
         {
+            if (IsUnlocked)
+            {
+                return;
+            }
+
             IsUnlocked = true;
             if (!npc.Relationship.IsUnlocked)
             {
                 npc.Relationship.Unlock(NPCRelationship.UnlockType.Recommendation, true);
+                Suppliers.Recommend(npc);
             }
 
             Suppliers.ShowInDeliveries(npc);

@@ -238,6 +238,26 @@ namespace S1API.Internal
         }
 
         /// <summary>
+        /// The first of the player's customers texts the supplier's recommendation message, with
+        /// &lt;NAME&gt; as the supplier's name and &lt;PRODUCT&gt; as the first item the supplier
+        /// delivers. Nothing is sent without a message or a customer to send it.
+        /// </summary>
+        internal static void Recommend(NPC npc)
+        {
+            var message = npc.Supplier?.Defaults.RecommendationMessage;
+            var customers = Il2CppScheduleOne.Economy.Customer.UnlockedCustomers;
+            var recommender = customers != null && customers.Count > 0 ? customers[0]?.NPC : null;
+            if (string.IsNullOrEmpty(message) || recommender == null)
+            {
+                return;
+            }
+
+            var first = npc.Supplier.Defaults.DeliveryItems.Select(id => Il2CppScheduleOne.Registry.GetItem(id)).FirstOrDefault(i => i != null);
+            var text = message.Replace("<NAME>", npc.Native.FullName).Replace("<PRODUCT>", first != null ? first.Name : "supplies");
+            Messages.Send(recommender, text, null, 0f, true);
+        }
+
+        /// <summary>
         /// Adds an open supplier's entry to the Deliveries app, once the app exists, and tells the
         /// deliveries recovery that the shop is ready. The entry names the shop but isn't connected to
         /// it: the game connects an entry when the entry is initialized.

@@ -70,8 +70,15 @@ namespace S1API.Internal
             }
 
             consoleHooked = true;
-            var target = AccessTools.Method(typeof(Il2CppScheduleOne.Console.AddItemToInventoryCommand), nameof(Il2CppScheduleOne.Console.AddItemToInventoryCommand.Execute));
-            Harmony.Patch(target, prefix: new HarmonyMethod(typeof(Session), nameof(BeforeGive)));
+            try
+            {
+                var target = AccessTools.Method(typeof(Il2CppScheduleOne.Console.AddItemToInventoryCommand), nameof(Il2CppScheduleOne.Console.AddItemToInventoryCommand.Execute));
+                Harmony.Patch(target, prefix: new HarmonyMethod(typeof(Session), nameof(BeforeGive)));
+            }
+            catch (Exception e)
+            {
+                MelonLogger.Warning($"[S1API] Couldn't hook the console's give command, so item aliases won't work there: {e.Message}");
+            }
         }
 
         /// <summary>Puts the item id in place of an alias as the give command's first argument.</summary>
