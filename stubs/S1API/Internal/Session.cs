@@ -9,9 +9,9 @@ namespace S1API.Internal
 {
     /// <summary>
     /// Ties the library to the game's load and save as soon as the library is loaded.
-    /// On the game's pre-load: the items and effects the mods registered before are given to the new
-    /// world where it lacks them, <see cref="GameLifecycle.OnPreLoad"/> runs, then the recipes are given
-    /// to the chemistry station screens, the Saveables are created and read back, and the NPCs are made. On the game's load-complete: suppliers' shops join the Deliveries app, then
+    /// On the game's pre-load: the items, effects and recipes the mods registered before are given to
+    /// the new world where it lacks them, <see cref="GameLifecycle.OnPreLoad"/> runs (recipes made there
+    /// go to the screens at once), then the Saveables are created and read back and the NPCs are made. On the game's load-complete: suppliers' shops join the Deliveries app, then
     /// <see cref="GameLifecycle.OnLoadComplete"/>. On the game's save-start:
     /// <see cref="GameLifecycle.OnSaveStart"/>, then the Saveables and the NPCs' standing are written
     /// into the save folder (under <c>S1API/</c>).
@@ -21,7 +21,11 @@ namespace S1API.Internal
         private static Harmony harmony;
         private static bool consoleHooked;
 
+        // A library, but one that has to be tied to the game before any save loads, whichever of its
+        // types a mod touches first: the module initializer is that moment.
+#pragma warning disable CA2255
         [ModuleInitializer]
+#pragma warning restore CA2255
         internal static void Start()
         {
             GamePersistence.LoadManager.OnPreLoad += PreLoad;
@@ -35,9 +39,9 @@ namespace S1API.Internal
         {
             Step("items", Registered.ReAddAll);
             Step("custom effects", S1API.Properties.EffectCreator.RegisterAll);
+            Step("recipes", S1API.Stations.ChemistryStationRecipes.ShareWithScreens);
             GameLifecycle.RaisePreLoad();
             var folder = GamePersistence.LoadManager.LoadedGameFolderPath;
-            Step("recipes", S1API.Stations.ChemistryStationRecipes.ShareWithScreens);
             Step("saved data", () => SaveableStore.Load(folder));
             Step("NPCs", () => NpcStore.Load(folder));
             Step("levelling", S1API.Leveling.LevelManager.Hook);

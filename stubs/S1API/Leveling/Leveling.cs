@@ -3,8 +3,8 @@ using GameLevelling = Il2CppScheduleOne.Levelling;
 
 namespace S1API.Leveling
 {
-    /// <summary>A rank and its tier (1 to 5), ordered rank first.</summary>
-    public readonly struct FullRank : IComparable<FullRank>, IEquatable<FullRank>
+    /// <summary>A rank and its tier (1 to 5).</summary>
+    public readonly struct FullRank
     {
         public FullRank(Rank rank, int tier)
         {
@@ -15,20 +15,6 @@ namespace S1API.Leveling
         public Rank Rank { get; }
 
         public int Tier { get; }
-
-        public int CompareTo(FullRank other)
-            => Rank != other.Rank ? Rank.CompareTo(other.Rank) : Tier.CompareTo(other.Tier);
-
-        public bool Equals(FullRank other) => Rank == other.Rank && Tier == other.Tier;
-
-        public override bool Equals(object obj) => obj is FullRank other && Equals(other);
-
-        public override int GetHashCode() => HashCode.Combine(Rank, Tier);
-
-        public static bool operator <(FullRank a, FullRank b) => a.CompareTo(b) < 0;
-        public static bool operator >(FullRank a, FullRank b) => a.CompareTo(b) > 0;
-        public static bool operator <=(FullRank a, FullRank b) => a.CompareTo(b) <= 0;
-        public static bool operator >=(FullRank a, FullRank b) => a.CompareTo(b) >= 0;
 
         public override string ToString() => $"{Rank} {Tier}";
 

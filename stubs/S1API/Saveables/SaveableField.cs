@@ -14,6 +14,6 @@ namespace S1API.Saveables
         }
 
         /// <summary>The name the field's value is kept under in the save.</summary>
-        public string SaveName { get; }
+        internal string SaveName { get; }
     }
 }
