@@ -34,12 +34,13 @@ namespace MelonLoader
             return mod;
         }
 
-        /// <summary>Runs frames: game time moves on, then the mod's OnUpdate and OnLateUpdate.</summary>
+        /// <summary>Runs frames: game time moves on, the game's behaviours update, then the mod's OnUpdate and OnLateUpdate.</summary>
         public static void RunFrames(int count)
         {
             for (int i = 0; i < count; i++)
             {
                 UnityEngine.Time.Advance(FrameSeconds);
+                UnityEngine.MonoBehaviour.RunFrame();
                 Mod?.OnUpdate();
                 Mod?.OnLateUpdate();
             }

@@ -1,4 +1,4 @@
-// Stand-in for the game's developer console (Il2CppScheduleOne.Console) and its delivery locations (Il2CppScheduleOne.Economy.DeliveryLocation), which the modding library uses and the mod doesn't.
+// Stand-in for the game's developer console: commands by name, with the give command.
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.PlayerScripts;
 using UnityEngine;
@@ -85,17 +85,5 @@ namespace Il2CppScheduleOne
                 Log($"Added {quantity} {item.Name} to inventory");
             }
         }
-    }
-}
-
-namespace Il2CppScheduleOne.Economy
-{
-    /// <summary>A place where customers meet the player for a deal.</summary>
-    public class DeliveryLocation : MonoBehaviour
-    {
-        public string LocationName { get; set; } = "";
-
-        /// <summary>Where the customer stands.</summary>
-        public Transform CustomerStandPoint { get; set; }
     }
 }
