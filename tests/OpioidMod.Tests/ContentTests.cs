@@ -148,4 +148,112 @@ public sealed class ContentTests
         Object.Destroy(rack.gameObject);
         Object.Destroy(picker.gameObject);
     }
+
+    [Fact]
+    public void IngredientsNarcanAndSeedsWearTheirOwnModelsTintsAndIcons()
+    {
+        var borrowed = new[] { "pseudo", "acid", "phosphorus", "cocaseed" }.Select(id => Registry.GetItem(id).Icon).ToList();
+        var ours = Registry.Instance.AllItems.OfType<StorableItemDefinition>()
+            .Where(i => i.ID.StartsWith("opioidmod_") && i is not BuildableItemDefinition).ToList();
+        Assert.Equal(19, ours.Count);
+        Assert.All(ours, item =>
+        {
+            Assert.NotNull(item.Icon);
+            Assert.DoesNotContain(item.Icon, borrowed);
+        });
+        var blend = Registry.GetItem<StorableItemDefinition>("opioidmod_tabletblend");
+        Assert.Contains(blend.StoredItem.GetComponentsInChildren<MeshFilter>(true),
+            f => f.sharedMesh != null && f.sharedMesh.name.Contains("TabletBlend"));
+        Assert.EndsWith("_OpioidMod_" + ColorUtility.ToHtmlStringRGB(new Color(0.95f, 0.95f, 0.97f)),
+            blend.StationItem.GetComponentInChildren<Renderer>(true).sharedMaterial.name);
+    }
+
+    [Fact]
+    public void DrugsHaveTheirLooseLookIconAndOwnContentsInBaggiesAndJars()
+    {
+        var cache = Resources.FindObjectsOfTypeAll<Transform>().First(t => t.name == "S1API_ProductPresentationCache");
+        foreach (var id in new[] { "opioidmod:morphine", "opioidmod:heroin", "opioidmod:oxycodone", "opioidmod:percocet", "opioidmod:fentanyl", "opioidmod:lacedheroin" })
+        {
+            Assert.NotEqual(Registry.GetItem("cocaine").Icon, Registry.GetItem(id).Icon);
+            foreach (var packaging in new[] { "baggie", "jar" })
+            {
+                var filled = cache.Find($"{id}_{packaging}_Filled");
+                var contents = filled.Find("OpioidMod_Contents");
+                Assert.True(contents.gameObject.activeSelf);
+                Assert.Contains(contents.GetComponentsInChildren<Renderer>(true), r => r.enabled);
+                Assert.All(filled.GetComponentsInChildren<Renderer>(true).Where(r => !r.transform.IsChildOf(contents)), r => Assert.False(r.enabled));
+            }
+            Assert.Null(cache.Find($"{id}_brick_Filled").Find("OpioidMod_Contents"));
+        }
+    }
+
+    [Fact]
+    public void EachMachineGetsItsRigAndThePharmaMixerRunsThroughItsStates()
+    {
+        var stations = Machines.Machines.All.Select(type => (type, station: Place<ChemistryStation>(type.Id))).ToList();
+        try
+        {
+            Loader.RunFrames(2);
+            // The placement ghost's copy stays on a placed station, hidden; the live rig is the one drawn.
+            Transform Live(ChemistryStation station) => Assert.Single(station.GetComponentsInChildren<Transform>(true),
+                t => t.name.StartsWith("OpioidMod_") && t.parent.name == "OpioidMod_MachineModel"
+                    && t.GetComponentsInChildren<MeshRenderer>(true).Any(r => !r.forceRenderingOff));
+            Assert.All(stations, s => Live(s.station));
+            var mixer = stations.First(s => s.type == Machines.Machines.PharmaMixer).station;
+            var rig = Live(mixer);
+            Assert.Equal("OpioidMod_PharmaMixer", rig.name);
+            var paddle = rig.Find("Paddle");
+            var powder = rig.Find("Powder");
+            Assert.False(powder.gameObject.activeSelf);
+            var idle = paddle.localRotation;
+
+            mixer.SendCookOperation(new ChemistryCookOperation("opioidmod:blend-mixer", EQuality.Standard, Color.white, 0f));
+            Loader.RunFrames(60);
+            Assert.NotNull(rig.Find("OpioidMod_DustSmoke"));
+            Assert.True(powder.gameObject.activeSelf);
+            Assert.NotEqual(idle, paddle.localRotation);
+
+            mixer.FinalizeOperation();
+            Loader.RunFrames(200);
+            Assert.Equal(0.8f, powder.localScale.y, 2);
+            Assert.Equal("opioidmod_tabletblend", mixer.OutputSlot.ItemInstance.ID);
+        }
+        finally
+        {
+            foreach (var (_, station) in stations) Object.Destroy(station.gameObject);
+            Loader.RunFrames(1);
+        }
+    }
+
+    [Fact]
+    public void EveryModelAssetTheCodeNamesShipsAndLoads()
+    {
+        Assert.DoesNotContain("failed to load", mod.StartLog);
+        Assert.DoesNotContain("no part", mod.StartLog);
+        Assert.DoesNotContain("no anchor", mod.StartLog);
+        var required = new Dictionary<string, string[]>
+        {
+            ["opioid_items"] = new[] { "PodsFresh", "Narcan", "Pod", "Leaf" },
+            ["purifying_agent"] = new[] { "PurifyingAgent" },
+            ["drug_heroin"] = new[] { "Drug" },
+            ["combination_machine"] = new[] { "Agitator", "Powder" },
+            ["industrial_lab"] = new[] { "Stirrer", "LiquidBowl", "LiquidColumn", "Cap" },
+            ["industrial_refinery"] = new[] { "Liquid", "Agitator", "BeaconRotor" },
+            ["refinery_gauge"] = new[] { "Needle" },
+            ["tablet_press"] = new[] { "Turret", "Punch", "Tablet" },
+            ["botanical_processor"] = new[] { "Button", "Glass", "Stirrer", "Liquid" },
+            ["finishing_station"] = new[] { "Fan", "GlowLeft", "GlowRight" },
+            ["pharma_mixer"] = new[] { "Paddle", "Powder" },
+            ["loading_port"] = new[] { "Cover" },
+        };
+        var holder = new GameObject("ModelCheck");
+        foreach (var (name, parts) in required)
+        {
+            var asset = ModelAsset.Get(name);
+            Assert.NotNull(asset);
+            var made = asset.Instantiate(holder.transform);
+            Assert.All(parts, part => Assert.True(made[part].GetComponent<MeshFilter>().sharedMesh.bounds.size.magnitude > 0f));
+        }
+        Object.Destroy(holder);
+    }
 }
