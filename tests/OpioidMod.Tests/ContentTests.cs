@@ -161,6 +161,8 @@ public sealed class ContentTests
             Assert.NotNull(item.Icon);
             Assert.DoesNotContain(item.Icon, borrowed);
         });
+        // The seed's icon is queued once the save has loaded and made by the timed retries.
+        Assert.Contains("Opium Poppy Seeds: icon made.", mod.StartLog);
         var blend = Registry.GetItem<StorableItemDefinition>("opioidmod_tabletblend");
         Assert.Contains(blend.StoredItem.GetComponentsInChildren<MeshFilter>(true),
             f => f.sharedMesh != null && f.sharedMesh.name.Contains("TabletBlend"));
@@ -255,5 +257,48 @@ public sealed class ContentTests
             Assert.All(parts, part => Assert.True(made[part].GetComponent<MeshFilter>().sharedMesh.bounds.size.magnitude > 0f));
         }
         Object.Destroy(holder);
+    }
+
+    [Fact]
+    public void JarContentsShrinkToTheGlassOnlyWhenTheyPokeOutAndUnmeasurableOnesReportMinusOne()
+    {
+        var inside = new VisualKit.JarInside(0.066f, 0.073f, 0.016f, 0.1f);
+        GameObject Block(Vector3 size)
+        {
+            var root = new GameObject("JarModel");
+            var cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            cube.transform.SetParent(root.transform, false);
+            cube.transform.localPosition = new Vector3(0f, size.y / 2f, 0f);
+            cube.transform.localScale = size;
+            return root;
+        }
+
+        var tall = Block(new Vector3(0.05f, 0.2f, 0.05f));
+        Assert.Equal(0.5f, VisualKit.ContainInJar(tall, inside), 3);
+        Assert.Equal(0.5f, tall.transform.GetChild(0).localScale.y / 0.2f, 3);
+        Assert.Equal(Vector3.one, tall.transform.localScale);
+        Assert.Equal(1f, VisualKit.ContainInJar(Block(new Vector3(0.02f, 0.05f, 0.02f)), inside));
+        // Wide at the top: the chamfer leans in, so the rim limits it more than the wall alone.
+        float rim = VisualKit.ContainInJar(Block(new Vector3(0.12f, 0.1f, 0.12f)), inside);
+        Assert.True(rim < 0.073f / (0.06f * Mathf.Sqrt(2f)));
+        Assert.Equal(-1f, VisualKit.ContainInJar(new GameObject("Empty"), inside));
+    }
+
+    [Fact]
+    public void OnlyPoppyPotsTakeThePoppyClimateAndAMissingModelIsWarnedOnceAndCached()
+    {
+        var pot = Place<Pot>("plasticpot");
+        pot.TileTemperature = 36f;
+        float vanilla = pot.GetTemperatureGrowthMultiplier();
+        pot.PlantSeed(Registry.GetItem<SeedDefinition>("cocaseed"));
+        Assert.Equal(vanilla, pot.GetTemperatureGrowthMultiplier());
+        Object.Destroy(pot.gameObject);
+
+        string log = ModFixture.Capture(() =>
+        {
+            Assert.Null(ModelAsset.Get("no_such_model"));
+            Assert.Null(ModelAsset.Get("no_such_model"));
+        });
+        Assert.Single(log.Split('\n'), line => line.Contains("Model no_such_model failed to load"));
     }
 }
