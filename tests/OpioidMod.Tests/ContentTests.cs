@@ -122,6 +122,7 @@ public sealed class ContentTests
     {
         var seed = Registry.GetItem<SeedDefinition>("opioidmod_poppyseed");
         Assert.Contains(seed, Singleton<ManagementUtilities>.Instance.Seeds);
+        Assert.NotNull(seed.StoredItem.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "OpioidMod_SeedLabel"));
         var picker = new GameObject("SeedField").AddComponent<ItemFieldUI>();
         picker.Fields.Add(new ItemField { Options = new() { Registry.GetItem("cocaseed") } });
         picker.Clicked();
