@@ -34,6 +34,36 @@ internal static class PhoneShopScroll
     private static bool overflowLogged;
 
     /// <summary>
+    /// Before the shop opens again, the last list gets its own padding and alignment back, so the
+    /// opening reads them unscrolled.
+    /// </summary>
+    private static void Prefix()
+    {
+        if (layout == null) return;
+        layout.padding.top = basePadding;
+        layout.childAlignment = baseAlignment;
+    }
+
+    /// <summary>
+    /// The shop has opened with its rows: its list and layout are taken, from the top.
+    /// </summary>
+    private static void Postfix(PhoneShopInterface __instance)
+    {
+        try
+        {
+            shop = __instance;
+            list = __instance.ItemContainer;
+            layout = list != null ? list.GetComponent<VerticalLayoutGroup>() : null;
+            if (layout == null) return;
+            basePadding = layout.padding.top;
+            baseAlignment = layout.childAlignment;
+            offset = 0f;
+            Apply(true);
+        }
+        catch (Exception e) { Warn(e); }
+    }
+
+    /// <summary>
     /// Runs every frame while the shop is open. The state it uses is set when the shop opens.
     /// </summary>
     public static void Tick()

@@ -24,6 +24,15 @@ namespace Il2CppScheduleOne.Messaging
             this.contactName = contactName;
             // Findable by pointer, as the mod writes contactName through the native field.
             Il2CppInterop.Runtime.IL2CPP.RegisterObject(this);
+            // Its entry in the contacts list: the name over a preview of the last message.
+            var go = new GameObject(contactName + " Entry");
+            entry = Il2CppScheduleOne.UI.UiParts.UiRect(go);
+            var name = new GameObject("Name");
+            name.transform.SetParent(entry, false);
+            name.AddComponent<Text>().text = contactName;
+            var preview = new GameObject("Preview");
+            preview.transform.SetParent(entry, false);
+            entryPreviewText = preview.AddComponent<Text>();
         }
 
         public NPC sender { get; }
@@ -31,7 +40,14 @@ namespace Il2CppScheduleOne.Messaging
         public Text entryPreviewText { get; set; }
         public List<string> messageHistory { get; } = new();
 
-        public void SendMessage(string text) => messageHistory.Add(text);
+        public void SendMessage(string text)
+        {
+            messageHistory.Add(text);
+            if (entryPreviewText != null)
+            {
+                entryPreviewText.text = text;
+            }
+        }
     }
 }
 
@@ -115,6 +131,19 @@ namespace Il2CppScheduleOne.UI
 
         public void DisplayDialogueNode(DialogueHandler diag, string dialogueText)
             => CurrentText = dialogueText;
+
+        /// <summary>The choices shown under the line, and who hears which one the player clicks.</summary>
+        public List<string> Choices { get; } = new();
+        public Action<int> ChoiceClicked { get; set; }
+
+        /// <summary>Not the game's: the player clicks the choice at <paramref name="index"/>; the choices go.</summary>
+        public void Click(int index)
+        {
+            var heard = ChoiceClicked;
+            Choices.Clear();
+            ChoiceClicked = null;
+            heard?.Invoke(index);
+        }
     }
 
     /// <summary>A slot shown on screen.</summary>

@@ -46,6 +46,13 @@ public sealed class NPCRelationship
 
         data.Unlocked = true;
         SetUnlockType(data, type);
+        // The game makes a customer whose contact is unlocked one of the player's customers.
+        var customer = npc.GetComponent<Il2CppScheduleOne.Economy.Customer>();
+        if (customer != null && Il2CppScheduleOne.Economy.Customer.LockedCustomers.Remove(customer))
+        {
+            Il2CppScheduleOne.Economy.Customer.UnlockedCustomers.Add(customer);
+        }
+
         if (notify && Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.UI.NotificationsManager>.InstanceExists)
         {
             Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.UI.NotificationsManager>.Instance

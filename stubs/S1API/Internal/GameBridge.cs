@@ -50,8 +50,8 @@ namespace S1API.Internal
 
     /// <summary>
     /// Opens a library NPC's container when the player presses Interact within reach of the NPC: the
-    /// entry node's line goes to the game's dialogue box and the dialogue counts as in progress until a
-    /// choice is picked (through <see cref="Choose"/>), whose callbacks then run.
+    /// entry node's line and its choices go to the game's dialogue box and the dialogue counts as in
+    /// progress until a choice is clicked there (<see cref="Choose"/>), whose callbacks then run.
     /// </summary>
     internal sealed class DialogueOnInteract : MonoBehaviour
     {
@@ -93,7 +93,11 @@ namespace S1API.Internal
             handler.IsDialogueInProgress = true;
             if (Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.UI.DialogueCanvas>.InstanceExists)
             {
-                Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.UI.DialogueCanvas>.Instance.DisplayDialogueNode(handler, node.Text);
+                var canvas = Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.UI.DialogueCanvas>.Instance;
+                canvas.DisplayDialogueNode(handler, node.Text);
+                canvas.Choices.Clear();
+                canvas.Choices.AddRange(node.Choices.Select(c => c.Text));
+                canvas.ChoiceClicked = i => Choose(node.Choices[i].Label);
             }
         }
 
