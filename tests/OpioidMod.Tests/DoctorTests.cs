@@ -1,10 +1,21 @@
+using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Money;
+using Il2CppScheduleOne.Packaging;
+using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.Delivery;
+using Il2CppScheduleOne.UI;
+using Il2CppScheduleOne.UI.Phone;
+using Il2CppScheduleOne.UI.Phone.Delivery;
+using Il2CppScheduleOne.UI.Phone.Messages;
+using Il2CppScheduleOne.UI.Phone.ProductManagerApp;
 using Il2CppScheduleOne.Levelling;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.Product;
 using MelonLoader;
 using OpioidMod.Systems;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 using GameNPC = Il2CppScheduleOne.NPCs.NPC;
 using NPCManager = Il2CppScheduleOne.NPCs.NPCManager;
@@ -114,6 +125,170 @@ public sealed class DoctorTests
             S1API.Entities.NPC.Get<DocSupplier>().Relationship.Add(2f, false);
             Assert.Contains("Dr. Okoro unlocked (save loaded: Doc is Friendly, 3.50/5, needs Friendly).", SaveAndLoad());
             Assert.True(Practice.Introduced);
+        });
+    }
+
+    /// <summary>A save where Doc is unlocked and has introduced Dr. Okoro, loaded.</summary>
+    private static void Introduce()
+    {
+        NetworkSingleton<LevelManager>.Instance.SetRank(new FullRank(ERank.Hustler, 1));
+        S1API.Entities.NPC.Get<DocSupplier>().Relationship.Add(2f, false);
+        SaveAndLoad();
+    }
+
+    /// <summary>The player walks up to Dr. Okoro and talks to him; the dialogue box's line.</summary>
+    private static string Talk()
+    {
+        Player.Local.transform.position = DoctorNpc.Find().Position;
+        GameInput.Press(GameInput.ButtonCode.Interact);
+        Loader.RunFrames(1);
+        return Singleton<DialogueCanvas>.Instance.CurrentText;
+    }
+
+    private static string Click(int choice) => ModFixture.Capture(() =>
+    {
+        Singleton<DialogueCanvas>.Instance.Click(choice);
+        Loader.RunFrames(1);
+    });
+
+    private static void Give(string id, int quantity, bool packaged = false)
+    {
+        var item = (ProductItemInstance)Il2CppScheduleOne.Registry.GetItem(id).GetDefaultInstance(quantity);
+        if (packaged) item.SetPackaging((PackagingDefinition)Il2CppScheduleOne.Registry.GetItem("baggie"));
+        PlayerSingleton<PlayerInventory>.Instance.AddItemToInventory(item);
+    }
+
+    private static int OnHotbar(string id) => PlayerSingleton<PlayerInventory>.Instance.hotbarSlots
+        .Where(s => s.ItemInstance is ProductItemInstance p && p.ID == id && p.AppliedPackaging == null).Sum(s => s.Quantity);
+
+    /// <summary>Runs game time on by about the seconds given, a hundred times faster than play.</summary>
+    private static string Play(float seconds) => ModFixture.Capture(() =>
+    {
+        Time.timeScale = 100f;
+        try { Loader.RunFrames((int)(seconds / (100f * Loader.FrameSeconds)) + 1); }
+        finally { Time.timeScale = 1f; }
+    });
+
+    [Fact]
+    public void OkoroIsHiredTakesLooseSupplyDosesReferralsAndIsSaved()
+    {
+        InNewSave(() =>
+        {
+            Introduce();
+            var money = NetworkSingleton<MoneyManager>.Instance;
+            money.cashBalance = 5000f;
+            Assert.StartsWith("Halloway's friend. $5000 up front", Talk());
+            Assert.Equal(2, Singleton<DialogueCanvas>.Instance.Choices.Count);
+            Assert.Contains("Dr. Okoro is hired. He keeps up to 8 patients on your pills, 2 doses a day each.", Click(0));
+            Assert.Equal(0f, money.cashBalance);
+
+            money.cashBalance = 100f;
+            Give("opioidmod:percocet", 6);
+            Give("opioidmod:oxycodone", 2);
+            Give("opioidmod:morphine", 3, packaged: true);
+            Assert.StartsWith("0 patients on the books", Talk());
+            Assert.Contains("Dr. Okoro took 4 Percs, 0 Oxy and 0 morphine.", Click(1));
+            Assert.Equal((0f, 2, 2), (money.cashBalance, OnHotbar("opioidmod:percocet"), OnHotbar("opioidmod:oxycodone")));
+            Assert.StartsWith("4 Percs. That's $100. Keep the other 4 until you can pay for them. 0 patients", Texts("opioidmod_doctor").Last());
+
+            mod.Edit("DoctorDosesPerDay", "24.0");
+            string round = Play(61f);
+            mod.Defaults();
+            Assert.Contains("Dr. Okoro took on ", round);
+            Assert.Contains("Dr. Okoro's round: 4 dosed, 0 went without, 0 referred to you. I'm out of everything.", round);
+            Play(5f);
+            Assert.True(Tolerance.TryGet("pat_quinn", out var pat));
+            Assert.Equal(1, pat.LifetimeDoses);
+
+            pat.Points = 2f;
+            mod.Edit("DoctorDosesPerDay", "24.0");
+            round = Play(61f);
+            mod.Defaults();
+            Assert.Contains("Dr. Okoro: the pills stopped working for Pat Quinn, so he referred them to you as a new customer", round);
+            Assert.Contains("Dr. Okoro is out of your supply; his 3 patients go without until you bring more.", round);
+            Assert.True(pat.Dependence >= 40f);
+            Assert.Contains(Il2CppScheduleOne.Economy.Customer.UnlockedCustomers, c => c.NPC.ID == "pat_quinn");
+            Assert.Equal(PracticeRules.EmptyText, Texts("opioidmod_doctor").Last());
+            Assert.Equal(PracticeRules.EmptyText, Talk());
+
+            Assert.Contains("Dr. Okoro's practice: 3 patients on the books, 1 sent your way so far. I'm out of everything. 4 doses given, $5100 paid to him so far.", SaveAndLoad());
+        });
+    }
+
+    [Fact]
+    public void PhoneGetsAnOpioidsSectionAndDocKeepsHisNameAndOneContact()
+    {
+        InNewSave(() =>
+        {
+            string added = ModFixture.Capture(() => NetworkSingleton<ProductManager>.Instance.DiscoverProduct("opioidmod:morphine"));
+            Assert.Contains("Added an Opioids section to the phone's Product Manager.", added);
+            var section = PlayerSingleton<ProductManagerApp>.Instance.ProductTypeContainers.Single(c => c.name == "OpioidMod_ProductTypeContainer");
+            Assert.Equal("Opioids", section.GetComponentsInChildren<Il2CppTMPro.TextMeshProUGUI>(true).Single().text);
+            Assert.Equal(["None", "Morphine"], Enumerable.Range(0, section.Enteries.childCount).Select(i => section.Enteries.GetChild(i).name));
+            Assert.False(section._noneDisplay.gameObject.activeSelf);
+        });
+
+        var doc = Npc("opioidmod_doc");
+        var conversation = doc.MSGConversation;
+        var label = conversation.entry.Find("Name").GetComponent<Text>();
+        conversation.contactName = label.text = "Doc";
+        conversation.entryPreviewText.text = "Doc: hi";
+        var messages = PlayerSingleton<MessagesApp>.Instance;
+        messages.SetCurrentConversation(conversation);
+        Assert.Equal(("Doc Halloway", "Doc Halloway", "Doc Halloway", "Doc: hi"),
+            (conversation.contactName, label.text, messages.dialoguePageNameText.text, conversation.entryPreviewText.text));
+        conversation.contactName = "Doc";
+        Loader.RunFrames(31);
+        Assert.Equal("Doc Halloway", conversation.contactName);
+
+        Assert.Contains("Doc Halloway already has a phone contact", ModFixture.Capture(doc.CreateAndAssignDefaultMessageConversation));
+        Assert.Same(conversation, doc.MSGConversation);
+    }
+
+    [Fact]
+    public void DocsStoreIsWiredDressedAndNamedOnCardsAndItsOrderListScrolls()
+    {
+        const string store = "s1api_supplier_opioidmod_doc_shop";
+        InNewSave(() =>
+        {
+            string log = RankUpToHustler();
+            Assert.Contains("Deliveries app: Doc Halloway's entry wired up (14 items to order).", log);
+            Assert.DoesNotContain("isn't connected to its shop", log);
+            var app = PlayerSingleton<DeliveryApp>.Instance;
+            var element = app._shopElements.Single(e => e.Shop.MatchingShopInterfaceName == store);
+            element.Button.onClick.Invoke();
+            Assert.Same(element.Shop, app.OpenedShop);
+            Loader.RunFrames(61);
+            Assert.Equal(new Color(0.118f, 0.482f, 0.455f, 1f), element.Button.GetComponent<Image>().color);
+            Assert.Equal("Pharmaceutical supplies", element.Button.transform.Find("Description").GetComponent<Text>().text);
+
+            var card = new GameObject("Card").AddComponent<DeliveryStatusDisplay>();
+            card.ShopLabel = card.gameObject.AddComponent<Text>();
+            card.AssignDelivery(new DeliveryInstance { StoreName = store });
+            app.PastDeliveries.Add(new DeliveryReceipt { StoreName = store });
+            app.UpdatePastDeliveries();
+            Assert.Equal(("Doc Halloway", "Doc Halloway"), (card.ShopLabel.text, app.PastDeliveryDisplays.Single()._shopLabel.text));
+
+            var phone = Resources.FindObjectsOfTypeAll<PhoneShopInterface>().Single();
+            var layout = phone.ItemContainer.GetComponent<VerticalLayoutGroup>();
+            phone.Open("Doc Halloway", "Pharmaceutical supplies", element.Shop.MatchingShop.Listings);
+            Assert.Equal((0, "Pharmaceutical supplies  (scroll for more)"), (layout.padding.top, phone.SubtitleLabel.text));
+            try
+            {
+                GameInput.MouseScrollDelta = -1f;
+                Loader.RunFrames(1);
+                Assert.Equal(-74, layout.padding.top);
+                Loader.RunFrames(12);
+                Assert.Equal((-732, "Pharmaceutical supplies"), (layout.padding.top, phone.SubtitleLabel.text));
+            }
+            finally
+            {
+                GameInput.MouseScrollDelta = 0f;
+            }
+
+            phone.Open("Doc Halloway", "Pharmaceutical supplies", element.Shop.MatchingShop.Listings);
+            Assert.Equal(0, layout.padding.top);
+            phone.Close();
         });
     }
 }
