@@ -4,12 +4,15 @@ using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.Packaging;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Delivery;
+using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.UI;
+using Il2CppScheduleOne.UI.Items;
 using Il2CppScheduleOne.UI.Phone;
 using Il2CppScheduleOne.UI.Phone.Delivery;
 using Il2CppScheduleOne.UI.Phone.Messages;
 using Il2CppScheduleOne.UI.Phone.ProductManagerApp;
 using Il2CppScheduleOne.Levelling;
+using Il2CppScheduleOne.Map;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.Product;
 using MelonLoader;
@@ -290,5 +293,100 @@ public sealed class DoctorTests
             Assert.Equal(0, layout.padding.top);
             phone.Close();
         });
+    }
+
+    [Fact]
+    public void FilterSearchShowsOwnIconsUnknownFilterItemsAreDroppedAndTooltipsNameOpioids()
+    {
+        var panel = Resources.FindObjectsOfTypeAll<FilterConfigPanel>().Single();
+        panel.UpdateSearch("Morphine");
+        var entry = panel.searchCategories.Single().Items.Single();
+        Assert.Same(entry.ItemDefinition.Icon, entry.Entry.Find("Icon").GetComponent<Image>().sprite);
+
+        var slot = new ItemSlot();
+        slot.PlayerFilter.Type = SlotFilter.EType.Whitelist;
+        slot.PlayerFilter.ItemIDs.Add("othermod_widget");
+        var button = new GameObject("Filter").AddComponent<ItemSlotFilterButton>();
+        string log = ModFixture.Capture(() => button.AssignSlot(slot));
+        Assert.Contains("Slot filters: \"othermod_widget\" isn't an item in this game", log);
+        Assert.Equal((SlotFilter.EType.None, 0, false), (slot.PlayerFilter.Type, slot.PlayerFilter.ItemIDs.Count, button.ShowsFilter));
+
+        var tooltip = new GameObject("Tooltip").AddComponent<ProductItemInfoContent>();
+        tooltip.Initialize(Registry.GetItem("opioidmod:morphine"));
+        Assert.Equal("Opioid", tooltip.DrugTypeName);
+        Assert.NotEmpty(tooltip.EffectLines);
+        Assert.DoesNotContain("Property", tooltip.EffectLines);
+    }
+
+    [Fact]
+    public void OkoroTurnsAwayStrangersShortCashAndSupplyBeforeHiringAndLockedRegionsFollowTheSetting()
+    {
+        InNewSave(() =>
+        {
+            NetworkSingleton<MoneyManager>.Instance.cashBalance = 100f;
+            Give("opioidmod:percocet", 5);
+            Assert.Equal("Can I help you? I don't think we've met.", Talk());
+            Click(0);
+            Assert.Equal("I don't deal with people I don't know. Who sent you?", Texts("opioidmod_doctor").Last());
+
+            Introduce();
+            NetworkSingleton<MoneyManager>.Instance.cashBalance = 100f;
+            Talk();
+            Click(1);
+            Assert.Equal("Hire me first: $5000 up front.", Texts("opioidmod_doctor").Last());
+            Talk();
+            Click(0);
+            Assert.Equal("It's $5000 up front. Come back when you have it.", Texts("opioidmod_doctor").Last());
+            Assert.Equal((100f, 5), (NetworkSingleton<MoneyManager>.Instance.cashBalance, OnHotbar("opioidmod:percocet")));
+
+            NetworkSingleton<MoneyManager>.Instance.cashBalance = 5000f;
+            Talk();
+            Click(0);
+            var npc = GameNPC.Create<GameNPC>("wes_vale", "Wes", "Vale", new Vector3(30f, 0f, 30f));
+            npc.Region = EMapRegion.Westville;
+            Il2CppScheduleOne.Economy.Customer.Attach(npc, ScriptableObject.CreateInstance<Il2CppScheduleOne.Economy.CustomerData>(), false);
+            try
+            {
+                mod.Edit("DoctorDosesPerDay", "24.0");
+                Assert.DoesNotContain("Wes Vale", Play(61f));
+                mod.Edit("DoctorLockedRegions", "true");
+                Assert.Contains("Dr. Okoro took on Wes Vale as patients.", Play(61f));
+            }
+            finally
+            {
+                mod.Defaults();
+            }
+        });
+    }
+
+    [Fact]
+    public void PracticeRulesBuySplitChooseTimeAndSpeak()
+    {
+        Assert.Equal((5, 0, 3, 0), (PracticeRules.Affordable(5, 0f, 0f), PracticeRules.Affordable(5, 0f, 25f), PracticeRules.Affordable(7, 30f, 10f), PracticeRules.Affordable(0, 99f, 0f)));
+        Assert.Equal((5, 2, 0), PracticeRules.Split(5, 4, 9, 7));
+        Assert.Equal((1, 3, 2), PracticeRules.Split(1, 3, 9, 6));
+        Assert.Equal((1440f / 0.25f, 60f, 720f), (PracticeRules.RoundInterval(0.1f), PracticeRules.RoundInterval(48f), PracticeRules.RoundInterval(float.NaN)));
+
+        var s = new PracticeState { RoundSeconds = float.NaN };
+        Assert.False(PracticeRules.RoundDue(s, -1f, 10f));
+        Assert.False(PracticeRules.RoundDue(s, 6f, 10f));
+        Assert.True(PracticeRules.RoundDue(s, 25f, 10f));
+        Assert.Equal(0f, s.RoundSeconds);
+
+        s = new PracticeState { Percocet = 1, Oxycodone = 3, Morphine = 3 };
+        Assert.Equal(Script.Percocet, PracticeRules.Choose(0f, s));
+        Assert.Equal(Script.Oxycodone, PracticeRules.Choose(1f, s));
+        Assert.Equal(Script.None, PracticeRules.Choose(2f, s));
+        s.Oxycodone = 2;
+        Assert.Equal(Script.Morphine, PracticeRules.Choose(1f, s));
+        s.Percocet = 0;
+        Assert.Equal(Script.Morphine, PracticeRules.Choose(0f, s));
+        Assert.Equal(Script.None, PracticeRules.Choose(0f, new PracticeState { Percocet = -2 }));
+
+        Assert.Equal("You can't cover my fee. Come back with cash.", PracticeRules.HandoverLine(0, 0, 0, 0f, 3));
+        Assert.StartsWith("You've got nothing for me.", PracticeRules.HandoverLine(0, 0, 0, 0f, 0));
+        Assert.Equal("2 Percs, 1 morphine.", PracticeRules.HandoverLine(2, 0, 1, 0f, 0));
+        Assert.Equal("1 patient on the books, 0 sent your way so far. I've got 0 Percs, 4 Oxy and 0 morphine. That's about 2 days' worth.",
+            PracticeRules.StatusLine(new PracticeState { Oxycodone = 4, Patients = ["a"] }, 2f));
     }
 }
