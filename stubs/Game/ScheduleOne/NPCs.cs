@@ -61,9 +61,13 @@ namespace Il2CppScheduleOne.NPCs
             WorldSpaceDialogueUntil = Time.time + duration;
         }
 
+        /// <summary>Not the game's: the force of the last push that reached the character.</summary>
+        public float LastImpactForce { get; private set; }
+
         /// <summary>A push: a hard enough one knocks the character over.</summary>
         public void ProcessImpactForce(Vector3 forcePoint, Vector3 forceDirection, float force)
         {
+            LastImpactForce = force;
             if (force >= NPCMovement.RAGDOLL_THRESHOLD && Movement != null)
             {
                 Movement.ActivateRagdoll_Server(forcePoint, forceDirection, force);

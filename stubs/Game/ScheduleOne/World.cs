@@ -120,6 +120,7 @@ namespace Il2CppScheduleOne.Persistence
                 "Liquid fill", "Sand pour", "Liquid stirring", "Pot of liquid boil loop", "Pour water onto surface",
                 "Gentle running water LOOPED", "Electric motor start", "Electric motor loop", "Electric motor stop",
                 "Oven ding", "Light switch on", "Light switch off", "Tick 1", "Tick 2", "Tick 3", "Twig Crunch", "Snort 1",
+                "Spray 1", "Spray 2", "Spray 3",
             };
             foreach (var name in names)
             {
