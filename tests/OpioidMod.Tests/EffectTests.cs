@@ -303,4 +303,164 @@ public sealed class EffectTests : IDisposable
             FxCatalog.InUse = true;
         }
     }
+
+    private static PlayerMovement Move => PlayerSingleton<PlayerMovement>.Instance;
+    private static PlayerCamera Cam => PlayerSingleton<PlayerCamera>.Instance;
+
+    [Fact]
+    public void HeroinWorksOnThePlayerUntilItAndTheWithdrawalAreOver()
+    {
+        mod.Edit("WithdrawalSeconds", "2.0");
+        var heroin = Dose("opioidmod:heroin");
+        var player = Player.Local;
+        var listener = Cam.GetComponent<UnityEngine.AudioListener>();
+        var ppm = Singleton<PostProcessingManager>.Instance;
+        float fov = Cam.Camera.fieldOfView;
+        bool rolled = false;
+        string log = ModFixture.Capture(() =>
+        {
+            heroin.ApplyEffectsToPlayer(player);
+            for (int i = 0; i < 60; i++)
+            {
+                Loader.RunFrames(1);
+                rolled |= Math.Abs(Cam.transform.localEulerAngles.z) > 0.05f;
+            }
+        });
+        Assert.Contains("You feel Rush.", log);
+        Assert.Contains("You feel Tunnel Vision.", log);
+        Assert.True(rolled);
+        Assert.True(Move.MoveSpeedMultiplier < 0.85f);
+        Assert.True(Cam.fovOverriden);
+        Assert.NotEqual(fov, Cam.Camera.fieldOfView);
+        Assert.True(ppm.BloomController.CurrentValue > ppm.BloomController.DefaultValue);
+        var muffle = listener.GetComponent<UnityEngine.AudioLowPassFilter>();
+        Assert.True(muffle.enabled && muffle.cutoffFrequency < 22000f);
+        Assert.Contains(Object.FindObjectsOfType<UnityEngine.UI.Image>(), i => i.name == "Tunnel" && i.gameObject.activeInHierarchy);
+
+        heroin.ClearEffectsFromPlayer(player);
+        heroin.ApplyEffectsToPlayer(player);
+        heroin.ClearEffectsFromPlayer(player);
+        Assert.Contains(Singleton<NotificationsManager>.Instance.Shown, n => n.Title == "Withdrawal");
+        Loader.RunFrames(5);
+        Assert.True(PlayerMovement.StaminaDrainRate > 1f);
+        Loader.RunFrames(240);
+        Assert.Equal(1f, Move.MoveSpeedMultiplier);
+        Assert.Equal(1f, PlayerMovement.StaminaDrainRate);
+        Assert.False(Cam.fovOverriden);
+        Assert.Equal(fov, Cam.Camera.fieldOfView);
+        Assert.Equal(ppm.BloomController.DefaultValue, ppm.BloomController.CurrentValue);
+        Assert.True(!muffle.enabled || muffle.cutoffFrequency >= 22000f);
+        Assert.Equal(0f, Cam.transform.localEulerAngles.z, 3);
+    }
+
+    [Fact]
+    public void OxycodoneSoftensHitsSlipsWordsAndNowAndThenBlocksUse()
+    {
+        var oxy = Dose("opioidmod:oxycodone");
+        var player = Player.Local;
+        var health = player.Health;
+        var canvas = Singleton<DialogueCanvas>.Instance;
+        var interaction = Singleton<InteractionManager>.Instance;
+        try
+        {
+            oxy.ApplyEffectsToPlayer(player);
+            Loader.RunFrames(2);
+            health.TakeDamage(10f);
+            Assert.Equal(93f, health.CurrentHealth, 3);
+            Assert.Equal(0f, Cam.HeartbeatSoundController.VolumeController.CurrentValue);
+
+            bool slipped = false, blocked = false;
+            for (int i = 0; i < 2000 && !(slipped && blocked); i++)
+            {
+                canvas.DisplayDialogueNode(null, "Got anything?");
+                slipped |= canvas.CurrentText.StartsWith("(") && canvas.CurrentText.EndsWith(") Got anything?");
+                interaction.hoveredInteractableObject = new UnityEngine.GameObject("Thing").AddComponent<InteractableObject>();
+                Loader.RunFrames(1);
+                blocked |= interaction.IsAnythingBlockingInteraction();
+            }
+            Assert.True(slipped);
+            Assert.True(blocked);
+
+            oxy.ClearEffectsFromPlayer(player);
+            Loader.RunFrames(2);
+            Assert.False(interaction.IsAnythingBlockingInteraction());
+            canvas.DisplayDialogueNode(null, "Got anything?");
+            Assert.Equal("Got anything?", canvas.CurrentText);
+            Assert.Equal(1f, Cam.HeartbeatSoundController.VolumeController.CurrentValue);
+            health.TakeDamage(10f);
+            Assert.Equal(83f, health.CurrentHealth, 3);
+        }
+        finally
+        {
+            interaction.hoveredInteractableObject = null;
+            health.Revive();
+        }
+    }
+
+    [Fact]
+    public void DeepSedationSwaysThePlayerAndBlocksSprintingUntilItEnds()
+    {
+        var fentanyl = Dose("opioidmod:fentanyl");
+        var player = Player.Local;
+        mod.Edit("PlayerOverdoses", "false");
+        fentanyl.ApplyEffectsToPlayer(player);
+        Loader.RunFrames(2);
+        Assert.True(player.Disoriented);
+        Assert.True(Move.SprintBlocked);
+        fentanyl.ClearEffectsFromPlayer(player);
+        Loader.RunFrames(2);
+        Assert.False(player.Disoriented);
+        Assert.False(Move.SprintBlocked);
+    }
+
+    [Fact]
+    public void ThePlayerOverdosesAndNarcanBringsThemBack()
+    {
+        mod.Edit("PlayerOverdoseChance", "100.0");
+        var fentanyl = Dose("opioidmod:fentanyl");
+        var player = Player.Local;
+        var slot = HoldNarcan(2);
+        try
+        {
+            string log = ModFixture.Capture(() => fentanyl.ApplyEffectsToPlayer(player));
+            Assert.Contains("On screen: You're overdosing! Hold Narcan and click to use it on yourself within 45s.", log);
+            Loader.RunFrames(60);
+            log = Click();
+            Assert.Contains("On screen: Narcan: you pull through. That was close.", log);
+            Assert.Equal(1, slot.Quantity);
+            Assert.Contains(Object.FindObjectsOfType<UnityEngine.AudioSource>(), s => s.isPlaying && s.clip.name.StartsWith("Spray"));
+            fentanyl.ClearEffectsFromPlayer(player);
+            log = ModFixture.Capture(() => Loader.RunFrames(600));
+            Assert.True(player.Health.IsAlive);
+            Assert.Equal(1f, Move.MoveSpeedMultiplier);
+            Assert.DoesNotContain("Overdose:", log);
+        }
+        finally
+        {
+            fentanyl.ClearEffectsFromPlayer(player);
+        }
+    }
+
+    [Fact]
+    public void AnUntreatedPlayerOverdoseKills()
+    {
+        mod.Edit("PlayerOverdoseChance", "100.0");
+        mod.Edit("PlayerOverdoseWindowSeconds", "10.0");
+        var fentanyl = Dose("opioidmod:fentanyl");
+        var player = Player.Local;
+        try
+        {
+            fentanyl.ApplyEffectsToPlayer(player);
+            string log = ModFixture.Capture(() => Loader.RunFrames(620));
+            Assert.Contains("On screen: Overdose: it's getting worse. Use Narcan now!", log);
+            Assert.Contains("On screen: Overdose: you didn't make it.", log);
+            Assert.False(player.Health.IsAlive);
+            Assert.Equal(1f, Move.MoveSpeedMultiplier);
+        }
+        finally
+        {
+            fentanyl.ClearEffectsFromPlayer(player);
+            player.Health.Revive();
+        }
+    }
 }
