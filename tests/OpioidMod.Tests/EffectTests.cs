@@ -42,6 +42,12 @@ public sealed class EffectTests : IDisposable
             NPCManager.NPCRegistry.Remove(npc);
             Object.Destroy(npc.gameObject);
         }
+        var inventory = PlayerSingleton<PlayerInventory>.Instance;
+        foreach (var slot in inventory.hotbarSlots.Where(s => s.ItemInstance?.ID == Narcan))
+        {
+            slot.ChangeQuantity(-slot.Quantity);
+        }
+        inventory.Equip(-1);
         Loader.RunFrames(2);
     }
 
@@ -94,10 +100,6 @@ public sealed class EffectTests : IDisposable
     private static ItemSlot HoldNarcan(int count)
     {
         var inventory = PlayerSingleton<PlayerInventory>.Instance;
-        foreach (var s in inventory.hotbarSlots.Where(s => s.ItemInstance?.ID == Narcan))
-        {
-            s.ChangeQuantity(-s.Quantity);
-        }
         Il2CppScheduleOne.Console.SubmitCommand($"give narcan {count}");
         int index = inventory.hotbarSlots.ToList().FindIndex(s => s.ItemInstance?.ID == Narcan);
         inventory.Equip(index);
@@ -252,25 +254,43 @@ public sealed class EffectTests : IDisposable
     }
 
     [Fact]
-    public void FentanylKnocksACustomerOutAndDownOnTheHostOnly()
+    public void FentanylKnocksACustomerOutAndDownAndTurnsThemBlueOnTheHostOnly()
     {
-        var npc = FreshNpc();
         var fentanyl = Dose("opioidmod:fentanyl");
-        fentanyl.ApplyEffectsToNPC(npc);
-        bool ragdolled = false, out_ = false, dots = false;
-        for (int i = 0; i < 50; i++)
+        bool ragdolled = false, knockedOut = false, dots = false, blue = false;
+        void Watch(NPC npc)
         {
-            Loader.RunFrames(30);
-            ragdolled |= npc.Avatar.Ragdolled;
-            out_ |= npc.Health.IsKnockedOut;
-            dots |= npc.WorldSpaceDialogue == "...";
+            fentanyl.ApplyEffectsToNPC(npc);
+            ragdolled = knockedOut = dots = blue = false;
+            var skin = npc.Avatar.Effects.SkinColorSmoother;
+            for (int i = 0; i < 50; i++)
+            {
+                Loader.RunFrames(30);
+                ragdolled |= npc.Avatar.Ragdolled;
+                knockedOut |= npc.Health.IsKnockedOut;
+                dots |= npc.WorldSpaceDialogue == "...";
+                blue |= skin.CurrentValue != skin.DefaultValue;
+            }
+            fentanyl.ClearEffectsFromNPC(npc);
         }
-        Assert.True(ragdolled);
-        Assert.True(out_);
-        Assert.True(dots);
-        fentanyl.ClearEffectsFromNPC(npc);
+
+        Il2CppFishNet.InstanceFinder.IsServer = false;
+        try
+        {
+            Watch(FreshNpc());
+        }
+        finally
+        {
+            Il2CppFishNet.InstanceFinder.IsServer = true;
+        }
+        Assert.False(ragdolled || knockedOut);
+        Assert.True(blue);
+
+        var host = FreshNpc();
+        Watch(host);
+        Assert.True(ragdolled && knockedOut && dots);
         Loader.RunFrames(600);
-        Assert.True(npc.IsConscious);
+        Assert.True(host.IsConscious);
     }
 
     [Fact]
@@ -281,6 +301,7 @@ public sealed class EffectTests : IDisposable
         behind.transform.position = npc.transform.position - npc.transform.forward * 3f;
         Dose("opioidmod:heroin").ApplyEffectsToNPC(npc);
         Loader.RunFrames(1);
+        Assert.Equal("Happy", npc.Avatar.EmotionManager.CurrentEmotion);
         npc.Awareness.VisionEvent(new VisionEventReceipt { Target = behind.NetworkObject, State = EVisualState.Suspicious });
         Assert.Empty(npc.Awareness.Seen);
         npc.Awareness.VisionEvent(new VisionEventReceipt { Target = behind.NetworkObject, State = EVisualState.Visible });
@@ -398,19 +419,50 @@ public sealed class EffectTests : IDisposable
     }
 
     [Fact]
-    public void DeepSedationSwaysThePlayerAndBlocksSprintingUntilItEnds()
+    public void FentanylSwaysThePlayerBlocksSprintingAndBreathesUntilItEnds()
     {
         var fentanyl = Dose("opioidmod:fentanyl");
         var player = Player.Local;
         mod.Edit("PlayerOverdoses", "false");
-        fentanyl.ApplyEffectsToPlayer(player);
-        Loader.RunFrames(2);
-        Assert.True(player.Disoriented);
-        Assert.True(Move.SprintBlocked);
-        fentanyl.ClearEffectsFromPlayer(player);
-        Loader.RunFrames(2);
+        bool Breathing() => Object.FindObjectsOfType<UnityEngine.AudioSource>().Any(s => s.clip?.name == "opioidmod_breathing" && s.isPlaying);
+        try
+        {
+            fentanyl.ApplyEffectsToPlayer(player);
+            Loader.RunFrames(60);
+            Assert.True(player.Disoriented);
+            Assert.True(Move.SprintBlocked);
+            Assert.True(Breathing());
+        }
+        finally
+        {
+            fentanyl.ClearEffectsFromPlayer(player);
+        }
+        Loader.RunFrames(180);
         Assert.False(player.Disoriented);
         Assert.False(Move.SprintBlocked);
+        Assert.False(Breathing());
+    }
+
+    [Fact]
+    public void WithScreenEffectsOffHeroinStillSlowsButLeavesTheScreenAlone()
+    {
+        mod.Edit("ScreenEffects", "false");
+        var heroin = Dose("opioidmod:heroin");
+        var ppm = Singleton<PostProcessingManager>.Instance;
+        try
+        {
+            heroin.ApplyEffectsToPlayer(Player.Local);
+            Loader.RunFrames(30);
+            Assert.True(Move.MoveSpeedMultiplier < 0.85f);
+            Assert.False(Cam.fovOverriden);
+            Assert.Equal(ppm.BloomController.DefaultValue, ppm.BloomController.CurrentValue);
+            Assert.DoesNotContain(Object.FindObjectsOfType<UnityEngine.UI.Image>(), i => i.name == "Tunnel" && i.gameObject.activeInHierarchy);
+        }
+        finally
+        {
+            heroin.ClearEffectsFromPlayer(Player.Local);
+            Loader.RunFrames(2);
+        }
     }
 
     [Fact]
