@@ -389,7 +389,7 @@ namespace Il2CppScheduleOne.Economy
         /// <summary>
         /// The game's callback for an offer made in person (named as the interop names it): the
         /// customer takes it by chance (GetOfferSuccessChance), pays the price and uses one of the
-        /// products, or turns it down.
+        /// products, or turns it down and the handover screen gives the items back.
         /// </summary>
         public void Method_Private_Void_List_1_ItemInstance_Single_0(Il2CppSystem.Collections.Generic.List<ItemInstance> items, float askingPrice)
         {
@@ -407,6 +407,7 @@ namespace Il2CppScheduleOne.Economy
             else
             {
                 NPC?.ShowWorldSpaceDialogue("Nah, not for that.", 3f);
+                Singleton<Il2CppScheduleOne.UI.Handover.HandoverScreen>.Instance?.ReturnCustomerItems();
             }
         }
 
