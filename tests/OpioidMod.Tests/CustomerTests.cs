@@ -501,4 +501,85 @@ public sealed class CustomerTests : IDisposable
         var rack = new GameObject("Rack").AddComponent<DryingRack>();
         Assert.True(rack.InputSlot.DoesItemMatchHardFilters(poppy));
     }
+
+    // ---- rules the jobs rest on ----
+
+    [Fact]
+    public void ClientsRecordNoDosesAndWithToleranceOffOnlyDependenceBuilds()
+    {
+        var customer = Fresh(new Vector3(46f, 0f, 30f));
+        string id = customer.NPC.ID;
+        try
+        {
+            Il2CppFishNet.InstanceFinder.IsServer = false;
+            Doses(customer, "opioidmod:heroin", 1);
+            Assert.False(Tolerance.TryGet(id, out _));
+        }
+        finally
+        {
+            Il2CppFishNet.InstanceFinder.IsServer = true;
+        }
+
+        mod.Edit("Tolerance", "false");
+        Doses(customer, "opioidmod:heroin", 2);
+        Assert.True(Tolerance.TryGet(id, out var entry));
+        Assert.Equal(0f, entry.Points);
+        Assert.Equal(16f, entry.Dependence);
+        // A product that isn't ours is no dose at all.
+        customer.ConsumeProduct(Product("cocaine").GetDefaultInstance(1));
+        Loader.RunFrames(150);
+        Assert.Equal(2, entry.LifetimeDoses);
+    }
+
+    [Fact]
+    public void AcceptedOffersLogAsAcceptedAndWithRefusalOffWeakOpioidsStillSell()
+    {
+        var customer = Fresh(new Vector3(48f, 0f, 30f));
+        string name = customer.NPC.FullName;
+        Doses(customer, "opioidmod:oxycodone", 8);
+        var offer = new Il2CppSystem.Collections.Generic.List<ItemInstance>();
+        offer.Add(Unit("opioidmod:heroin"));
+        string log = ModFixture.Capture(() => customer.Method_Private_Void_List_1_ItemInstance_Single_0(offer, 1f));
+        Assert.True(customer.LastOfferAccepted);
+        Assert.Contains($"Offer (opioid): {name} (", log);
+        Assert.Contains("1 x Heroin for $1 -> accepted (chance 100%", log);
+        Assert.DoesNotContain("too weak", log);
+
+        mod.Edit("RefuseWeakOpioids", "false");
+        var percs = Product("opioidmod:percocet");
+        Assert.True(customer.EvaluateCounteroffer(percs, 1, 1f));
+        Assert.Contains(customer.GetOrderableProductsWithQuantities(null), t => t.Item1 == percs);
+    }
+
+    [Fact]
+    public void ShortWarpsWarpsTowardYouAndWarpsWithTheSettingOffGoAhead()
+    {
+        var customer = Fresh(new Vector3(10f, 0f, 0f));
+        var movement = customer.NPC.Movement;
+        movement.Warp(new Vector3(13f, 0f, 0f), Quaternion.identity);
+        Assert.Equal(new Vector3(13f, 0f, 0f), customer.NPC.transform.position);
+        movement.Warp(new Vector3(1f, 0f, -2f), Quaternion.identity);
+        Assert.Equal(new Vector3(1f, 0f, -2f), customer.NPC.transform.position);
+        mod.Edit("NoTeleportAway", "false");
+        movement.Warp(new Vector3(35f, 0f, 0f), Quaternion.identity);
+        Assert.Equal(new Vector3(35f, 0f, 0f), customer.NPC.transform.position);
+    }
+
+    [Fact]
+    public void ACustomerNotInWithdrawalIsNotHeldByTheClipboard()
+    {
+        var customer = Fresh(Player.Local.transform.position + new Vector3(1.5f, 0f, 0f));
+        var clipboard = Singleton<ManagementClipboard>.Instance;
+        try
+        {
+            clipboard.IsOpen = true;
+            customer.RequestProduct(Player.Local);
+            Loader.RunFrames(5);
+            Assert.False(customer.NPC.Behaviour.RequestProductBehaviour.Enabled);
+        }
+        finally
+        {
+            clipboard.IsOpen = false;
+        }
+    }
 }
