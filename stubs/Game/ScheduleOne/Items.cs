@@ -167,6 +167,12 @@ namespace Il2CppScheduleOne.ItemFramework
         public override bool DoesItemMatchFilter(ItemInstance instance) => IsItemDryable(instance);
     }
 
+    /// <summary>Takes what a chemistry station cooks with: anything but a product.</summary>
+    public class ItemFilter_StationIngredient : ItemFilter
+    {
+        public override bool DoesItemMatchFilter(ItemInstance instance) => instance is not Il2CppScheduleOne.Product.ProductItemInstance;
+    }
+
     /// <summary>One place for one stack: in an inventory, a station or a shelf.</summary>
     public class ItemSlot : Il2CppSystem.Object
     {

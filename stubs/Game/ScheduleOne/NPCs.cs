@@ -618,6 +618,33 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
             var item = route.Source.OutputSlots.Select(s => s.ItemInstance).FirstOrDefault(i => i != null && i.ID == itemID);
             return item != null && route.Destination.InputSlots.Any(s => s.GetCapacityForItem(item) > 0);
         }
+
+        /// <summary>While enabled, carries the item along the route (up to the amount; -1 is all the
+        /// destination takes) in one go, then stops.</summary>
+        private void Update()
+        {
+            if (!Enabled || Route?.Source == null || Route.Destination == null || Item == null)
+            {
+                return;
+            }
+
+            int left = MaxMoveAmount < 0 ? int.MaxValue : MaxMoveAmount;
+            foreach (var from in Route.Source.OutputSlots.Where(s => s.ItemInstance != null && s.ItemInstance.CanStackWith(Item)))
+            {
+                foreach (var to in Route.Destination.InputSlots)
+                {
+                    int take = Math.Min(left, Math.Min(from.Quantity, to.GetCapacityForItem(from.ItemInstance)));
+                    if (take > 0)
+                    {
+                        to.AddItem(from.ItemInstance.GetCopy(take));
+                        from.ChangeQuantity(-take);
+                        left -= take;
+                    }
+                }
+            }
+
+            Disable();
+        }
     }
 }
 

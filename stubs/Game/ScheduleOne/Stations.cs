@@ -342,6 +342,7 @@ namespace Il2CppScheduleOne.ObjectScripts
                 for (int i = 0; i < slots.Length; i++)
                 {
                     slots[i] = new ItemSlot(this);
+                    slots[i].HardFilters.Add(new ItemFilter_StationIngredient());
                     InputSlots.Add(slots[i]);
                 }
 
