@@ -297,6 +297,13 @@ public sealed class MachineTests
         var handler = NPC.Create<Packager>("machine_handler", "Hal", "Hand", press.transform.position + new Vector3(2f, 0f, 0f));
         try
         {
+            // The clipboard's list offers the machines when clicked.
+            var field = new GameObject("Stations field").AddComponent<Il2CppScheduleOne.UI.Management.ObjectListFieldUI>();
+            field.Fields.Add(handler.configuration.Stations);
+            field.Clicked();
+            Object.Destroy(field.gameObject);
+            Assert.Contains(Resources.FindObjectsOfTypeAll<Il2CppScheduleOne.UI.Management.ObjectSelector>().Single().AllowedTypes,
+                t => t.FullName == typeof(ChemistryStation).FullName);
             Assert.True(handler.configuration.IsStationValid(press, out _));
             Assert.False(handler.configuration.IsStationValid(Placed("opioidmod_pharmamixer"), out string reason));
             Assert.Equal("A chemist is supposed to run the Pharmaceutical Mixer.", reason);
@@ -309,6 +316,12 @@ public sealed class MachineTests
             press.IngredientSlots[0].SetStoredItem(Registry.GetItem("opioidmod_tabletblend").GetDefaultInstance(1));
             Loader.RunFrames(10 * 60);
             Assert.Equal("opioidmod:oxy-press1", press.CurrentCookOperation?.RecipeID);
+
+            // The game never sees the machines, so it would say the handler has nothing assigned.
+            Assert.Empty(handler.configuration.AssignedStations);
+            Loader.RunFrames(2);
+            Assert.Equal("There's nothing for me to do right now.", handler.NoWorkReason);
+            Assert.StartsWith("Load the machines I run", handler.NoWorkFix);
         }
         finally
         {

@@ -178,9 +178,13 @@ namespace Il2CppScheduleOne.Management
             return reason.Length == 0;
         }
 
+        /// <summary>The pots and racks the botanist works, as the last change of the list handed them on.</summary>
+        public BuildableList AssignedObjects { get; private set; } = new();
+
         /// <summary>The botanist's pots and racks changed.</summary>
         public void AssignsChanged(BuildableList objects)
         {
+            AssignedObjects = new BuildableList(objects);
         }
     }
 
@@ -197,6 +201,9 @@ namespace Il2CppScheduleOne.Management
         public Packager packager { get; }
         public ObjectListField Stations { get; }
 
+        /// <summary>The stations the handler works, as the last change of the list handed them on.</summary>
+        public BuildableList AssignedStations { get; private set; } = new();
+
         public bool IsStationValid(BuildableItem obj, out string reason)
         {
             reason = TypeAllowed(Stations, obj) ? string.Empty : "Handlers don't use that.";
@@ -205,6 +212,7 @@ namespace Il2CppScheduleOne.Management
 
         public void AssignedStationsChanged(BuildableList objects)
         {
+            AssignedStations = new BuildableList(objects);
         }
     }
 
@@ -394,7 +402,7 @@ namespace Il2CppScheduleOne.Employees
 
         protected override void UpdateBehaviour()
         {
-            if (configuration.Assigns.SelectedObjects.Count == 0)
+            if (configuration.AssignedObjects.Count == 0)
             {
                 SubmitNoWorkReason("I haven't been assigned anything.", "Use your management clipboard to assign me pots and racks.", 0);
             }
@@ -415,7 +423,7 @@ namespace Il2CppScheduleOne.Employees
 
         protected override void UpdateBehaviour()
         {
-            if (configuration.Stations.SelectedObjects.Count == 0)
+            if (configuration.AssignedStations.Count == 0)
             {
                 SubmitNoWorkReason("I haven't been assigned to any stations or routes.", "Use your management clipboard to assign me stations or routes.", 0);
             }
