@@ -442,7 +442,7 @@ public sealed class MachineTests
         try
         {
             audio.SetVolume(EAudioType.SFX, 0.5f);
-            mod.Edit("MachineSoundVolume", "2.0");
+            mod.Edit("MachineSoundVolume", "1.5");
             Begin(processor);
             Loader.RunFrames(30);
             var sources = processor.GetComponentsInChildren<AudioSource>(true);
@@ -450,7 +450,7 @@ public sealed class MachineTests
             var loop = processor.transform.GetComponentsInChildren<Transform>(true).Single(t => t.name == "OpioidMachineAudio").GetComponent<AudioSource>();
             Loader.RunFrames(40);
             Assert.True(loop.isPlaying);
-            Assert.Equal(0.42f * 0.5f * 2f, loop.volume, 3);
+            Assert.Equal(0.42f * 0.5f * 1.5f, loop.volume, 3);
             Assert.Equal(8f, loop.clip.length, 3);
             own.loop = true;
             Loader.RunFrames(62);
