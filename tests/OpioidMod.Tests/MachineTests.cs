@@ -59,11 +59,22 @@ public sealed class MachineTests
 
     private static ChemistryStationInterface Screen => Singleton<ChemistryStationInterface>.Instance;
 
-    /// <summary>Opens the station's screen and presses Begin, as the player does.</summary>
-    private static void Begin(ChemistryStation station)
+    /// <summary>
+    /// Opens the station's screen and presses Begin, as the player does; without hands-on loading
+    /// the cycle starts straight away.
+    /// </summary>
+    private void Begin(ChemistryStation station, bool handsOn = false)
     {
-        Screen.Open(station);
-        Screen.BeginTask();
+        mod.Edit("HandsOnLoading", handsOn ? "true" : "false");
+        try
+        {
+            Screen.Open(station);
+            Screen.BeginTask();
+        }
+        finally
+        {
+            mod.Edit("HandsOnLoading", "true");
+        }
     }
 
     /// <summary>Runs frames with the game clock at the given speed, then sets it back.</summary>
@@ -369,7 +380,7 @@ public sealed class MachineTests
         Loader.RunFrames(30);
         Assert.Contains(mixer.GetComponentsInChildren<Transform>(true), t => t.name == "OpioidMod_Loaded_opioidmod_tabletfiller");
 
-        string log = ModFixture.Capture(() => Begin(mixer));
+        string log = ModFixture.Capture(() => Begin(mixer, handsOn: true));
         Assert.Contains("Pharmaceutical Mixer: hands-on loading for Tablet Formulation (2 input(s)).", log);
         var task = Task.Current;
         Assert.Equal("Press E to pour the Pharmaceutical Base into the bowl", task.CurrentInstruction);
@@ -400,7 +411,7 @@ public sealed class MachineTests
     public void CancellingHandsOnLoadingLeavesTheIngredients()
     {
         var mixer = Placed("opioidmod_pharmamixer", ("opioidmod_pharmabase_high", 1), ("opioidmod_tabletfiller", 1));
-        Begin(mixer);
+        Begin(mixer, handsOn: true);
         Loader.RunFrames(20);
         string log = ModFixture.Capture(() =>
         {
