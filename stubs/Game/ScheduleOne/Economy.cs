@@ -459,6 +459,29 @@ namespace Il2CppScheduleOne.Economy
         public Transform CustomerStandPoint { get; set; }
     }
 
+    /// <summary>A hiding place in the world where a supplier leaves orders: its slots hold what was left, for the player to take.</summary>
+    public class DeadDrop : MonoBehaviour
+    {
+        public string DeadDropName { get; set; } = "";
+
+        public List<ItemSlot> ItemSlots { get; } = Enumerable.Range(0, 8).Select(_ => new ItemSlot()).ToList();
+
+        /// <summary>Puts the stack in: onto stacks of the same item first, then into empty slots; what doesn't fit is left out.</summary>
+        public void InsertItem(ItemInstance item)
+        {
+            var left = item.Quantity;
+            foreach (var slot in ItemSlots.OrderBy(s => s.ItemInstance == null))
+            {
+                var amount = Math.Min(left, slot.GetCapacityForItem(item));
+                if (amount > 0)
+                {
+                    slot.AddItem(item.GetCopy(amount));
+                    left -= amount;
+                }
+            }
+        }
+    }
+
     /// <summary>Sells on the player's behalf from its own stock.</summary>
     public class Dealer : NPC
     {
@@ -479,5 +502,45 @@ namespace Il2CppScheduleOne.Economy
         public void sync___set_value__debt(float value, bool asServer) => _debt = value;
 
         public void ChangeDebt(float amount) => _debt = Mathf.Max(0f, _debt + amount);
+
+        /// <summary>The smallest and largest order the supplier takes, in dollars.</summary>
+        public float MinOrderLimit { get; set; }
+        public float MaxOrderLimit { get; set; } = float.MaxValue;
+
+        /// <summary>Game minutes from an order until it is in the stash.</summary>
+        public int DeliveryMinutes { get; set; } = 60;
+
+        /// <summary>The dead drop the supplier leaves orders in.</summary>
+        public DeadDrop StashDeadDrop { get; set; }
+
+        private readonly List<(List<ItemInstance> Items, int Due)> orders = new();
+
+        private static int Now()
+        {
+            var time = NetworkSingleton<TimeManager>.Instance;
+            return time.ElapsedDays * 24 * 60 + time.MinutesOfDay;
+        }
+
+        /// <summary>Takes an order on credit: the total is added to the debt, and the items go to the stash once the delivery time has passed.</summary>
+        public void PlaceOrder(List<ItemInstance> items, float total)
+        {
+            ChangeDebt(total);
+            orders.Add((items, Now() + DeliveryMinutes));
+        }
+
+        private void Update()
+        {
+            if (orders.Count == 0 || StashDeadDrop == null || !NetworkSingleton<TimeManager>.InstanceExists)
+            {
+                return;
+            }
+
+            var now = Now();
+            foreach (var order in orders.Where(o => o.Due <= now).ToList())
+            {
+                orders.Remove(order);
+                order.Items.ForEach(StashDeadDrop.InsertItem);
+            }
+        }
     }
 }

@@ -324,6 +324,9 @@ namespace Il2CppScheduleOne.UI.Shop
     {
         public ShopListing Listing { get; private set; }
 
+        /// <summary>How many the player has chosen to order.</summary>
+        public int SelectedQuantity { get; set; }
+
         public void Initialize(ShopListing listing) => Listing = listing;
     }
 
@@ -603,6 +606,28 @@ namespace Il2CppScheduleOne.UI.Phone.Delivery
         }
 
         public void Select() => OnSelect?.Invoke(this);
+
+        /// <summary>The order's price: each entry's chosen quantity at its listing's price.</summary>
+        public float GetOrderTotal() => listingEntries.Sum(e => e.SelectedQuantity * e.Listing.Price);
+
+        /// <summary>
+        /// Sends the chosen quantities to the supplier whose shop this is, when the total is within
+        /// the supplier's order limits, and clears them; false when no order was placed.
+        /// </summary>
+        public bool OrderPressed()
+        {
+            var supplier = MatchingShop != null ? MatchingShop.GetComponentInParent<Il2CppScheduleOne.Economy.Supplier>() : null;
+            var total = GetOrderTotal();
+            if (supplier == null || total <= 0f || total < supplier.MinOrderLimit || total > supplier.MaxOrderLimit)
+            {
+                return false;
+            }
+
+            var chosen = listingEntries.Where(e => e.SelectedQuantity > 0).ToList();
+            supplier.PlaceOrder(chosen.Select(e => e.Listing.Item.GetDefaultInstance(e.SelectedQuantity)).ToList(), total);
+            chosen.ForEach(e => e.SelectedQuantity = 0);
+            return true;
+        }
     }
 
     /// <summary>The app's screen that holds each shop's panels.</summary>

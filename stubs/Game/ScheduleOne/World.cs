@@ -390,6 +390,7 @@ namespace Il2CppScheduleOne.Persistence
             BuildPhone();
             Player.CreateLocal(new Vector3(0f, 0f, -3f));
             BuildDeliveryLocations();
+            BuildDeadDrops();
             BuildCustomers();
             BuildShops();
         }
@@ -476,6 +477,17 @@ namespace Il2CppScheduleOne.Persistence
                 stand.transform.SetParent(go.transform, false);
                 stand.transform.localPosition = new Vector3(1f, 0f, 0f);
                 location.CustomerStandPoint = stand.transform;
+            }
+        }
+
+        /// <summary>The dead drops suppliers leave orders in.</summary>
+        private static void BuildDeadDrops()
+        {
+            foreach (var (name, at) in new[] { ("Behind Medical Practice", new Vector3(-56f, 0f, 70f)) })
+            {
+                var go = new GameObject(name);
+                go.transform.position = at;
+                go.AddComponent<DeadDrop>().DeadDropName = name;
             }
         }
 

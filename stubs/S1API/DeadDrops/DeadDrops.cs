@@ -6,6 +6,21 @@ namespace S1API.DeadDrops
     {
         /// <summary>The dead drop's name in the game world.</summary>
         internal abstract string GameName { get; }
+
+        /// <summary>The game's dead drop of the given kind in the loaded world, or null when the world has none.</summary>
+        internal static Il2CppScheduleOne.Economy.DeadDrop Find(System.Type kind)
+        {
+            var name = ((DeadDrop)System.Activator.CreateInstance(kind)).GameName;
+            foreach (var drop in UnityEngine.Object.FindObjectsOfType<Il2CppScheduleOne.Economy.DeadDrop>())
+            {
+                if (drop != null && drop.DeadDropName == name)
+                {
+                    return drop;
+                }
+            }
+
+            return null;
+        }
     }
 }
 

@@ -239,6 +239,12 @@ namespace S1API.Internal
             }
 
             supplier.Shop = shop;
+            supplier.MinOrderLimit = npc.Supplier.Defaults.MinimumOrder;
+            supplier.MaxOrderLimit = npc.Supplier.Defaults.MaximumOrder;
+            if (npc.Supplier.Defaults.StashDeadDrop != null)
+            {
+                supplier.StashDeadDrop = S1API.DeadDrops.DeadDrop.Find(npc.Supplier.Defaults.StashDeadDrop);
+            }
         }
 
         /// <summary>
