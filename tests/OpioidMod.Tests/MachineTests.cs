@@ -6,10 +6,13 @@ using Il2CppScheduleOne.Employees;
 using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.Levelling;
 using Il2CppScheduleOne.Management;
+using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.Persistence;
+using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.Tiles;
 using Il2CppScheduleOne.UI.Shop;
@@ -147,6 +150,35 @@ public sealed class MachineTests
             Assert.IsType<ChemistryStation>(((BuildableItemDefinition)listing.Item).BuiltItem);
         }
         Assert.Contains("Tablet Press is for sale at Oscar's Store ($5000).", mod.StartLog);
+
+        // The player buys a mixer: refused below its rank, then paid for from cash into the hotbar.
+        var mixer = oscar.Listings.Single(l => l.Item.ID == Machines.Machines.PharmaMixer.Id);
+        var money = NetworkSingleton<MoneyManager>.Instance;
+        var levels = NetworkSingleton<LevelManager>.Instance;
+        var slots = PlayerSingleton<PlayerInventory>.Instance.hotbarSlots;
+        var (cash, rank, xp) = (money.cashBalance, levels.GetFullRank(), levels.XP);
+        var held = slots.Select(s => (s, s.ItemInstance, s.Quantity)).ToList();
+        try
+        {
+            money.cashBalance = mixer.Price + 100f;
+            levels.SetRank(new FullRank(ERank.Street_Rat, 1));
+            Assert.False(oscar.Buy(mixer));
+            levels.SetRank(mixer.Item.RequiredRank);
+            Assert.True(oscar.Buy(mixer));
+            Assert.Equal(100f, money.cashBalance);
+            Assert.Contains(slots, s => s.ItemInstance?.Definition is BuildableItemDefinition { BuiltItem: ChemistryStation } d
+                                        && d.ID == Machines.Machines.PharmaMixer.Id);
+        }
+        finally
+        {
+            money.cashBalance = cash;
+            levels.SetRank(rank, xp);
+            foreach (var (slot, item, quantity) in held)
+            {
+                slot.SetStoredItem(item);
+                item?.SetQuantity(quantity);
+            }
+        }
     }
 
     [Fact]

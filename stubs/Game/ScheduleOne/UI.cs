@@ -390,6 +390,39 @@ namespace Il2CppScheduleOne.UI.Shop
             listingUI.Add(ui);
         }
 
+        /// <summary>
+        /// The player buys the listing: refused when the item needs a higher rank than the player's,
+        /// when their cash is short of the price, or when no hotbar slot takes the item; else the
+        /// price comes out of their cash and the item goes into their inventory.
+        /// </summary>
+        public bool Buy(ShopListing listing, int quantity = 1)
+        {
+            var item = listing?.Item;
+            var money = NetworkSingleton<Il2CppScheduleOne.Money.MoneyManager>.Instance;
+            var inventory = PlayerSingleton<Il2CppScheduleOne.PlayerScripts.PlayerInventory>.Instance;
+            if (item == null || !Listings.Contains(listing) || money == null || inventory == null)
+            {
+                return false;
+            }
+
+            var levels = NetworkSingleton<Il2CppScheduleOne.Levelling.LevelManager>.Instance;
+            if (item.RequiresLevelToPurchase && (levels == null || levels.GetFullRank().CompareTo(item.RequiredRank) < 0))
+            {
+                return false;
+            }
+
+            float total = listing.Price * quantity;
+            var bought = item.GetDefaultInstance(quantity);
+            if (money.cashBalance < total || !inventory.hotbarSlots.Any(s => s.ItemInstance == null || s.ItemInstance.CanStackWith(bought)))
+            {
+                return false;
+            }
+
+            money.ChangeCashBalance(-total);
+            inventory.AddItemToInventory(bought);
+            return true;
+        }
+
         /// <summary>Not the game's (its shops come from the scene): builds a shop's window (rows go under its listing container) and lists it among the shops.</summary>
         public static ShopInterface Build(string shopName)
         {
