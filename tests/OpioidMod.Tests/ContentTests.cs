@@ -162,7 +162,7 @@ public sealed class ContentTests
             Assert.NotNull(item.Icon);
             Assert.DoesNotContain(item.Icon, borrowed);
         });
-        // The seed's icon is queued once the save has loaded and made by the timed retries.
+        // The seed's icon is queued once the save has loaded and made by the full pass at load complete.
         Assert.Contains("Opium Poppy Seeds: icon made.", mod.StartLog);
         var blend = Registry.GetItem<StorableItemDefinition>("opioidmod_tabletblend");
         Assert.Contains(blend.StoredItem.GetComponentsInChildren<MeshFilter>(true),
