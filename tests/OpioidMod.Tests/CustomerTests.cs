@@ -265,7 +265,7 @@ public sealed class CustomerTests : IDisposable
     public void WithdrawalStepsUpCostsRelationshipSendsThemLookingAndADoseEndsIt()
     {
         mod.Edit("WithdrawalOnsetDaysDependent", "0.05");
-        mod.Edit("WithdrawalStepDays", "0.05");
+        mod.Edit("WithdrawalStepDays", "0.2");
         mod.Edit("CustomerTextFrequency", "3.0");
         mod.Edit("CustomerTextGapHours", "0.0");
         ListOurProducts();
@@ -274,14 +274,42 @@ public sealed class CustomerTests : IDisposable
         Doses(customer, "opioidmod:heroin", 9);
         float relation = customer.NPC.RelationData.RelationDelta;
 
-        // Steps of 72 s: rough, agitated, then crazy from 216 s until 288 s, when it would end.
-        string log = ModFixture.Capture(() => Loader.RunFrames(236 * 60));
+        // Rough from 72 s, then steps of 288 s: agitated, then crazy from 648 s until 936 s, when it would end.
+        string log = ModFixture.Capture(() => Loader.RunFrames(660 * 60));
         Assert.Contains($"Withdrawal: {name} (Dependent) is rough,", log);
         Assert.Contains($"Withdrawal: {name} (Dependent) is agitated,", log);
         Assert.Matches($@"Withdrawal: {name} came looking for you \(\d+ m away\)\.", log);
         Assert.Contains($"Withdrawal: {name} (Dependent) is crazy,", log);
         Assert.Contains($"Texts: {name} texted you (wd.", log);
         Assert.Equal(3, Withdrawal.StepOf(customer.NPC.ID));
+
+        // You turn down their texted orders, walk off whenever they come asking and stand by them: they swing, and hit you.
+        var player = Player.Local;
+        var home = player.transform.position;
+        try
+        {
+            string swing = ModFixture.Capture(() =>
+            {
+                for (int i = 0; i < 130 && !customer.NPC.Behaviour.CombatBehaviour.Enabled; i++)
+                {
+                    customer.OfferedContractInfo = null;
+                    player.transform.position = customer.NPC.transform.position + new Vector3(8f, 0f, 0f);
+                    Loader.RunFrames(1);
+                    player.transform.position = customer.NPC.transform.position + new Vector3(1f, 0f, 0f);
+                    Loader.RunFrames(120);
+                }
+            });
+            Assert.Contains($"Withdrawal: {name} lost it and took a swing at you.", swing);
+            Assert.True(player.Health.CurrentHealth < 100f);
+        }
+        finally
+        {
+            // You get away, and the fight is over.
+            player.transform.position = home + new Vector3(0f, 0f, -30f);
+            Loader.RunFrames(1);
+            player.transform.position = home;
+            player.Health.Revive();
+        }
 
         string served = ModFixture.Capture(() =>
         {
@@ -343,7 +371,9 @@ public sealed class CustomerTests : IDisposable
     [Fact]
     public void CustomersNearYouWalkInsteadOfTeleportingAndTheWarpHappensOutOfRange()
     {
-        var customer = Fresh(new Vector3(6f, 0f, 0f));
+        // In the alley behind the Laundromat, which the Big Humanoid walking map doesn't reach.
+        var customer = Fresh(new Vector3(20f, 0f, -14f));
+        var agent = customer.NPC.Movement._agent;
         var player = Player.Local;
         var home = player.transform.position;
         var far = new Vector3(90f, 0f, 90f);
@@ -352,10 +382,13 @@ public sealed class CustomerTests : IDisposable
             string log = ModFixture.Capture(() =>
             {
                 customer.NPC.Movement.Warp(far, Quaternion.identity);
+                customer.NPC.Movement.SetAgentType(NPCMovement.EAgentType.Big);
                 Loader.RunFrames(30);
             });
-            Assert.Equal(new Vector3(6f, 0f, 0f), customer.NPC.transform.position);
+            Assert.Equal(new Vector3(20f, 0f, -14f), customer.NPC.transform.position);
             Assert.Contains($"No teleporting away: stopped {customer.NPC.FullName} being teleported", log);
+            Assert.Contains($"No teleporting away: {customer.NPC.FullName} stays on the walking map they're on; the Big map", log);
+            Assert.Equal(NavMeshUtility.GetNavMeshAgentID("Humanoid"), agent.agentTypeID);
 
             var building = new GameObject("Shop").AddComponent<NPCEnterableBuilding>();
             var door = new GameObject("Door").AddComponent<StaticDoor>();
@@ -369,9 +402,12 @@ public sealed class CustomerTests : IDisposable
             Assert.False(customer.NPC.isInBuilding);
 
             player.transform.position = new Vector3(-200f, 0f, -200f);
-            string later = ModFixture.Capture(() => Loader.RunFrames(30));
+            string later = ModFixture.Capture(() => Loader.RunFrames(45));
             Assert.Equal(far, customer.NPC.transform.position);
             Assert.Contains($"No teleporting away: {customer.NPC.FullName} is out of range now", later);
+            // Where the deferred warp put them the Big map reaches, so the kept switch is made.
+            Assert.Contains($"No teleporting away: {customer.NPC.FullName} is back on the Big walking map", later);
+            Assert.Equal(NavMeshUtility.GetNavMeshAgentID("Big Humanoid"), agent.agentTypeID);
         }
         finally
         {

@@ -451,6 +451,7 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
                 if (Npc.DialogueHandler != null)
                 {
                     Npc.DialogueHandler.IsDialogueInProgress = true;
+                    Npc.DialogueHandler.With = TargetPlayer;
                 }
 
                 Npc.Movement?.Stop();
@@ -654,15 +655,47 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
 
 namespace Il2CppScheduleOne.Combat
 {
-    /// <summary>A character fighting a target.</summary>
+    /// <summary>A character fighting a target: it goes up to the target player and hits them once a
+    /// second within reach, and gives up once they're down or have got away.</summary>
     public class CombatBehaviour : Il2CppScheduleOne.NPCs.Behaviour.Behaviour
     {
+        private const float Reach = 1.5f;
+        private const float GiveUpRange = 15f;
+        private const float PunchDamage = 10f;
+        private float nextHit;
+
         public NetworkObject Target { get; private set; }
 
         public void SetTargetAndEnable_Server(NetworkObject target)
         {
             Target = target;
             Enable();
+        }
+
+        private void Update()
+        {
+            var player = Active && Npc != null && Target != null ? Target.GetComponent<Il2CppScheduleOne.PlayerScripts.Player>() : null;
+            if (player == null)
+            {
+                return;
+            }
+
+            float distance = Vector3.Distance(Npc.transform.position, player.transform.position);
+            if (player.Health == null || !player.Health.IsAlive || distance > GiveUpRange)
+            {
+                Npc.Movement?.Stop();
+                Disable();
+            }
+            else if (distance > Reach)
+            {
+                Npc.Movement?.SetDestination(player.transform.position);
+            }
+            else if (Time.time >= nextHit)
+            {
+                Npc.Movement?.Stop();
+                nextHit = Time.time + 1f;
+                player.Health.TakeDamage(PunchDamage);
+            }
         }
     }
 }
@@ -763,9 +796,23 @@ namespace Il2CppScheduleOne.VoiceOver
 
 namespace Il2CppScheduleOne.Dialogue
 {
-    /// <summary>A character's conversations with the player.</summary>
+    /// <summary>A character's conversations with the player; one a player started ends when they walk out of talking range.</summary>
     public class DialogueHandler : MonoBehaviour
     {
+        private const float TalkRange = 5f;
+
         public bool IsDialogueInProgress { get; set; }
+
+        /// <summary>Not the game's: the player the conversation is with, if a player is in it.</summary>
+        internal Il2CppScheduleOne.PlayerScripts.Player With { get; set; }
+
+        private void Update()
+        {
+            if (IsDialogueInProgress && With != null && Vector3.Distance(transform.position, With.transform.position) > TalkRange)
+            {
+                IsDialogueInProgress = false;
+                With = null;
+            }
+        }
     }
 }

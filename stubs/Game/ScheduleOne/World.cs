@@ -356,10 +356,17 @@ namespace Il2CppScheduleOne.Persistence
             if (!navMeshBaked)
             {
                 navMeshBaked = true;
-                for (int agent = 0; agent < 3; agent++)
+                // Humanoid (0) and Ignore Costs (2): the whole town.
+                for (int agent = 0; agent < 3; agent += 2)
                 {
                     NavMesh.AddSurface(agent, 0, new Bounds(Vector3.zero, new Vector3(400f, 0.2f, 400f)));
                 }
+
+                // Big Humanoid: the town but the narrow alley behind the Laundromat (x 18..22, z -20..-10).
+                NavMesh.AddSurface(1, 0, new Bounds(new Vector3(-91f, 0f, 0f), new Vector3(218f, 0.2f, 400f)));
+                NavMesh.AddSurface(1, 0, new Bounds(new Vector3(111f, 0f, 0f), new Vector3(178f, 0.2f, 400f)));
+                NavMesh.AddSurface(1, 0, new Bounds(new Vector3(20f, 0f, -110f), new Vector3(4f, 0.2f, 180f)));
+                NavMesh.AddSurface(1, 0, new Bounds(new Vector3(20f, 0f, 95f), new Vector3(4f, 0.2f, 210f)));
             }
 
             var managers = new GameObject("Managers");
