@@ -52,14 +52,6 @@ namespace UnityEngine
             }
         }
 
-        public void StopAllCoroutines()
-        {
-            foreach (var coroutine in coroutines.Where(c => ReferenceEquals(c.Owner, this)))
-            {
-                coroutine.Done = true;
-            }
-        }
-
         /// <summary>
         /// Not Unity's: the frame loop's call, once a frame after Time.Advance. Gives each live
         /// MonoBehaviour on an active object its Awake and Start once, then Update, then LateUpdate,

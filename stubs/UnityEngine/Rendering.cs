@@ -154,8 +154,6 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => floats[name] = value;
 
-        public float GetFloat(string name) => floats.TryGetValue(name, out var value) ? value : 0f;
-
         public void SetColor(string name, Color value) => colors[name] = value;
 
         public Color GetColor(string name) => colors.TryGetValue(name, out var value) ? value : default;
@@ -166,7 +164,6 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
         public void SetShaderPassEnabled(string passName, bool enabled) => passes[passName] = enabled;
     }

@@ -32,7 +32,6 @@ namespace Il2CppFishNet.Object
     /// <summary>The network identity of a spawned GameObject.</summary>
     public class NetworkObject : UnityEngine.MonoBehaviour
     {
-        public bool IsSpawned { get; set; } = true;
     }
 
     /// <summary>A script on a networked object; it reaches the object's NetworkObject.</summary>
@@ -43,6 +42,5 @@ namespace Il2CppFishNet.Object
         public bool IsServer => InstanceFinder.IsServer;
         public bool IsClient => InstanceFinder.IsClient;
         public bool IsServerInitialized => InstanceFinder.IsServer;
-        public bool IsClientInitialized => InstanceFinder.IsClient;
     }
 }

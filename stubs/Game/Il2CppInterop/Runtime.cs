@@ -131,8 +131,6 @@ namespace Il2CppInterop.Runtime
             return pointer;
         }
 
-        public static string Il2CppStringToManaged(IntPtr il2CppString) => strings.TryGetValue(il2CppString, out var s) ? s : null;
-
         /// <summary>Stores a reference into an object's field: the field at <paramref name="targetAddress"/>
         /// minus the object's pointer gets the string or object that <paramref name="gcObj"/> stands for.</summary>
         public static void il2cpp_gc_wbarrier_set_field(IntPtr obj, IntPtr targetAddress, IntPtr gcObj)

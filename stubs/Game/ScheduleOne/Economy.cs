@@ -73,7 +73,6 @@ namespace Il2CppScheduleOne.Money
     public class MoneyManager : NetworkSingleton<MoneyManager>
     {
         public float cashBalance { get; set; }
-        public float onlineBalance { get; set; }
 
         public void ChangeCashBalance(float change, bool visualizeChange = true, bool playCashSound = false)
             => cashBalance = Mathf.Max(0f, cashBalance + change);
@@ -87,10 +86,6 @@ namespace Il2CppScheduleOne.Quests
     {
         public float Payment { get; set; }
         public ProductList Products { get; set; } = new();
-        public string DeliveryLocationGUID { get; set; } = "";
-        public bool Expires { get; set; } = true;
-        public int ExpiresAfter { get; set; } = 4 * 60;
-        public bool IsCounterOffer { get; set; }
     }
 
     /// <summary>An accepted order the player is to deliver.</summary>
@@ -179,7 +174,6 @@ namespace Il2CppScheduleOne.Economy
         public int MinOrdersPerWeek { get; set; } = 1;
         public int MaxOrdersPerWeek { get; set; } = 3;
         public float BaseAddiction { get; set; }
-        public float DependenceMultiplier { get; set; } = 1f;
 
         /// <summary>
         /// Fills <paramref name="days"/> with the days the customer orders on: the preferred day,

@@ -26,7 +26,6 @@ namespace Il2CppScheduleOne.Growing
     public class PlantHarvestable : MonoBehaviour
     {
         public StorableItemDefinition Product { get; set; }
-        public int ProductQuantity { get; set; } = 1;
     }
 
     /// <summary>A growing plant: it moves through its stages as it grows, and gives its harvest when done.</summary>
@@ -40,8 +39,6 @@ namespace Il2CppScheduleOne.Growing
         /// <summary>From 0 (just sown) to 1 (ready to harvest).</summary>
         public float NormalizedGrowthProgress { get; set; }
         public EQuality QualityLevel { get; set; } = EQuality.Standard;
-
-        public bool IsFullyGrown => NormalizedGrowthProgress >= 1f;
 
         /// <summary>Grows by a number of game minutes, at a rate (the pot's factor); shows the stage reached.</summary>
         public void MinPass(int minutes, float rate = 1f)

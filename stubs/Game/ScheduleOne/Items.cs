@@ -193,7 +193,6 @@ namespace Il2CppScheduleOne.ItemFramework
 
         public Il2CppSystem.Collections.Generic.List<ItemFilter> HardFilters { get; } = new();
         public SlotFilter PlayerFilter { get; set; } = new();
-        public bool IsLocked { get; set; }
 
         /// <summary>Puts the stack in the slot, replacing what was there.</summary>
         public void SetStoredItem(ItemInstance instance, bool _internal = false) => ItemInstance = instance;

@@ -69,12 +69,6 @@ namespace Il2CppScheduleOne.Management
         public int MaxItems { get; set; } = 4;
         public Action<BuildableList> onListChanged;
 
-        public void SetList(BuildableList list, bool network)
-        {
-            SelectedObjects = new BuildableList(list);
-            onListChanged?.Invoke(SelectedObjects);
-        }
-
         public void AddItem(BuildableItem item)
         {
             if (item != null && !SelectedObjects.Contains(item) && SelectedObjects.Count < MaxItems)
@@ -97,9 +91,6 @@ namespace Il2CppScheduleOne.Management
     public class ItemField : ConfigField
     {
         public Il2CppSystem.Collections.Generic.List<ItemDefinition> Options { get; set; } = new();
-        public ItemDefinition SelectedItem { get; private set; }
-
-        public void SetItem(ItemDefinition item, bool network) => SelectedItem = item;
     }
 
     /// <summary>What the clipboard shows for one placed object or employee.</summary>

@@ -390,7 +390,6 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
         }
 
         public void Enable_Networked() => Enable();
-        public void Disable_Networked() => Disable();
 
         internal void SetActive(bool active) => Active = active;
     }

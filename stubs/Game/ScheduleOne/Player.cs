@@ -16,7 +16,6 @@ namespace Il2CppScheduleOne.PlayerScripts
         public static Player Local { get; set; }
         public static Il2CppSystem.Collections.Generic.List<Player> PlayerList { get; } = new();
 
-        public string PlayerName { get; set; } = "Player";
         public bool IsLocalPlayer => ReferenceEquals(this, Local);
         public PlayerHealth Health { get; set; }
         public Il2CppScheduleOne.AvatarFramework.Avatar Avatar { get; set; }

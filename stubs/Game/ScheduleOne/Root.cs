@@ -31,14 +31,6 @@ namespace Il2CppScheduleOne
                 items[item.ID] = item;
             }
         }
-
-        public void RemoveFromRegistry(ItemDefinition item)
-        {
-            if (item != null && items.TryGetValue(item.ID, out var known) && ReferenceEquals(known, item))
-            {
-                items.Remove(item.ID);
-            }
-        }
     }
 
     /// <summary>

@@ -188,7 +188,6 @@ namespace Il2CppScheduleOne.StationFramework
         public string RecipeID { get; set; } = "";
         public string RecipeTitle { get; set; } = "";
         public bool Unlocked { get; set; } = true;
-        public bool IsDiscovered { get; set; } = true;
         public int CookTime_Mins { get; set; } = 60;
         public Color FinalLiquidColor { get; set; } = Color.white;
         private Il2CppSystem.Collections.Generic.List<IngredientQuantity> _ingredients;

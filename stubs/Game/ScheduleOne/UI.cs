@@ -56,7 +56,6 @@ namespace Il2CppScheduleOne.Delivery
     /// <summary>An order from a shop on its way.</summary>
     public class DeliveryInstance : Il2CppSystem.Object
     {
-        public string DeliveryID { get; set; } = Guid.NewGuid().ToString();
         public string StoreName { get; set; } = "";
     }
 
@@ -307,11 +306,9 @@ namespace Il2CppScheduleOne.UI.Shop
         public bool OverridePrice;
         public float OverriddenPrice;
         public bool LimitedStock;
-        public int DefaultStock = 10;
         public float RestockRate = 1f;
         public bool CanBeDelivered = true;
         public bool UseIconTint;
-        public Color IconTint = Color.white;
 
         public ShopInterface Shop { get; private set; }
         public float Price => OverridePrice ? OverriddenPrice : Item?.BasePurchasePrice ?? 0f;
@@ -336,7 +333,6 @@ namespace Il2CppScheduleOne.UI.Shop
         public static Il2CppSystem.Collections.Generic.List<ShopInterface> AllShops { get; } = new();
 
         public string ShopName { get; set; } = "";
-        public string ShopCode { get; set; } = "";
         public TextMeshProUGUI StoreNameLabel { get; set; }
         private Il2CppSystem.Collections.Generic.List<ShopListing> _listings;
         private IntPtr _listingsOwner;
@@ -454,7 +450,6 @@ namespace Il2CppScheduleOne.UI.Handover
     /// <summary>The screen where the player hands items to a customer.</summary>
     public class HandoverScreen : Singleton<HandoverScreen>
     {
-        public Il2CppScheduleOne.Economy.Customer CurrentCustomer { get; set; }
         private Il2CppSystem.Collections.Generic.List<ItemInstance> _customerItems;
         private IntPtr _customerItemsOwner;
 

@@ -77,10 +77,6 @@ namespace S1API.Products
             }
         }
 
-        /// <summary>The loose model made for a product, or null when it has none.</summary>
-        internal static GameObject LooseVisualOf(string productId)
-            => looseVisuals.TryGetValue(productId, out var visual) && visual != null ? visual : null;
-
         /// <summary>The hidden root the library keeps presentation models under.</summary>
         internal static Transform CacheRoot
         {
