@@ -162,13 +162,39 @@ public sealed class ContentTests
             Assert.NotNull(item.Icon);
             Assert.DoesNotContain(item.Icon, borrowed);
         });
-        // The seed's icon is queued once the save has loaded and made by the full pass at load complete.
+        // The seed's icon is queued once the save has loaded; the game draws from the frame after.
         Assert.Contains("Opium Poppy Seeds: icon made.", mod.StartLog);
         var blend = Registry.GetItem<StorableItemDefinition>("opioidmod_tabletblend");
         Assert.Contains(blend.StoredItem.GetComponentsInChildren<MeshFilter>(true),
             f => f.sharedMesh != null && f.sharedMesh.name.Contains("TabletBlend"));
         Assert.EndsWith("_OpioidMod_" + ColorUtility.ToHtmlStringRGB(new Color(0.95f, 0.95f, 0.97f)),
             blend.StationItem.GetComponentInChildren<Renderer>(true).sharedMaterial.name);
+    }
+
+    [Fact]
+    public void IconsTheGameCantDrawAtLoadAreRetriedAndRedrawnInOpenSlotsAndFilters()
+    {
+        // A session of its own: the example host on a save whose hotbar holds Narcan and poppy seeds.
+        string folder = Path.Combine(mod.Folder, "IconRun");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "Game.json"),
+            """{"Hotbar":[{"ID":"opioidmod_narcan","Quantity":2},{"ID":"opioidmod_poppyseed","Quantity":1}]}""");
+        var start = new System.Diagnostics.ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+        {
+            WorkingDirectory = folder,
+            RedirectStandardOutput = true,
+        };
+        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "Host.dll"), "240", folder })
+            start.ArgumentList.Add(arg);
+        using var host = System.Diagnostics.Process.Start(start)!;
+        string log = host.StandardOutput.ReadToEnd();
+        host.WaitForExit();
+
+        Assert.Equal(0, host.ExitCode);
+        int loaded = log.IndexOf("Multiplayer: you're the host", StringComparison.Ordinal);
+        Assert.InRange(log.IndexOf("Narcan: icon made.", StringComparison.Ordinal), loaded + 1, int.MaxValue);
+        Assert.Contains("Icons: redrew 2 item slot(s) that were showing a borrowed icon.", log);
+        Assert.Contains("Icons: redrew 8 slot filter button(s).", log);
     }
 
     [Fact]

@@ -8,7 +8,7 @@ namespace OpioidMod.Tests;
 
 /// <summary>
 /// Starts the mod once per run as the example host does: the loader routine, then a new save in a
-/// folder of the run's own, then a few frames. The settings file lives in that folder too.
+/// folder of the run's own, then a few seconds of frames. The settings file lives in that folder too.
 /// </summary>
 public sealed class ModFixture : IDisposable
 {
@@ -21,7 +21,7 @@ public sealed class ModFixture : IDisposable
         {
             Loader.Load(typeof(Main).Assembly);
             LoadManager.LoadGame(Save);
-            Loader.RunFrames(60);
+            Loader.RunFrames(200);
         });
     }
 

@@ -194,10 +194,17 @@ namespace Il2CppScheduleOne.ItemFramework
         public Il2CppSystem.Collections.Generic.List<ItemFilter> HardFilters { get; } = new();
         public SlotFilter PlayerFilter { get; set; } = new();
 
-        /// <summary>Puts the stack in the slot, replacing what was there.</summary>
-        public void SetStoredItem(ItemInstance instance, bool _internal = false) => ItemInstance = instance;
+        /// <summary>Raised when the slot's stack is put in, changed or taken out.</summary>
+        public Action onItemDataChanged;
 
-        public void ClearStoredInstance(bool _internal = false) => ItemInstance = null;
+        /// <summary>Puts the stack in the slot, replacing what was there.</summary>
+        public void SetStoredItem(ItemInstance instance, bool _internal = false)
+        {
+            ItemInstance = instance;
+            onItemDataChanged?.Invoke();
+        }
+
+        public void ClearStoredInstance(bool _internal = false) => SetStoredItem(null);
 
         /// <summary>Adds or takes items; an emptied slot lets its stack go.</summary>
         public void ChangeQuantity(int change, bool _internal = false)
@@ -212,6 +219,8 @@ namespace Il2CppScheduleOne.ItemFramework
             {
                 ItemInstance = null;
             }
+
+            onItemDataChanged?.Invoke();
         }
 
         /// <summary>Adds the stack here: into an empty slot, or onto a stack of the same item.</summary>

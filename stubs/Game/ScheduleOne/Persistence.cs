@@ -42,6 +42,9 @@ namespace Il2CppScheduleOne.Persistence
         public static bool IsLoading { get; private set; }
         public static bool IsGameLoaded { get; private set; }
 
+        /// <summary>Not the game's: the frame the last save finished loading on; the screen draws again from the next one.</summary>
+        public static int LoadedAtFrame { get; private set; }
+
         /// <summary>The folder of the save open now, or null.</summary>
         public static string LoadedGameFolderPath { get; private set; }
 
@@ -81,6 +84,7 @@ namespace Il2CppScheduleOne.Persistence
             finally
             {
                 IsLoading = false;
+                LoadedAtFrame = UnityEngine.Time.frameCount;
             }
 
             OnLoadComplete?.Invoke();

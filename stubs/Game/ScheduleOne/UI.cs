@@ -145,12 +145,55 @@ namespace Il2CppScheduleOne.UI
         }
     }
 
-    /// <summary>A slot shown on screen.</summary>
+    /// <summary>A slot shown on screen: its stack's icon, made anew for each item that comes in, and its filter button.</summary>
     public class ItemSlotUI : MonoBehaviour
     {
         public ItemSlot assignedSlot { get; private set; }
+        public Items.ItemUI ItemUI { get; private set; }
+        public Items.ItemSlotFilterButton FilterButton { get; private set; }
 
-        public void AssignSlot(ItemSlot s) => assignedSlot = s;
+        public void AssignSlot(ItemSlot s)
+        {
+            if (assignedSlot != null)
+            {
+                assignedSlot.onItemDataChanged -= UpdateUI;
+            }
+
+            assignedSlot = s;
+            if (s != null)
+            {
+                s.onItemDataChanged += UpdateUI;
+            }
+
+            FilterButton ??= new GameObject("FilterButton").AddComponent<Items.ItemSlotFilterButton>();
+            FilterButton.transform.SetParent(transform, false);
+            FilterButton.AssignSlot(s);
+            UpdateUI();
+        }
+
+        private void UpdateUI()
+        {
+            var item = assignedSlot?.ItemInstance;
+            if (ItemUI != null && ItemUI.itemInstance?.ID == item?.ID)
+            {
+                return;
+            }
+
+            ItemUI?.Destroy();
+            ItemUI = null;
+            if (item == null)
+            {
+                return;
+            }
+
+            var ui = new GameObject(item.ID + "_ItemUI");
+            ui.transform.SetParent(transform, false);
+            var icon = new GameObject("Icon");
+            icon.transform.SetParent(ui.transform, false);
+            ItemUI = ui.AddComponent<Items.ItemUI>();
+            ItemUI.IconImg = icon.AddComponent<Image>();
+            ItemUI.Setup(item);
+        }
     }
 }
 
@@ -189,13 +232,21 @@ namespace Il2CppScheduleOne.UI.Items
         public ItemSlot AssignedSlot { get; private set; }
         public bool ShowsFilter { get; private set; }
 
+        /// <summary>The icon of the first item an include list names, or null.</summary>
+        public Sprite Icon { get; private set; }
+
         public void AssignSlot(ItemSlot slot)
         {
             AssignedSlot = slot;
             RefreshAppearance();
         }
 
-        public void RefreshAppearance() => ShowsFilter = AssignedSlot?.PlayerFilter != null && AssignedSlot.PlayerFilter.Type != SlotFilter.EType.None;
+        public void RefreshAppearance()
+        {
+            var filter = AssignedSlot?.PlayerFilter;
+            ShowsFilter = filter != null && filter.Type != SlotFilter.EType.None;
+            Icon = ShowsFilter && filter.Type == SlotFilter.EType.Whitelist && filter.ItemIDs.Count > 0 ? Registry.GetItem(filter.ItemIDs[0])?.Icon : null;
+        }
     }
 
     /// <summary>The screen for editing a slot's filter, with its item search.</summary>

@@ -111,13 +111,11 @@ namespace S1API.Products
 
                 visual.transform.SetParent(CacheRoot, true);
                 looseVisuals[product.ID] = visual;
-                if (entry.Profile.GenerateIcon)
+                if (entry.Profile.GenerateIcon && !DrawIcon(product))
                 {
-                    var icon = IconFactory.GenerateIconSprite(visual.transform, entry.Profile.IconSize, false, entry.Profile.IconTransparent, entry.Profile.IconPadding);
-                    if (icon != null)
-                    {
-                        product.Icon = icon;
-                    }
+                    // drawn on a later frame, once the game can draw
+                    var drawer = CacheRoot.GetComponent<IconDrawer>() ?? CacheRoot.gameObject.AddComponent<IconDrawer>();
+                    drawer.Waiting.Add(product);
                 }
             }
             catch (Exception e)
@@ -125,6 +123,27 @@ namespace S1API.Products
                 MelonLogger.Warning($"[S1API] {entry.Owner}: couldn't build the loose look of {product.ID}: {e.Message}");
             }
         }
+
+        /// <summary>Draws the product's icon from its loose model; false while nothing could be drawn.</summary>
+        internal static bool DrawIcon(GameProduct.ProductDefinition product)
+        {
+            var profile = profiles[product.ID].Profile;
+            var icon = IconFactory.GenerateIconSprite(looseVisuals[product.ID].transform, profile.IconSize, false, profile.IconTransparent, profile.IconPadding);
+            if (icon != null)
+            {
+                product.Icon = icon;
+            }
+
+            return icon != null;
+        }
+    }
+
+    /// <summary>Draws the icon of each product whose loose look came while the game couldn't draw, on the first frame it can.</summary>
+    internal sealed class IconDrawer : MonoBehaviour
+    {
+        internal List<GameProduct.ProductDefinition> Waiting { get; } = new();
+
+        private void Update() => Waiting.RemoveAll(ProductPresentationProfileRegistry.DrawIcon);
     }
 
     /// <summary>Which of the game's filled-packaging models a content profile starts from.</summary>

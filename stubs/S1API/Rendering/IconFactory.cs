@@ -1,4 +1,5 @@
 // Stand-in for S1API.Rendering.IconFactory: item icons made from a model in the world.
+using Il2CppScheduleOne.Persistence;
 using UnityEngine;
 
 namespace S1API.Rendering
@@ -11,11 +12,12 @@ namespace S1API.Rendering
         /// framed so the model fills <paramref name="fill"/> of it; <paramref name="transparent"/> leaves
         /// the background clear. The engine here draws nothing, so the picture is the model's silhouette
         /// in its renderers' colours. Null when the model has no active renderer, as the game's camera
-        /// would show nothing.
+        /// would show nothing, and while the game can't draw: as a save loads and on the frame it
+        /// finishes loading.
         /// </summary>
         public static Sprite GenerateIconSprite(Transform model, int size, bool orthographic, bool transparent, float fill)
         {
-            if (model == null || size <= 0)
+            if (model == null || size <= 0 || LoadManager.IsLoading || Time.frameCount <= LoadManager.LoadedAtFrame)
             {
                 return null;
             }
