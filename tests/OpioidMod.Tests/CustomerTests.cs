@@ -153,8 +153,9 @@ public sealed class CustomerTests : IDisposable
     }
 
     [Fact]
-    public void ToleranceWeakensEnjoymentAndTheOfferChance()
+    public void PreferenceAndToleranceMoveEnjoymentAndTheOfferChance()
     {
+        mod.Edit("PreferenceLikeOxycodone", "100.0");
         var customer = Fresh(new Vector3(32f, 0f, 30f));
         var oxy = Product("opioidmod:oxycodone");
         var offer = new Il2CppSystem.Collections.Generic.List<ItemInstance>();
@@ -165,9 +166,12 @@ public sealed class CustomerTests : IDisposable
 
         Doses(customer, "opioidmod:oxycodone", 6);
 
-        // 1.5 points against strength 2: half weak, so the appeal sits half-way to 0.45.
-        Assert.Equal(byQuality * 0.725f, customer.GetProductEnjoyment(oxy, EQuality.Standard), 3);
-        Assert.Equal(plain * 0.725f, customer.GetProductEnjoyment(oxy), 3);
+        // A liking raises the appeal by up to 35 %; then 1.5 points against strength 2 are half
+        // weak, so the appeal sits half-way to 0.45.
+        Assert.True(Tolerance.TryGet(customer.NPC.ID, out var entry) && entry.OpioidPreference > 0f);
+        float liking = 1f + entry.OpioidPreference / 100f * 0.35f;
+        Assert.Equal(Mathf.Clamp01(byQuality * liking) * 0.725f, customer.GetProductEnjoyment(oxy, EQuality.Standard), 3);
+        Assert.Equal(Mathf.Clamp01(plain * liking) * 0.725f, customer.GetProductEnjoyment(oxy), 3);
         Assert.True(customer.GetOfferSuccessChance(offer, 150f) < chance);
     }
 
@@ -282,6 +286,18 @@ public sealed class CustomerTests : IDisposable
         Assert.Contains($"Withdrawal: {name} (Dependent) is crazy,", log);
         Assert.Contains($"Texts: {name} texted you (wd.", log);
         Assert.Equal(3, Withdrawal.StepOf(customer.NPC.ID));
+
+        // Crazy, they take an opioid offer 45 % more readily than they would without withdrawals
+        // (their surge premium, which also moves the price they feel, set aside).
+        mod.Edit("WithdrawalSurgePremium", "0.0");
+        var offer = new Il2CppSystem.Collections.Generic.List<ItemInstance>();
+        offer.Add(Unit("opioidmod:heroin"));
+        float withdrawing = customer.GetOfferSuccessChance(offer, 400f);
+        mod.Edit("CustomerWithdrawals", "false");
+        float without = customer.GetOfferSuccessChance(offer, 400f);
+        mod.Edit("CustomerWithdrawals", "true");
+        mod.Edit("WithdrawalSurgePremium", "25.0");
+        Assert.Equal(Math.Min(1f, without * 1.45f), withdrawing, 3);
 
         // You turn down their texted orders, walk off whenever they come asking and stand by them: they swing, and hit you.
         var player = Player.Local;
