@@ -104,13 +104,13 @@ namespace Il2CppScheduleOne.PlayerScripts
         internal void Build()
         {
             // each slot is shown on the HUD
-            var hud = Singleton<Il2CppScheduleOne.UI.HUD>.Instance;
+            var hud = Singleton<Il2CppScheduleOne.UI.HUD>.Instance.transform;
             for (int i = 0; i < INVENTORY_SLOT_COUNT; i++)
             {
                 var slot = new HotbarSlot { SlotOwner = this };
                 hotbarSlots.Add(slot);
                 var ui = new GameObject("HotbarSlot" + i).AddComponent<Il2CppScheduleOne.UI.ItemSlotUI>();
-                ui.transform.SetParent(hud != null ? hud.transform : null, false);
+                ui.transform.SetParent(hud, false);
                 ui.AssignSlot(slot);
             }
         }

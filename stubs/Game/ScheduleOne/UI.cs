@@ -148,9 +148,10 @@ namespace Il2CppScheduleOne.UI
     /// <summary>A slot shown on screen: its stack's icon, made anew for each item that comes in, and its filter button.</summary>
     public class ItemSlotUI : MonoBehaviour
     {
+        private Items.ItemUI itemUI;
+        private Items.ItemSlotFilterButton filterButton;
+
         public ItemSlot assignedSlot { get; private set; }
-        public Items.ItemUI ItemUI { get; private set; }
-        public Items.ItemSlotFilterButton FilterButton { get; private set; }
 
         public void AssignSlot(ItemSlot s)
         {
@@ -165,22 +166,22 @@ namespace Il2CppScheduleOne.UI
                 s.onItemDataChanged += UpdateUI;
             }
 
-            FilterButton ??= new GameObject("FilterButton").AddComponent<Items.ItemSlotFilterButton>();
-            FilterButton.transform.SetParent(transform, false);
-            FilterButton.AssignSlot(s);
+            filterButton ??= new GameObject("FilterButton").AddComponent<Items.ItemSlotFilterButton>();
+            filterButton.transform.SetParent(transform, false);
+            filterButton.AssignSlot(s);
             UpdateUI();
         }
 
         private void UpdateUI()
         {
             var item = assignedSlot?.ItemInstance;
-            if (ItemUI != null && ItemUI.itemInstance?.ID == item?.ID)
+            if (itemUI != null && itemUI.itemInstance?.ID == item?.ID)
             {
                 return;
             }
 
-            ItemUI?.Destroy();
-            ItemUI = null;
+            itemUI?.Destroy();
+            itemUI = null;
             if (item == null)
             {
                 return;
@@ -190,9 +191,9 @@ namespace Il2CppScheduleOne.UI
             ui.transform.SetParent(transform, false);
             var icon = new GameObject("Icon");
             icon.transform.SetParent(ui.transform, false);
-            ItemUI = ui.AddComponent<Items.ItemUI>();
-            ItemUI.IconImg = icon.AddComponent<Image>();
-            ItemUI.Setup(item);
+            itemUI = ui.AddComponent<Items.ItemUI>();
+            itemUI.IconImg = icon.AddComponent<Image>();
+            itemUI.Setup(item);
         }
     }
 }
@@ -232,21 +233,13 @@ namespace Il2CppScheduleOne.UI.Items
         public ItemSlot AssignedSlot { get; private set; }
         public bool ShowsFilter { get; private set; }
 
-        /// <summary>The icon of the first item an include list names, or null.</summary>
-        public Sprite Icon { get; private set; }
-
         public void AssignSlot(ItemSlot slot)
         {
             AssignedSlot = slot;
             RefreshAppearance();
         }
 
-        public void RefreshAppearance()
-        {
-            var filter = AssignedSlot?.PlayerFilter;
-            ShowsFilter = filter != null && filter.Type != SlotFilter.EType.None;
-            Icon = ShowsFilter && filter.Type == SlotFilter.EType.Whitelist && filter.ItemIDs.Count > 0 ? Registry.GetItem(filter.ItemIDs[0])?.Icon : null;
-        }
+        public void RefreshAppearance() => ShowsFilter = AssignedSlot?.PlayerFilter != null && AssignedSlot.PlayerFilter.Type != SlotFilter.EType.None;
     }
 
     /// <summary>The screen for editing a slot's filter, with its item search.</summary>
