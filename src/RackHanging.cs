@@ -14,9 +14,6 @@ namespace OpioidMod
     /// </summary>
     internal static class RackHanging
     {
-        // The item IDs the rack takes.
-        private static readonly HashSet<string> ids = new(StringComparer.Ordinal);
-
         // The hanging pose per model name, worked out from the shelf model, with the item's name
         // for the log.
         private static readonly Dictionary<string, (string Name, Vector3 Position, Quaternion Rotation)> poses =
@@ -26,15 +23,12 @@ namespace OpioidMod
         private static bool warned;
 
         /// <summary>
-        /// Lets the drying rack take the item and records how its model hangs. Runs after the item's
-        /// look has been applied, so its shelf model already holds the model named
-        /// <paramref name="modelName"/>. Without that model the rack still takes the item; it then
-        /// hangs as it sits on a shelf.
+        /// Records how the item's model hangs on the drying rack. Runs after the item's look has
+        /// been applied, so its shelf model already holds the model named
+        /// <paramref name="modelName"/>. Without that model the item hangs as it sits on a shelf.
         /// </summary>
         public static void Setup(string id, string name, string modelName)
         {
-            ids.Add(id);
-
             var def = Il2CppScheduleOne.Registry.GetItem(id)?.TryCast<StorableItemDefinition>();
             var shelf = def?.StoredItem;
             var model = shelf != null ? shelf.transform.Find(modelName) : null;
@@ -50,9 +44,6 @@ namespace OpioidMod
             poses[modelName] = (name, flip * model.localPosition, flip * model.localRotation);
             Log.Msg($"{name}: goes on the drying rack, hanging by its stalks.");
         }
-
-        /// <summary>True for an item the rack takes.</summary>
-        public static bool Takes(string id) => id != null && ids.Contains(id);
 
         /// <summary>
         /// After the rack has redrawn what hangs on it: every copy of a hanging model on the rack is
@@ -90,18 +81,6 @@ namespace OpioidMod
             if (warned) return;
             warned = true;
             Log.Warning("Drying rack: couldn't hang the items by their stalks, so they hang as they sit on a shelf: " + e.Message);
-        }
-    }
-
-    /// <summary>
-    /// The drying rack takes what the game counts as dryable, and the hanging items too.
-    /// </summary>
-    [HarmonyPatch(typeof(ItemFilter_Dryable), "IsItemDryable")]
-    internal static class Patch_RackTakesHanging
-    {
-        private static void Postfix(ItemInstance instance, ref bool __result)
-        {
-            if (!__result && instance != null && RackHanging.Takes(instance.ID)) __result = true;
         }
     }
 

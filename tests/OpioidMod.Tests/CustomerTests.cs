@@ -160,11 +160,15 @@ public sealed class CustomerTests : IDisposable
         var oxy = Product("opioidmod:oxycodone");
         var offer = new Il2CppSystem.Collections.Generic.List<ItemInstance>();
         offer.Add(Unit("opioidmod:oxycodone"));
-        float byQuality = customer.GetProductEnjoyment(oxy, EQuality.Standard);
-        float plain = customer.GetProductEnjoyment(oxy);
         float chance = customer.GetOfferSuccessChance(offer, 150f);
 
         Doses(customer, "opioidmod:oxycodone", 6);
+
+        // The game's own enjoyment, which the liking also raises through the affinity.
+        OfferLog.Bypass = true;
+        float byQuality = customer.GetProductEnjoyment(oxy, EQuality.Standard);
+        float plain = customer.GetProductEnjoyment(oxy);
+        OfferLog.Bypass = false;
 
         // A liking raises the appeal by up to 35 %; then 1.5 points against strength 2 are half
         // weak, so the appeal sits half-way to 0.45.
@@ -370,7 +374,13 @@ public sealed class CustomerTests : IDisposable
         var sam = Customer.UnlockedCustomers.First(c => c.NPC.ID == "sam_carter");
         var pat = Customer.LockedCustomers.First(c => c.NPC.ID == "pat_quinn");
         Assert.Contains(pat.currentAffinityData.ProductAffinities, a => a.DrugType == CustomerAffinity.OurType);
-        sam.currentAffinityData.ProductAffinities.First(a => a.DrugType == CustomerAffinity.OurType).Affinity = 0.7f;
+        // A dose he likes gives him an opioid preference, which becomes his affinity for our drug.
+        mod.Edit("PreferenceLikeHeroin", "100.0");
+        ids.Add(sam.NPC.ID);
+        Doses(sam, "opioidmod:heroin", 1);
+        Assert.True(Tolerance.TryGet(sam.NPC.ID, out var entry) && entry.OpioidPreference > 0f);
+        float liking = entry.OpioidPreference / 100f;
+        Assert.Equal(liking, sam.currentAffinityData.GetAffinity(CustomerAffinity.OurType), 3);
 
         string log = ModFixture.Capture(() =>
         {
@@ -380,7 +390,7 @@ public sealed class CustomerTests : IDisposable
         });
 
         sam = Customer.UnlockedCustomers.First(c => c.NPC.ID == "sam_carter");
-        Assert.Equal(0.7f, sam.currentAffinityData.GetAffinity(CustomerAffinity.OurType), 3);
+        Assert.Equal(liking, sam.currentAffinityData.GetAffinity(CustomerAffinity.OurType), 3);
         Assert.Matches(@"Customers: restored 4 of 4 saved opioid preferences \([1-4] like", log);
     }
 
@@ -552,6 +562,9 @@ public sealed class CustomerTests : IDisposable
         Assert.True(ItemFilter_Dryable.IsItemDryable(poppy));
         var rack = new GameObject("Rack").AddComponent<DryingRack>();
         Assert.True(rack.InputSlot.DoesItemMatchHardFilters(poppy));
+        // The top grade is left to the game, which dries nothing that is already Heavenly.
+        poppy.Quality = EQuality.Heavenly;
+        Assert.False(ItemFilter_Dryable.IsItemDryable(poppy) || rack.InputSlot.DoesItemMatchHardFilters(poppy));
     }
 
     // ---- rules the jobs rest on ----

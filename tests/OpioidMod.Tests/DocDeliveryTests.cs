@@ -33,7 +33,7 @@ public sealed class DocDeliveryTests
     }
 
     [Fact]
-    public void DocSellsOnCreditWithinHisLimitsAndDeliversToHisStash()
+    public void DocSellsOnCreditWithinHisLimitsAndDeliversToHisStashUnderHisName()
     {
         try
         {
@@ -60,6 +60,8 @@ public sealed class DocDeliveryTests
             Assert.InRange(total, 200f, 6000f);
             Assert.True(shop.OrderPressed());
             Assert.Equal((total, cash), (doc.Debt, NetworkSingleton<MoneyManager>.Instance.cashBalance));
+            // The order's card and, once it arrives, its receipt carry Doc's name instead of his store's.
+            Assert.Equal("Doc Halloway", app.GetComponentsInChildren<DeliveryStatusDisplay>().Single().ShopLabel.text);
 
             var stash = doc.StashDeadDrop;
             Assert.Equal("Behind Medical Practice", stash.DeadDropName);
@@ -68,6 +70,7 @@ public sealed class DocDeliveryTests
             Play(10);
             int InStash(string id) => stash.ItemSlots.Where(s => s.ItemInstance?.ID == id).Sum(s => s.Quantity);
             Assert.Equal((4, 12), (InStash("opioidmod_narcan"), InStash("opioidmod_poppyseed")));
+            Assert.Equal("Doc Halloway", app.PastDeliveryDisplays.Single()._shopLabel.text);
             Assert.Equal(Mathf.RoundToInt(total * 100f) + 1, OverdoseNet.Read("opioidmod_doc_debt"));
         }
         finally

@@ -3,7 +3,6 @@ using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.Packaging;
 using Il2CppScheduleOne.PlayerScripts;
-using Il2CppScheduleOne.Delivery;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Items;
@@ -225,10 +224,18 @@ public sealed class DoctorTests
         {
             string added = ModFixture.Capture(() => NetworkSingleton<ProductManager>.Instance.DiscoverProduct("opioidmod:morphine"));
             Assert.Contains("Added an Opioids section to the phone's Product Manager.", added);
-            var section = PlayerSingleton<ProductManagerApp>.Instance.ProductTypeContainers.Single(c => c.name == "OpioidMod_ProductTypeContainer");
-            Assert.Equal("Opioids", section.GetComponentsInChildren<Il2CppTMPro.TextMeshProUGUI>(true).Single().text);
-            Assert.Equal(["None", "Morphine"], Enumerable.Range(0, section.Enteries.childCount).Select(i => section.Enteries.GetChild(i).name));
-            Assert.False(section._noneDisplay.gameObject.activeSelf);
+            void Shown()
+            {
+                var section = PlayerSingleton<ProductManagerApp>.Instance.ProductTypeContainers.Single(c => c.name == "OpioidMod_ProductTypeContainer");
+                Assert.Equal("Opioids", section.GetComponentsInChildren<Il2CppTMPro.TextMeshProUGUI>(true).Single().text);
+                Assert.Equal(["None", "Morphine"], Enumerable.Range(0, section.Enteries.childCount).Select(i => section.Enteries.GetChild(i).name));
+                Assert.False(section._noneDisplay.gameObject.activeSelf);
+            }
+
+            Shown();
+            // Again after a reload, where the app lists the save's discovered products.
+            SaveAndLoad();
+            Shown();
         });
 
         var doc = Npc("opioidmod_doc");
@@ -249,7 +256,7 @@ public sealed class DoctorTests
     }
 
     [Fact]
-    public void DocsStoreIsWiredDressedAndNamedOnCardsAndItsOrderListScrolls()
+    public void DocsStoreIsWiredDressedAndItsOrderListScrolls()
     {
         const string store = "s1api_supplier_opioidmod_doc_shop";
         InNewSave(() =>
@@ -264,13 +271,6 @@ public sealed class DoctorTests
             Loader.RunFrames(61);
             Assert.Equal(new Color(0.118f, 0.482f, 0.455f, 1f), element.Button.GetComponent<Image>().color);
             Assert.Equal("Pharmaceutical supplies", element.Button.transform.Find("Description").GetComponent<Text>().text);
-
-            var card = new GameObject("Card").AddComponent<DeliveryStatusDisplay>();
-            card.ShopLabel = card.gameObject.AddComponent<Text>();
-            card.AssignDelivery(new DeliveryInstance { StoreName = store });
-            app.PastDeliveries.Add(new DeliveryReceipt { StoreName = store });
-            app.UpdatePastDeliveries();
-            Assert.Equal(("Doc Halloway", "Doc Halloway"), (card.ShopLabel.text, app.PastDeliveryDisplays.Single()._shopLabel.text));
 
             var phone = Resources.FindObjectsOfTypeAll<PhoneShopInterface>().Single();
             var layout = phone.ItemContainer.GetComponent<VerticalLayoutGroup>();

@@ -280,6 +280,8 @@ public sealed class MachineTests
         Assert.Contains("Gave a Fentanyl Program cycle its recipe (opioidmod:fentanyl-lab)", log);
         var back = Object.FindObjectsOfType<ChemistryStation>().Single(s => s.GUID == guid);
         Assert.Equal("Fentanyl Program", back.CurrentCookOperation.recipe.RecipeTitle);
+        RunClock(100f, 240);
+        Assert.Equal("opioidmod:fentanyl", back.OutputSlot.ItemInstance?.ID);
     }
 
     [Fact]

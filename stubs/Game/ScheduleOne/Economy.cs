@@ -1,4 +1,5 @@
 // Stand-in for the game's trade (Il2CppScheduleOne.Economy, .Quests, .GameTime, .Money, and the product list): customers' tastes, orders, offers and counteroffers, suppliers, contracts, the clock and the player's cash.
+using Il2CppScheduleOne.Delivery;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.Effects;
@@ -8,6 +9,7 @@ using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.Quests;
+using Il2CppScheduleOne.UI.Phone.Delivery;
 using Il2CppScheduleOne.UI.Shop;
 using UnityEngine;
 using EDayList = Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.GameTime.EDay>;
@@ -508,7 +510,7 @@ namespace Il2CppScheduleOne.Economy
         /// <summary>The dead drop the supplier leaves orders in.</summary>
         public DeadDrop StashDeadDrop { get; set; }
 
-        private readonly List<(List<ItemInstance> Items, int Due)> orders = new();
+        private readonly List<(List<ItemInstance> Items, int Due, DeliveryInstance Delivery)> orders = new();
 
         private static int Now()
         {
@@ -516,11 +518,14 @@ namespace Il2CppScheduleOne.Economy
             return time.ElapsedDays * 24 * 60 + time.MinutesOfDay;
         }
 
-        /// <summary>Takes an order on credit: the total is added to the debt, and the items go to the stash once the delivery time has passed.</summary>
+        /// <summary>Takes an order on credit: the total is added to the debt, the Deliveries app shows
+        /// its card, and the items go to the stash once the delivery time has passed.</summary>
         public void PlaceOrder(List<ItemInstance> items, float total)
         {
             ChangeDebt(total);
-            orders.Add((items, Now() + DeliveryMinutes));
+            var delivery = new DeliveryInstance { StoreName = Shop?.ShopName ?? "" };
+            orders.Add((items, Now() + DeliveryMinutes, delivery));
+            PlayerSingleton<DeliveryApp>.Instance?.ShowDelivery(delivery);
         }
 
         private void Update()
@@ -535,6 +540,7 @@ namespace Il2CppScheduleOne.Economy
             {
                 orders.Remove(order);
                 order.Items.ForEach(StashDeadDrop.InsertItem);
+                PlayerSingleton<DeliveryApp>.Instance?.DeliveryArrived(order.Delivery);
             }
         }
     }

@@ -297,6 +297,7 @@ namespace Il2CppScheduleOne.Persistence
                 if (Registry.GetItem(id) is ProductDefinition product && !ProductManager.DiscoveredProducts.Contains(product))
                 {
                     ProductManager.DiscoveredProducts.Add(product);
+                    PlayerSingleton<Il2CppScheduleOne.UI.Phone.ProductManagerApp.ProductManagerApp>.Instance?.CreateEntry(product);
                 }
             }
 

@@ -44,7 +44,7 @@ namespace Il2CppScheduleOne.Product
         MDMA = 3,
         Shrooms = 4,
         Heroin = 5,
-        Opioid = 6,
+        Opioid = 5,
     }
 
     public class DrugTypeContainer : Il2CppSystem.Object

@@ -291,21 +291,9 @@ namespace Il2CppScheduleOne.ObjectScripts
         public float LiquidLevel { get; set; }
         public int CurrentTime { get; set; }
 
-        /// <summary>The recipe, looked up by ID among the station screens' recipes when the operation lost it.</summary>
-        public StationRecipe Recipe
-        {
-            get
-            {
-                if (recipe == null && !string.IsNullOrEmpty(RecipeID))
-                {
-                    recipe = Resources.FindObjectsOfTypeAll<ChemistryStationInterface>()
-                        .SelectMany(ui => ui.Recipes)
-                        .FirstOrDefault(r => r != null && r.RecipeID == RecipeID);
-                }
-
-                return recipe;
-            }
-        }
+        /// <summary>The recipe. An operation known only by its ID has none: the game looks an ID up
+        /// among its own recipes only, and this world cooks none of its own.</summary>
+        public StationRecipe Recipe => recipe;
 
         public void Progress(int mins) => CurrentTime += mins;
 

@@ -278,7 +278,11 @@ namespace Il2CppScheduleOne.UI.Items
 
         public void RefreshDisplay() => UpdateSearch(string.Empty);
 
-        /// <summary>Lists the registered items whose names hold the text, each with its icon.</summary>
+        /// <summary>The sprite of the entry template that each search entry is drawn from.</summary>
+        private Sprite templateIcon;
+
+        /// <summary>Lists the registered items whose names hold the text, each drawn with the entry
+        /// template's sprite rather than its item's icon.</summary>
         public void UpdateSearch(string search)
         {
             foreach (var category in searchCategories)
@@ -304,7 +308,7 @@ namespace Il2CppScheduleOne.UI.Items
                 row.transform.SetParent(transform, false);
                 var icon = new GameObject("Icon");
                 icon.transform.SetParent(row.transform, false);
-                icon.AddComponent<Image>().sprite = item.Icon;
+                icon.AddComponent<Image>().sprite = templateIcon ??= Sprite.Create(new Texture2D(32, 32, TextureFormat.RGBA32, false), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f), 100f);
                 all.Items.Add(new SearchEntry { ItemDefinition = item, Entry = rect });
             }
 
@@ -789,15 +793,43 @@ namespace Il2CppScheduleOne.UI.Phone.Delivery
             PastDeliveryDisplays.Clear();
             foreach (var receipt in PastDeliveries)
             {
-                var card = new GameObject("Receipt");
-                card.transform.SetParent(transform, false);
+                var (card, label) = Card("Receipt");
                 var display = card.AddComponent<DeliveryReceiptDisplay>();
-                var label = new GameObject("Shop");
-                label.transform.SetParent(card.transform, false);
-                display._shopLabel = label.AddComponent<Text>();
+                display._shopLabel = label;
                 display.Set(receipt);
                 PastDeliveryDisplays.Add(display);
             }
+        }
+
+        /// <summary>Shows the status card of an order on its way.</summary>
+        public void ShowDelivery(DeliveryInstance delivery)
+        {
+            var (card, label) = Card("Delivery");
+            var display = card.AddComponent<DeliveryStatusDisplay>();
+            display.ShopLabel = label;
+            display.AssignDelivery(delivery);
+        }
+
+        /// <summary>An order has arrived: its status card goes and its receipt joins the past deliveries.</summary>
+        public void DeliveryArrived(DeliveryInstance delivery)
+        {
+            foreach (var display in GetComponentsInChildren<DeliveryStatusDisplay>(true).Where(d => d.DeliveryInstance == delivery))
+            {
+                Object.Destroy(display.gameObject);
+            }
+
+            PastDeliveries.Add(new DeliveryReceipt { StoreName = delivery.StoreName });
+            UpdatePastDeliveries();
+        }
+
+        /// <summary>A card in the app with its shop label.</summary>
+        private (GameObject Card, Text Label) Card(string name)
+        {
+            var card = new GameObject(name);
+            card.transform.SetParent(transform, false);
+            var label = new GameObject("Shop");
+            label.transform.SetParent(card.transform, false);
+            return (card, label.AddComponent<Text>());
         }
     }
 }
