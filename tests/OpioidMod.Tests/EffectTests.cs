@@ -266,7 +266,8 @@ public sealed class EffectTests : IDisposable
             for (int i = 0; i < 50; i++)
             {
                 Loader.RunFrames(30);
-                ragdolled |= npc.Avatar.Ragdolled;
+                // A fall while still conscious is the blackout's, not the knockout's.
+                ragdolled |= npc.Avatar.Ragdolled && npc.IsConscious;
                 knockedOut |= npc.Health.IsKnockedOut;
                 dots |= npc.WorldSpaceDialogue == "...";
                 blue |= skin.CurrentValue != skin.DefaultValue;
@@ -291,6 +292,7 @@ public sealed class EffectTests : IDisposable
         Assert.True(ragdolled && knockedOut && dots);
         Loader.RunFrames(600);
         Assert.True(host.IsConscious);
+        Assert.False(host.Avatar.Ragdolled);
     }
 
     [Fact]

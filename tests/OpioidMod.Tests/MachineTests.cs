@@ -305,7 +305,13 @@ public sealed class MachineTests
             Loader.RunFrames(3);
             Assert.Equal("I don't have a supplies stash.", botanist.NoWorkReason);
 
+            // A stash up on a roof is off the walkable ground.
+            stash.transform.position = new Vector3(0f, 6f, 0f);
             botanist.configuration.Supplies = stash;
+            Loader.RunFrames(3);
+            Assert.Equal("I can't get to my supplies stash.", botanist.NoWorkReason);
+
+            stash.transform.position = Vector3.zero;
             log = ModFixture.Capture(() => Loader.RunFrames(15 * 60));
             Assert.Contains("Botanist: Bea Green brings 1 Botanical Processing Agent from their supplies to the Botanical Processor.", log);
             Assert.Contains("Botanical Processor started Botanical Extraction (Standard quality, 120 min) by botanist Bea Green.", log);

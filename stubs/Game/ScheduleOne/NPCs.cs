@@ -151,7 +151,12 @@ namespace Il2CppScheduleOne.NPCs
             }
         }
 
-        public void KnockOut() => IsKnockedOut = !IsDead;
+        /// <summary>Puts the character down, ragdolled, until revived.</summary>
+        public void KnockOut()
+        {
+            IsKnockedOut = !IsDead;
+            GetComponent<NPCMovement>()?.ActivateRagdoll_Server(transform.position, Vector3.down, 0f);
+        }
 
         /// <summary>Back on their feet, at full health.</summary>
         public void Revive()
@@ -159,6 +164,7 @@ namespace Il2CppScheduleOne.NPCs
             IsDead = false;
             IsKnockedOut = false;
             Health = MAX_HEALTH;
+            GetComponent<NPCMovement>()?.DeactivateRagdoll();
         }
 
         public void Die()
@@ -244,10 +250,12 @@ namespace Il2CppScheduleOne.NPCs
 
         public void Stop() => Destination = null;
 
-        /// <summary>Whether the character can walk to the entity (always, on the stand-in's open ground).</summary>
-        public bool CanGetTo(ITransitEntity entity, float proximityReq = 1f) => entity != null;
+        /// <summary>Whether the character can walk to within reach of the entity.</summary>
+        public bool CanGetTo(ITransitEntity entity, float proximityReq = 1f) => entity != null && CanGetTo(entity.transform.position, proximityReq);
 
-        public bool CanGetTo(Vector3 position, float proximityReq = 1f) => true;
+        /// <summary>Whether the walkable area of the character's agent type comes within reach of the position.</summary>
+        public bool CanGetTo(Vector3 position, float proximityReq = 1f)
+            => NavMesh.SamplePosition(position, out _, proximityReq, new NavMeshQueryFilter { agentTypeID = _agent != null ? _agent.agentTypeID : 0, areaMask = NavMesh.AllAreas });
 
         public void FacePoint(Vector3 point, float lerpTime = 0.5f)
         {
