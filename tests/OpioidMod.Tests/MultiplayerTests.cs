@@ -128,9 +128,14 @@ public sealed class MultiplayerTests : IDisposable
             Assert.Equal(hash.ToString(), Value("opioidmod_narcan"));
             Assert.Equal(2, Narcan());
 
-            Assert.Contains("Dana Price was revived with another player's Narcan.", Host(20));
+            // The guest's write reaches the host with the guest's connection; the mod relays it as the host's own.
+            string host = Host(20);
+            Assert.Contains("Multiplayer: another player used Narcan on Dana Price.", host);
+            Assert.Contains("Dana Price was revived with another player's Narcan.", host);
             Assert.False(dana.NPC.Health.IsKnockedOut);
-            Assert.Contains("Dana Price was revived with your Narcan (the host confirmed it).", Guest(30));
+            string guest = Guest(30);
+            Assert.Contains("Multiplayer: the host's game got your Narcan.", guest);
+            Assert.Contains("Dana Price was revived with your Narcan (the host confirmed it).", guest);
             Assert.Equal(1, Narcan());
         }
         finally
@@ -144,24 +149,26 @@ public sealed class MultiplayerTests : IDisposable
     {
         try
         {
-            // On the host: a value from a joining player's connection is taken as the host's own;
-            // with nobody overdosing the host answers 0.
+            // The host lists Lee, who is not overdosing there; a guest sprays him.
             int hash = OverdoseNet.Hash("lee_moss");
-            string relayed = Host(20, () => Db.ReceiveValue(new NetworkConnection(-1), "opioidmod_narcan", hash.ToString()));
-            Assert.Contains("Multiplayer: another player used Narcan on Lee Moss.", relayed);
-            Assert.Contains("another player used Narcan, but nobody there was overdosing any more.", relayed);
-            Assert.Equal("0", Value("opioidmod_narcan"));
             Assert.DoesNotContain("another player used Narcan on", Host(1, () => Db.ReceiveValue(new NetworkConnection(3), "opioidmod_narcan", "0")));
-
-            // On a guest: the host lists Lee; the guest's spray is passed back (the echo), but no
-            // revive comes, so after 5 s it failed and the Narcan is kept.
             var lee = CustomerOf("lee_moss").NPC;
             Db.SetVariableValue("opioidmod_od5", hash.ToString());
             Assert.Contains("The host reports an overdose: Lee Moss.", Guest(30));
             Guest(2, () => Spray(lee));
-            Assert.Contains("Multiplayer: the host's game got your Narcan.",
-                Guest(1, () => Db.RpcLogic___ReceiveValue_3895153758(null, "opioidmod_narcan", hash.ToString())));
-            Assert.Contains("Narcan on Lee Moss: the host's game says nobody there needed it any more.", Guest(330));
+
+            // On the host: the value from the guest's connection is taken as the host's own; with
+            // nobody overdosing the host answers 0.
+            string relayed = Host(20);
+            Assert.Contains("Multiplayer: another player used Narcan on Lee Moss.", relayed);
+            Assert.Contains("another player used Narcan, but nobody there was overdosing any more.", relayed);
+            Assert.Equal("0", Value("opioidmod_narcan"));
+
+            // On the guest: its request is passed back (the echo), then the host's 0, so it failed
+            // and the Narcan is kept.
+            string answered = Guest(40);
+            Assert.Contains("Multiplayer: the host's game got your Narcan.", answered);
+            Assert.Contains("Narcan on Lee Moss: the host's game says nobody there needed it any more.", answered);
             Assert.Equal(2, Narcan());
 
             // Without the echo, the host never got it.

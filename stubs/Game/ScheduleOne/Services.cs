@@ -1,4 +1,5 @@
 // Stand-in for the game's services (Il2CppScheduleOne.Audio, .Core.Audio, .FX, .Interaction, .Map, .Doors, .Levelling, .Leveling, .Variables): audio levels, post-processing, interaction, map regions, ranks and the networked variables.
+using Il2CppFishNet;
 using Il2CppFishNet.Connection;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Doors;
@@ -232,7 +233,8 @@ namespace Il2CppScheduleOne.Variables
 {
     /// <summary>
     /// The game's named variables, shared over the network. A value set here goes to the server
-    /// (ReceiveValue), which stores it and passes it to every client (the generated RpcLogic body).
+    /// (ReceiveValue), which stores it (the generated RpcLogic body); the server's own change (no
+    /// connection) is passed to every guest too, a guest's is not.
     /// </summary>
     public class VariableDatabase : NetworkSingleton<VariableDatabase>
     {
@@ -268,24 +270,56 @@ namespace Il2CppScheduleOne.Variables
             return variable;
         }
 
+        /// <summary>The guest's connection as the host sees it: a joining player's, with a negative ClientId.</summary>
+        private static readonly NetworkConnection Guest = new(-1);
+
+        /// <summary>Values on their way: a guest's writes to the host, the host's changes to the guests.</summary>
+        private readonly Queue<(string Name, string Value)> toHost = new(), toGuests = new();
+
         public BaseVariable GetVariable(string variableName) => VariableDict.TryGetValue(variableName, out var v) ? v : null;
 
-        /// <summary>Sets the variable, through the server when networked.</summary>
+        /// <summary>Sets the variable, through the server when networked: a guest's write is also sent to the host.</summary>
         public void SetVariableValue(string variableName, string value, bool network = true)
         {
-            if (network)
+            if (network && InstanceFinder.IsServer)
             {
                 ReceiveValue(null, variableName, value);
+                return;
             }
-            else
+
+            GetVariable(variableName)?.SetValue(value);
+            if (network)
             {
-                GetVariable(variableName)?.SetValue(value);
+                toHost.Enqueue((variableName, value));
             }
         }
 
         /// <summary>The server's entry for a value sent by a connection (null for the host's own).</summary>
         public void ReceiveValue(NetworkConnection conn, string variableName, string value)
-            => RpcLogic___ReceiveValue_3895153758(conn, variableName, value);
+        {
+            RpcLogic___ReceiveValue_3895153758(conn, variableName, value);
+            if (conn == null)
+            {
+                toGuests.Enqueue((variableName, value));
+            }
+        }
+
+        /// <summary>Each frame this side takes what was sent to it: the host with the guest's connection.</summary>
+        private void Update()
+        {
+            bool host = InstanceFinder.IsServer;
+            while ((host ? toHost : toGuests).TryDequeue(out var sent))
+            {
+                if (host)
+                {
+                    ReceiveValue(Guest, sent.Name, sent.Value);
+                }
+                else
+                {
+                    RpcLogic___ReceiveValue_3895153758(null, sent.Name, sent.Value);
+                }
+            }
+        }
 
         /// <summary>The body FishNet generates for the value's RPC: the variable takes the value.</summary>
         public void RpcLogic___ReceiveValue_3895153758(NetworkConnection conn, string variableName, string value)
