@@ -206,14 +206,17 @@ public sealed class ContentTests
             Assert.NotEqual(Registry.GetItem("cocaine").Icon, Registry.GetItem(id).Icon);
             foreach (var packaging in new[] { "baggie", "jar" })
             {
-                var filled = cache.Find($"{id}_{packaging}_Filled");
-                var contents = filled.Find("OpioidMod_Contents");
+                var borrowed = cache.Find($"{id}_{packaging}_Filled/Contents/Product").GetChild(0);
+                var contents = borrowed.Find("OpioidMod_Contents");
                 Assert.True(contents.gameObject.activeSelf);
                 Assert.Contains(contents.GetComponentsInChildren<Renderer>(true), r => r.enabled);
-                Assert.All(filled.GetComponentsInChildren<Renderer>(true).Where(r => !r.transform.IsChildOf(contents)), r => Assert.False(r.enabled));
+                Assert.All(borrowed.GetComponentsInChildren<Renderer>(true).Where(r => !r.transform.IsChildOf(contents)), r => Assert.False(r.enabled));
             }
-            Assert.Null(cache.Find($"{id}_brick_Filled").Find("OpioidMod_Contents"));
+            Assert.Null(cache.Find($"{id}_brick_Filled/Contents/Product").GetChild(0).Find("OpioidMod_Contents"));
         }
+        // Every jar is fitted by its own glass, none by cocaine's contents.
+        Assert.Contains("own model in the jar (space 0.100 x 0.100 x 0.100, fitted inside the glass", mod.StartLog);
+        Assert.DoesNotContain("glass not found", mod.StartLog);
     }
 
     [Fact]

@@ -178,9 +178,10 @@ namespace S1API.Products
     }
 
     /// <summary>
-    /// A product's contents per packaging. Registering copies the packaging's own model (its shelf
-    /// model, as it shows the borrowed product) under the presentation cache, named
-    /// <c>&lt;product&gt;_&lt;packaging&gt;_Filled</c>, and hands the copy to the profile's fill.
+    /// A product's contents per packaging. Registering builds the packaging's filled model under the
+    /// presentation cache, named <c>&lt;product&gt;_&lt;packaging&gt;_Filled</c>: the packaging's
+    /// "Body" beside the layer <c>Contents/Product</c>, which holds a copy of the packaging's own
+    /// model (its shelf model, as it shows the borrowed product) that goes to the profile's fill.
     /// </summary>
     public static class ProductPackagingContentProfileRegistry
     {
@@ -208,10 +209,22 @@ namespace S1API.Products
                 UnityEngine.Object.Destroy(old);
             }
 
-            var copy = UnityEngine.Object.Instantiate(source, ProductPresentationProfileRegistry.CacheRoot, false);
-            copy.name = $"{productId}_{packagingId}_Filled";
-            filled[key] = copy;
-            profile.Fill?.Invoke(copy);
+            // The game's filled model: the packaging's glass beside the contents' layer, whose
+            // borrowed contents sit two levels down and go to the fill.
+            var model = new GameObject($"{productId}_{packagingId}_Filled");
+            model.transform.SetParent(ProductPresentationProfileRegistry.CacheRoot, false);
+            var glass = packaging.FunctionalPackaging != null ? packaging.FunctionalPackaging.transform.Find("Body") : null;
+            if (glass != null)
+            {
+                UnityEngine.Object.Instantiate(glass.gameObject, model.transform, false).name = glass.name;
+            }
+
+            var layer = new GameObject("Contents");
+            layer.transform.SetParent(model.transform, false);
+            var holder = new GameObject("Product");
+            holder.transform.SetParent(layer.transform, false);
+            filled[key] = model;
+            profile.Fill?.Invoke(UnityEngine.Object.Instantiate(source, holder.transform, false));
         }
     }
 }
