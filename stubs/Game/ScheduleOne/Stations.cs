@@ -261,8 +261,6 @@ namespace Il2CppScheduleOne.PlayerTasks
 
 namespace Il2CppScheduleOne.ObjectScripts
 {
-    using Il2CppScheduleOne.UI.Stations;
-
     /// <summary>A running cook: its recipe, the quality it will come out at, and the minutes done.</summary>
     public class ChemistryCookOperation : Il2CppSystem.Object
     {
