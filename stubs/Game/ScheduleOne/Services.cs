@@ -307,14 +307,17 @@ namespace Il2CppScheduleOne.Variables
         /// <summary>Each frame this side takes what was sent to it: the host with the guest's connection.</summary>
         private void Update()
         {
-            bool host = InstanceFinder.IsServer;
-            while ((host ? toHost : toGuests).TryDequeue(out var sent))
+            (string Name, string Value) sent;
+            if (InstanceFinder.IsServer)
             {
-                if (host)
+                while (toHost.TryDequeue(out sent))
                 {
                     ReceiveValue(Guest, sent.Name, sent.Value);
                 }
-                else
+            }
+            else
+            {
+                while (toGuests.TryDequeue(out sent))
                 {
                     RpcLogic___ReceiveValue_3895153758(null, sent.Name, sent.Value);
                 }
