@@ -313,9 +313,12 @@ namespace OpioidMod
                 if (!gameplay)
                     continue;
                 // The name and value are both lower-cased and the value trimmed. "True" and
-                // "true", or " Heroin" and "heroin", therefore give the same code. Numbers keep
-                // their string form, so 90 and 90.0 could still differ if their text differs.
-                lines.Add(id.ToLowerInvariant() + "=" + entry.GetValueAsString()?.Trim().ToLowerInvariant());
+                // "true", or " Heroin" and "heroin", therefore give the same code. Decimals are
+                // written in the invariant culture, so a system that writes 95,5 gives the code of 95.5.
+                string value = entry is MelonPreferences_Entry<float> number
+                    ? number.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)
+                    : entry.GetValueAsString();
+                lines.Add(id.ToLowerInvariant() + "=" + value?.Trim().ToLowerInvariant());
             }
             // Sorted ordinally so the hash does not depend on the order entries were created or
             // loaded in. Ordinal comparison also gives every machine the same order whatever its

@@ -107,8 +107,8 @@ namespace MelonLoader
 
         public abstract object BoxedValue { get; }
 
-        /// <summary>The value as text, in the invariant culture.</summary>
-        public string GetValueAsString() => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
+        /// <summary>The value as text, as its own ToString writes it in the system's culture.</summary>
+        public string GetValueAsString() => BoxedValue?.ToString();
 
         internal abstract void ReadFrom(TomlValue stored);
         internal abstract TomlValue ToToml();

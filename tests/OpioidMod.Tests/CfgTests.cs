@@ -111,5 +111,18 @@ public sealed class CfgTests
         Assert.NotEqual(priced, Cfg.MultiplayerCode());
         mod.Edit("DrugCategory", "\" heroin\"");
         Assert.Equal(priced, Cfg.MultiplayerCode());
+
+        mod.Edit("MorphinePrice", "95.5");
+        string point = Cfg.MultiplayerCode();
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(point, Cfg.MultiplayerCode());
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
     }
 }
