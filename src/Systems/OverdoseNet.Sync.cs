@@ -27,9 +27,9 @@ internal static class Patch_VariableFromJoiningPlayer
 
         try
         {
-            // Only applies on the server, for connections with a negative ClientId. Every other
+            // Only applies on the server, for connections with a non-negative ClientId. Every other
             // case goes through unchanged.
-            if (__0.ClientId >= 0 || !InstanceFinder.IsServer)
+            if (__0.ClientId < 0 || !InstanceFinder.IsServer)
             {
                 return true;
             }

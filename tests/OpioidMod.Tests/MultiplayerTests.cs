@@ -151,7 +151,7 @@ public sealed class MultiplayerTests : IDisposable
         {
             // The host lists Lee, who is not overdosing there; a guest sprays him.
             int hash = OverdoseNet.Hash("lee_moss");
-            Assert.DoesNotContain("another player used Narcan on", Host(1, () => Db.ReceiveValue(new NetworkConnection(3), "opioidmod_narcan", "0")));
+            Assert.DoesNotContain("another player used Narcan on", Host(1, () => Db.ReceiveValue(new NetworkConnection(-1), "opioidmod_narcan", "0")));
             var lee = CustomerOf("lee_moss").NPC;
             Db.SetVariableValue("opioidmod_od5", hash.ToString());
             Assert.Contains("The host reports an overdose: Lee Moss.", Guest(30));

@@ -15,7 +15,7 @@ namespace Il2CppFishNet
 
 namespace Il2CppFishNet.Connection
 {
-    /// <summary>A link to one machine. The host's own connection has ClientId 0.</summary>
+    /// <summary>A link to one machine. The host's own connection has ClientId 0, each joining player's its own from 1; -1 is an unset one.</summary>
     public class NetworkConnection : Il2CppSystem.Object
     {
         public NetworkConnection(int clientId)

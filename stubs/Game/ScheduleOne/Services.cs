@@ -270,8 +270,8 @@ namespace Il2CppScheduleOne.Variables
             return variable;
         }
 
-        /// <summary>The guest's connection as the host sees it: a joining player's, with a negative ClientId.</summary>
-        private static readonly NetworkConnection Guest = new(-1);
+        /// <summary>The guest's connection as the host sees it: a joining player's, with its own ClientId.</summary>
+        private static readonly NetworkConnection Guest = new(1);
 
         /// <summary>Values on their way: a guest's writes to the host, the host's changes to the guests.</summary>
         private readonly Queue<(string Name, string Value)> toHost = new(), toGuests = new();
