@@ -51,12 +51,12 @@ internal static class ConsumeAnimation
                 {
                     var move = routine.GetMethod("MoveNext", Members, null, Type.EmptyTypes, null);
                     var state = routine.GetProperty("__1__state", Members);
-                    var um = routine.GetProperty("__4__this", Members);
+                    var routineOwner = routine.GetProperty("__4__this", Members);
                     if (move == null || state?.PropertyType != typeof(int) ||
-                        um?.PropertyType != behaviour) continue;
+                        routineOwner?.PropertyType != behaviour) continue;
                     moveNext = move;
                     stepState = state;
-                    stepOwner = um;
+                    stepOwner = routineOwner;
                     ownerProduct = product;
                     ownerBehaviour = owner;
                     setup = "ready (" + routine.Name + ".MoveNext)";
