@@ -181,9 +181,9 @@ internal static class Demand
 
         // Entries from this index on are the ones AddOrderDays appended; only those are copied
         // back, leaving the game's days in place.
-        var sorted = scratch.Count;
+        var firstAdded = scratch.Count;
         DemandRules.AddOrderDays(scratch, (int)data.PreferredOrderDay, target);
-        for (var i = sorted; i < scratch.Count; i++)
+        for (var i = firstAdded; i < scratch.Count; i++)
         {
             days.Add((EDay)scratch[i]);
         }
