@@ -70,7 +70,7 @@ internal static class Dependence
             Limits = on ? Dependence.Limits() : StageLimits.Default;
             // Days are turned into seconds with 1440 per day, the same day length DependenceRules
             // uses.
-            GraceSeconds = on ? Cfg.Number("DependenceGraceDays", 2f, 0f, 30f) * 1440f : 0f;
+            GraceSeconds = on ? Cfg.Number("DependenceGraceDays", 2f, 0f, 30f) * DependenceRules.DaySeconds : 0f;
             PerDay = on ? Cfg.Number("DependenceDecayPerDay", 1.5f, 0f, 100f) : 0f;
         }
     }
