@@ -28,7 +28,7 @@ internal static class OrderChoiceRules
         var p = float.IsFinite(points) ? Math.Clamp(points, 0f, 2f) : 0f;
         // Dependent and any later stage use the dependent push; Hooked its own; earlier stages
         // none.
-        var push = (int)stage >= (int)DependenceStage.Dependent ? s.PushDependent : stage == DependenceStage.Hooked ? s.PushHooked : 0f;
+        var push = stage >= DependenceStage.Dependent ? s.PushDependent : stage == DependenceStage.Hooked ? s.PushHooked : 0f;
         // Withdrawal doesn't stack with dependence; the larger push wins.
         if (withdrawalStep > 0) push = Math.Max(push, s.PushWithdrawal);
         // E.g. preference 60 with push 0.5 adds 0.3; a dislike lowers the target.
