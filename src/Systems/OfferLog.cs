@@ -142,16 +142,16 @@ namespace OpioidMod.Systems
             {
                 string id = customer.NPC?.ID, name = customer.NPC?.FullName ?? id ?? "?";
                 bool opioid = Opioids.Strength(product.ID) > 0;
-                float midpoint = opioid ? Demand.Premium(customer) : 0f;
+                float premium = opioid ? Demand.Premium(customer) : 0f;
                 // The felt price is scaled up by the premium to give the price shown. For example,
                 // a felt $100 with a 0.25 premium shows as $125.
-                float felt = midpoint > 0f ? feltPrice * (1f + midpoint) : feltPrice;
+                float felt = premium > 0f ? feltPrice * (1f + premium) : feltPrice;
                 bool weak = Refusal.On && RefusalRules.TooWeak(Tolerance.PointsOf(id), Opioids.Strength(product.ID));
                 // A weak-product refusal is logged as refused; any other no is logged as turned
                 // down.
                 string result = accepted ? "accepted" : weak ? "refused" : "turned down";
                 var factors = new System.Collections.Generic.List<string>();
-                if (midpoint > 0f) factors.Add($"price felt like ${feltPrice:0}, +{Pct(midpoint)}");
+                if (premium > 0f) factors.Add($"price felt like ${feltPrice:0}, +{Pct(premium)}");
                 if (weak) factors.Add($"{RefusalRules.ShortName(product.ID)} too weak at tolerance {Tolerance.PointsOf(id):0.00}");
                 string why = factors.Count > 0 ? " (" + string.Join("; ", factors) + ")" : "";
                 Log.Msg($"Counteroffer ({(opioid ? "opioid" : "other")}): {name} ({Who(customer, id)}): " +
@@ -181,13 +181,13 @@ namespace OpioidMod.Systems
         private static string TooWeak(Customer customer, List<ItemInstance> items)
         {
             if (!Refusal.On) return null;
-            float mine = Tolerance.PointsOf(customer.NPC?.ID);
+            float tolerance = Tolerance.PointsOf(customer.NPC?.ID);
             for (int i = 0; i < items.Count; i++)
             {
                 string offered = items[i]?.ID;
                 // The first item too weak for their tolerance gives the name for the log; a null
                 // ID is passed on as it is.
-                if (RefusalRules.TooWeak(mine, Opioids.Strength(offered))) return RefusalRules.ShortName(offered);
+                if (RefusalRules.TooWeak(tolerance, Opioids.Strength(offered))) return RefusalRules.ShortName(offered);
             }
             return null;
         }
