@@ -13,7 +13,6 @@ using S1API.Internal.Abstraction;
 using S1API.Saveables;
 using UnityEngine;
 using ManagementClipboard = Il2CppScheduleOne.Tools.ManagementClipboard;
-using Random2 = System.Random;
 
 namespace OpioidMod.Systems;
 
@@ -43,7 +42,7 @@ internal static class TextStyle
     /// <summary>
     /// Dresses a scripted reply line in the customer's voice. Angry lines get no opener or closer.
     /// </summary>
-    public static string Dress(string line, int voice, TextTone tone, Random2 rng)
+    public static string Dress(string line, int voice, TextTone tone, System.Random rng)
     {
         if (line.Length == 0) return line;
         if (tone != TextTone.Angry && voice != Plain)
