@@ -290,7 +290,7 @@ internal static class Tolerance
         Dependence.DecaySettings decay = Dependence.ReadDecaySettings();
         Withdrawal.Settings withdrawal = Withdrawal.ReadSettings();
         // Clamped to 60..86400 seconds, default 1800.
-        float recoverDay = Cfg.Number("ToleranceRecoverySeconds", 1800f, 60f, 86400f);
+        float recoverySeconds = Cfg.Number("ToleranceRecoverySeconds", 1800f, 60f, 86400f);
         foreach (KeyValuePair<string, ToleranceEntry> pair in Table)
         {
             ToleranceEntry entry = pair.Value;
@@ -299,7 +299,7 @@ internal static class Tolerance
             // recovery.
             Dependence.Decay(pair.Key, entry, dt, in decay);
             Withdrawal.Advance(pair.Key, entry, dt, in withdrawal);
-            DependenceRules.Advance(entry, dt, recoverDay);
+            DependenceRules.Advance(entry, dt, recoverySeconds);
         }
     }
 }
