@@ -50,12 +50,12 @@ internal static class TextStyle
             // An opener or, failing that, the odd closer. Always before the lowercase pass.
             float openChance = voice == Chatty ? 0.4f : 0.3f;
             float closeChance = voice == Chatty ? 0.35f : 0.15f;
-            string[] opener = tone == TextTone.Needy ? NeedyOpeners : FriendlyOpeners;
+            string[] openers = tone == TextTone.Needy ? NeedyOpeners : FriendlyOpeners;
             string[] closers = tone == TextTone.Needy ? NeedyClosers : FriendlyClosers;
             // Both rolls draw from rng, so the closer roll only happens when the opener roll fails
             // or the line already opens with a greeting word.
             if (rng.NextDouble() < openChance && !Greetings.Contains(FirstWord(line)))
-                line = opener[rng.Next(opener.Length)] + " " + line;
+                line = openers[rng.Next(openers.Length)] + " " + line;
             else if (rng.NextDouble() < closeChance)
             {
                 string tag = closers[rng.Next(closers.Length)];
