@@ -28,7 +28,7 @@ internal static class OpioidPreference
     public static void RecordDose(Customer customer, ToleranceEntry entry, string id)
     {
         // Any id not matched here, fentanyl included, falls through to the fentanyl row.
-        var (why, like, dislike) = string.Equals(id, "opioidmod:percocet", System.StringComparison.OrdinalIgnoreCase) ? ("Percocet", 70f, 30f) :
+        var (drug, like, dislike) = string.Equals(id, "opioidmod:percocet", System.StringComparison.OrdinalIgnoreCase) ? ("Percocet", 70f, 30f) :
             string.Equals(id, "opioidmod:oxycodone", System.StringComparison.OrdinalIgnoreCase) ? ("Oxycodone", 75f, 25f) :
             string.Equals(id, "opioidmod:morphine", System.StringComparison.OrdinalIgnoreCase) ? ("Morphine", 80f, 20f) :
             string.Equals(id, "opioidmod:heroin", System.StringComparison.OrdinalIgnoreCase) ? ("Heroin", 85f, 15f) :
@@ -36,8 +36,8 @@ internal static class OpioidPreference
             ("Fentanyl", 95f, 5f);
         Set(customer, entry, PreferenceRules.Roll(
             entry.OpioidPreference,
-            Cfg.Number($"PreferenceLike{why}", like, 0f, 100f),
-            Cfg.Number($"PreferenceDislike{why}", dislike, 0f, 100f),
+            Cfg.Number($"PreferenceLike{drug}", like, 0f, 100f),
+            Cfg.Number($"PreferenceDislike{drug}", dislike, 0f, 100f),
             Cfg.Number("PreferenceStep", 10f, 1f, 20f),
             Random.value));
     }
