@@ -25,7 +25,7 @@ internal static class OrderChoiceRules
     public static float Target(float points, DependenceStage stage, int withdrawalStep, float preference, in ChoiceSettings s)
     {
         // Tolerance past 2 adds nothing, so tolerance alone reaches at most strength 3.
-        var p = float.IsFinite(points) ? Math.Clamp(points, 0f, 2f) : 0f;
+        var p = float.IsFinite(points) ? Math.Clamp(points, 0f, DependenceRules.MaxPoints) : 0f;
         // Dependent and any later stage use the dependent push; Hooked its own; earlier stages
         // none.
         var push = stage >= DependenceStage.Dependent ? s.PushDependent : stage == DependenceStage.Hooked ? s.PushHooked : 0f;

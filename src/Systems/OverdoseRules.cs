@@ -23,7 +23,7 @@ internal static class OverdoseRules
         }
 
         float tolerance = Math.Clamp(
-            (float.IsFinite(tolerancePoints) ? tolerancePoints : 0f) / 2f,
+            (float.IsFinite(tolerancePoints) ? tolerancePoints : 0f) / DependenceRules.MaxPoints,
             0f,
             1f);
         return chance * (1f - 0.75f * tolerance);
