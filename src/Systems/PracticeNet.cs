@@ -30,7 +30,7 @@ namespace OpioidMod.Systems
         /// Every shared variable name starts with this prefix; host and guests must agree on all of
         /// these names exactly.
         /// </summary>
-        private const string P = "opioidmod_dr_";
+        private const string Prefix = "opioidmod_dr_";
         private const string GiveP = "opioidmod_dr_give_p";
         private const string GiveO = "opioidmod_dr_give_o";
         private const string GiveM = "opioidmod_dr_give_m";

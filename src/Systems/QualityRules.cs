@@ -74,16 +74,16 @@ namespace OpioidMod.Systems
 
             if (IsGraded(recipeId))
             {
-                int best = None;
+                int lowest = None;
                 foreach ((string id, int tier) in inputs)
                 {
                     int grade = Grade(id);
-                    if (grade != None && (best == None || grade < best))
+                    if (grade != None && (lowest == None || grade < lowest))
                     {
-                        best = grade;
+                        lowest = grade;
                     }
                 }
-                return best;
+                return lowest;
             }
 
             return None;

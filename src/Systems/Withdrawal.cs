@@ -238,10 +238,10 @@ internal static class Withdrawal
         // retry on the next 2-second check.
         if (lookedFor.TryGetValue(id, out float last) && now - last < LookForYouSeconds) return;
 
-        var toLeaveYou = npc.Behaviour;
-        if (toLeaveYou?.RequestProductBehaviour == null) return;
-        if (toLeaveYou.RequestProductBehaviour.Enabled) return;
-        if (toLeaveYou.CombatBehaviour != null && toLeaveYou.CombatBehaviour.Enabled) return;
+        var behaviour = npc.Behaviour;
+        if (behaviour?.RequestProductBehaviour == null) return;
+        if (behaviour.RequestProductBehaviour.Enabled) return;
+        if (behaviour.CombatBehaviour != null && behaviour.CombatBehaviour.Enabled) return;
         if (!npc.IsConscious || Overdoses.IsOverdosing(npc)) return;
         if (customer.CurrentContract != null || customer.IsAwaitingDelivery) return;
 
@@ -276,11 +276,11 @@ internal static class Withdrawal
         // swing.
         if (target == null || distance > SwingRange || UnityEngine.Random.value > SwingChance) return;
 
-        const string overDose = "GIVE IT TO ME!";
+        const string swingLine = "GIVE IT TO ME!";
         // The cooldown is stamped before combat starts, so a throwing call still counts as a
         // swing.
         swung[id] = now;
-        npc.ShowWorldSpaceDialogue(overDose, 3f);
+        npc.ShowWorldSpaceDialogue(swingLine, 3f);
         combat.SetTargetAndEnable_Server(target.NetworkObject);
         Log.Msg($"Withdrawal: {npc.FullName} lost it and took a swing at you.");
     }
