@@ -138,9 +138,9 @@ internal static class TextRules
         bool dependent = from == DependenceStage.Dependent;
         return step switch
         {
-            1 => dependent ? "wd.rough.dependent" : "wd.rough.hooked",
-            2 => dependent ? "wd.agitated.dependent" : "wd.agitated.hooked",
-            3 => "wd.crazy",
+            WithdrawalRules.Rough => dependent ? "wd.rough.dependent" : "wd.rough.hooked",
+            WithdrawalRules.Agitated => dependent ? "wd.agitated.dependent" : "wd.agitated.hooked",
+            WithdrawalRules.Crazy => "wd.crazy",
             _ => string.Empty,
         };
     }
@@ -151,9 +151,9 @@ internal static class TextRules
     /// </summary>
     public static string ReliefKey(int step) => step switch
     {
-        1 => "relief.rough",
-        2 => "relief.agitated",
-        >= 3 => "relief.crazy",
+        WithdrawalRules.Rough => "relief.rough",
+        WithdrawalRules.Agitated => "relief.agitated",
+        >= WithdrawalRules.Crazy => "relief.crazy",
         _ => string.Empty,
     };
 

@@ -143,9 +143,9 @@ internal static class Withdrawal
         CustomerTexts.Offer(npcId, TextRules.WithdrawalKey(now, stageWas), name);
         // Step 2 starts the walk-up searches, so the search cooldown is reset to let the first one
         // happen at once.
-        if (now >= 2) lookedFor.Remove(npcId);
+        if (now >= WithdrawalRules.Agitated) lookedFor.Remove(npcId);
         // Only steps 1 and 2 ask for a deal; at step 3 they come looking or swing instead.
-        if (customer != null && now <= 2) AskForDeal(customer, name);
+        if (customer != null && now <= WithdrawalRules.Agitated) AskForDeal(customer, name);
     }
 
     /// <summary>Ask for a deal. A contract that cannot start is not an error.</summary>
@@ -223,13 +223,13 @@ internal static class Withdrawal
 
         NpcEffects.Track(npc);
 
-        if (step < 2) return;
+        if (step < WithdrawalRules.Agitated) return;
 
         // From step 2 addiction is held at no less than 0.9 while the step lasts.
         if (customer.CurrentAddiction < 0.9f) customer.CurrentAddiction = 0.9f;
 
         LookForYou(customer, npc, id, now);
-        if (step >= 3 && Cfg.WithdrawalAggression.Value) MaybeSwing(customer, npc, id, now);
+        if (step >= WithdrawalRules.Crazy && Cfg.WithdrawalAggression.Value) MaybeSwing(customer, npc, id, now);
     }
 
     private static void LookForYou(Customer customer, NPC npc, string id, float now)
@@ -327,7 +327,7 @@ internal static class Withdrawal
         {
             if (entry == null) continue;
             // Steps above 3 are counted as 3 and negative ones as 0.
-            byStep[Math.Clamp(entry.WithdrawalStep, 0, 3)]++;
+            byStep[Math.Clamp(entry.WithdrawalStep, 0, WithdrawalRules.Crazy)]++;
             if (entry.WithdrawalOver) over++;
         }
 

@@ -42,7 +42,7 @@ internal static class WithdrawalRules
     /// all three when dependent.</summary>
     public static int Steps(DependenceStage from) => from switch
     {
-        DependenceStage.Hooked => 2,
+        DependenceStage.Hooked => Agitated,
         DependenceStage.Dependent => Crazy,
         _ => 0,
     };
