@@ -29,7 +29,7 @@ namespace OpioidMod.Systems
                 string id = ((BaseItemInstance)item)?.ID;
                 if (id == null) continue;
                 var qc = item.TryCast<QualityItemInstance>();
-                list.Add((id, qc != null ? (int)qc.Quality : -1));
+                list.Add((id, qc != null ? (int)qc.Quality : QualityRules.None));
             }
             return list;
         }
@@ -47,7 +47,7 @@ namespace OpioidMod.Systems
                 string id = ((BaseItemInstance)item)?.ID;
                 if (id == null) continue;
                 var qc = item.TryCast<QualityItemInstance>();
-                list.Add((id, qc != null ? (int)qc.Quality : -1, item.Quantity));
+                list.Add((id, qc != null ? (int)qc.Quality : QualityRules.None, item.Quantity));
             }
             return list;
         }
@@ -121,7 +121,7 @@ namespace OpioidMod.Systems
                     : QualityRules.ForCycle(id, Inputs(ingredients));
                 // -1 means the rules have no grade for this recipe, so the game's own result
                 // stands.
-                if (mapped == -1) return;
+                if (mapped == QualityRules.None) return;
                 var fixedGrade = (EQuality)mapped;
                 // Each recipe and grade is logged once, and only when it differs from what the
                 // game chose.

@@ -168,7 +168,7 @@ namespace OpioidMod.Systems
             {
                 return "Purify one quality at a time.";
             }
-            return lowest >= 4 ? "Already Heavenly. It can't get any purer." : null;
+            return lowest >= Heavenly ? "Already Heavenly. It can't get any purer." : null;
         }
 
         static int LowestOf(string drug, IEnumerable<(string id, int tier)> inputs)
