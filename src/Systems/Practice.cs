@@ -183,7 +183,7 @@ namespace OpioidMod.Systems
             // Doses are clamped to 0.25 to 24 a day; a NaN or infinity falls back to 2 a day, that
             // is 720 minutes.
             float d = float.IsFinite(dosesPerDay) ? Math.Clamp(dosesPerDay, 0.25f, 24f) : 2f;
-            return 1440f / d;
+            return DependenceRules.DaySeconds / d;
         }
 
         /// <summary>

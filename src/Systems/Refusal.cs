@@ -22,7 +22,7 @@ namespace OpioidMod.Systems
 
         static float Points(S1Customer customer) => Tolerance.PointsOf(customer?.NPC?.ID);
 
-        static float TextCooldown => Cfg.Number("DemandTextDays", 1f, 0.05f, 30f) * 1440f;
+        static float TextCooldown => Cfg.Number("DemandTextDays", 1f, 0.05f, 30f) * DependenceRules.DaySeconds;
 
         public static void Reset()
         {

@@ -139,7 +139,7 @@ internal static class Withdrawal
 
         int now = entry.WithdrawalStep;
         Log.Msg($"Withdrawal: {name} ({stageWas}) is {WithdrawalRules.Name(now)}, " +
-                $"{entry.SinceDoseSeconds / 1440f:0.0} days without a dose.");
+                $"{entry.SinceDoseSeconds / DependenceRules.DaySeconds:0.0} days without a dose.");
         CustomerTexts.Offer(npcId, TextRules.WithdrawalKey(now, stageWas), name);
         // Step 2 starts the walk-up searches, so the search cooldown is reset to let the first one
         // happen at once.
@@ -333,8 +333,8 @@ internal static class Withdrawal
 
         WithdrawalTimes times = ReadSettings().Times;
         Log.Msg($"Withdrawal: {byStep[1]} rough, {byStep[2]} agitated, {byStep[3]} crazy; {over} got through one without you. " +
-                $"Starts after {times.OnsetHooked / 1440f:0.#} days (Hooked) or {times.OnsetDependent / 1440f:0.#} (Dependent); " +
-                $"steps of {times.Step / 1440f:0.#} days; swings {(Cfg.WithdrawalAggression.Value ? "on" : "off")}.");
+                $"Starts after {times.OnsetHooked / DependenceRules.DaySeconds:0.#} days (Hooked) or {times.OnsetDependent / DependenceRules.DaySeconds:0.#} (Dependent); " +
+                $"steps of {times.Step / DependenceRules.DaySeconds:0.#} days; swings {(Cfg.WithdrawalAggression.Value ? "on" : "off")}.");
     }
 
     private static readonly HashSet<string> warned = new();

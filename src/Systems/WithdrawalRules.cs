@@ -20,7 +20,7 @@ public readonly struct WithdrawalTimes
     /// Zero, negative, NaN and infinite values fall back to the defaults.
     /// </summary>
     private static float Days(float days, float fallback) =>
-        (float.IsFinite(days) && days > 0f ? days : fallback) * 1440f;
+        (float.IsFinite(days) && days > 0f ? days : fallback) * DependenceRules.DaySeconds;
 
     public float Onset(DependenceStage stage) => stage == DependenceStage.Dependent ? OnsetDependent : OnsetHooked;
 
@@ -134,7 +134,7 @@ internal static class WithdrawalRules
             _ => 0f,
         };
         // Agitated at perDay 10 over 720 minutes loses 5.
-        return unitsPerDay * dt / 1440f;
+        return unitsPerDay * dt / DependenceRules.DaySeconds;
     }
 
     /// <summary>Clamps the score to one below the limit of the stage withdrawal started from.
