@@ -147,7 +147,7 @@ namespace OpioidMod.Systems
                 if (item == null || !string.Equals(((BaseItemInstance)item).ID, "opioidmod_opiumpoppy", StringComparison.OrdinalIgnoreCase)) return false;
                 var qc = item.TryCast<QualityItemInstance>();
                 // Heavenly poppy is the top grade and is left for the game's own filter to judge.
-                return qc != null && (int)qc.Quality < (int)EQuality.Heavenly;
+                return qc != null && qc.Quality < EQuality.Heavenly;
             }
             catch { return false; }
         }

@@ -149,7 +149,7 @@ internal static class WithdrawalRules
         };
         // A limit of 10 clamps the score to at most 9; a limit of 0.5 gives 0, never a negative
         // value.
-        return limit > 0f ? (float)Math.Min(score, Math.Max(0f, limit - 1f)) : score;
+        return limit > 0f ? Math.Min(score, Math.Max(0f, limit - 1f)) : score;
     }
 
     /// <summary>The combined premium: the stage premium and the surge multiply rather than one
