@@ -199,9 +199,9 @@ namespace OpioidMod.Systems
                 return;
             }
             var stage = Dependence.StageOf(id);
-            string name = RefusalRules.ShortName(product.ID);
+            string drug = RefusalRules.ShortName(product.ID);
             CustomerTexts.Offer(id, TextRules.CounterofferKey(stage), NameOf(customer, id), product.ID, RefusalRules.Wanted(points));
-            Log.Msg($"Refusal: {NameOf(customer, id)} ({stage}) turned down a counteroffer of {name} (tolerance {points:0.00}).");
+            Log.Msg($"Refusal: {NameOf(customer, id)} ({stage}) turned down a counteroffer of {drug} (tolerance {points:0.00}).");
         }
 
         public static void Report(IEnumerable<ToleranceEntry> entries)

@@ -137,15 +137,15 @@ internal static class Withdrawal
             return;
         }
 
-        int now = entry.WithdrawalStep;
-        Log.Msg($"Withdrawal: {name} ({stageWas}) is {WithdrawalRules.Name(now)}, " +
+        int step = entry.WithdrawalStep;
+        Log.Msg($"Withdrawal: {name} ({stageWas}) is {WithdrawalRules.Name(step)}, " +
                 $"{entry.SinceDoseSeconds / DependenceRules.DaySeconds:0.0} days without a dose.");
-        CustomerTexts.Offer(npcId, TextRules.WithdrawalKey(now, stageWas), name);
+        CustomerTexts.Offer(npcId, TextRules.WithdrawalKey(step, stageWas), name);
         // Step 2 starts the walk-up searches, so the search cooldown is reset to let the first one
         // happen at once.
-        if (now >= WithdrawalRules.Agitated) lookedFor.Remove(npcId);
+        if (step >= WithdrawalRules.Agitated) lookedFor.Remove(npcId);
         // Only steps 1 and 2 ask for a deal; at step 3 they come looking or swing instead.
-        if (customer != null && now <= WithdrawalRules.Agitated) AskForDeal(customer, name);
+        if (customer != null && step <= WithdrawalRules.Agitated) AskForDeal(customer, name);
     }
 
     /// <summary>Ask for a deal. A contract that cannot start is not an error.</summary>
