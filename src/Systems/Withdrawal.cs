@@ -137,15 +137,15 @@ internal static class Withdrawal
             return;
         }
 
-        int now = entry.WithdrawalStep;
-        Log.Msg($"Withdrawal: {name} ({stageWas}) is {WithdrawalRules.Name(now)}, " +
-                $"{entry.SinceDoseSeconds / 1440f:0.0} days without a dose.");
-        CustomerTexts.Offer(npcId, TextRules.WithdrawalKey(now, stageWas), name);
+        int step = entry.WithdrawalStep;
+        Log.Msg($"Withdrawal: {name} ({stageWas}) is {WithdrawalRules.Name(step)}, " +
+                $"{entry.SinceDoseSeconds / DependenceRules.DaySeconds:0.0} days without a dose.");
+        CustomerTexts.Offer(npcId, TextRules.WithdrawalKey(step, stageWas), name);
         // Step 2 starts the walk-up searches, so the search cooldown is reset to let the first one
         // happen at once.
-        if (now >= 2) lookedFor.Remove(npcId);
+        if (step >= WithdrawalRules.Agitated) lookedFor.Remove(npcId);
         // Only steps 1 and 2 ask for a deal; at step 3 they come looking or swing instead.
-        if (customer != null && now <= 2) AskForDeal(customer, name);
+        if (customer != null && step <= WithdrawalRules.Agitated) AskForDeal(customer, name);
     }
 
     /// <summary>Ask for a deal. A contract that cannot start is not an error.</summary>
@@ -223,13 +223,13 @@ internal static class Withdrawal
 
         NpcEffects.Track(npc);
 
-        if (step < 2) return;
+        if (step < WithdrawalRules.Agitated) return;
 
         // From step 2 addiction is held at no less than 0.9 while the step lasts.
         if (customer.CurrentAddiction < 0.9f) customer.CurrentAddiction = 0.9f;
 
         LookForYou(customer, npc, id, now);
-        if (step >= 3 && Cfg.WithdrawalAggression.Value) MaybeSwing(customer, npc, id, now);
+        if (step >= WithdrawalRules.Crazy && Cfg.WithdrawalAggression.Value) MaybeSwing(customer, npc, id, now);
     }
 
     private static void LookForYou(Customer customer, NPC npc, string id, float now)
@@ -238,10 +238,10 @@ internal static class Withdrawal
         // retry on the next 2-second check.
         if (lookedFor.TryGetValue(id, out float last) && now - last < LookForYouSeconds) return;
 
-        var toLeaveYou = npc.Behaviour;
-        if (toLeaveYou?.RequestProductBehaviour == null) return;
-        if (toLeaveYou.RequestProductBehaviour.Enabled) return;
-        if (toLeaveYou.CombatBehaviour != null && toLeaveYou.CombatBehaviour.Enabled) return;
+        var behaviour = npc.Behaviour;
+        if (behaviour?.RequestProductBehaviour == null) return;
+        if (behaviour.RequestProductBehaviour.Enabled) return;
+        if (behaviour.CombatBehaviour != null && behaviour.CombatBehaviour.Enabled) return;
         if (!npc.IsConscious || Overdoses.IsOverdosing(npc)) return;
         if (customer.CurrentContract != null || customer.IsAwaitingDelivery) return;
 
@@ -276,11 +276,11 @@ internal static class Withdrawal
         // swing.
         if (target == null || distance > SwingRange || UnityEngine.Random.value > SwingChance) return;
 
-        const string overDose = "GIVE IT TO ME!";
+        const string swingLine = "GIVE IT TO ME!";
         // The cooldown is stamped before combat starts, so a throwing call still counts as a
         // swing.
         swung[id] = now;
-        npc.ShowWorldSpaceDialogue(overDose, 3f);
+        npc.ShowWorldSpaceDialogue(swingLine, 3f);
         combat.SetTargetAndEnable_Server(target.NetworkObject);
         Log.Msg($"Withdrawal: {npc.FullName} lost it and took a swing at you.");
     }
@@ -327,14 +327,14 @@ internal static class Withdrawal
         {
             if (entry == null) continue;
             // Steps above 3 are counted as 3 and negative ones as 0.
-            byStep[Math.Clamp(entry.WithdrawalStep, 0, 3)]++;
+            byStep[Math.Clamp(entry.WithdrawalStep, 0, WithdrawalRules.Crazy)]++;
             if (entry.WithdrawalOver) over++;
         }
 
         WithdrawalTimes times = ReadSettings().Times;
         Log.Msg($"Withdrawal: {byStep[1]} rough, {byStep[2]} agitated, {byStep[3]} crazy; {over} got through one without you. " +
-                $"Starts after {times.OnsetHooked / 1440f:0.#} days (Hooked) or {times.OnsetDependent / 1440f:0.#} (Dependent); " +
-                $"steps of {times.Step / 1440f:0.#} days; swings {(Cfg.WithdrawalAggression.Value ? "on" : "off")}.");
+                $"Starts after {times.OnsetHooked / DependenceRules.DaySeconds:0.#} days (Hooked) or {times.OnsetDependent / DependenceRules.DaySeconds:0.#} (Dependent); " +
+                $"steps of {times.Step / DependenceRules.DaySeconds:0.#} days; swings {(Cfg.WithdrawalAggression.Value ? "on" : "off")}.");
     }
 
     private static readonly HashSet<string> warned = new();

@@ -20,7 +20,7 @@ public readonly struct WithdrawalTimes
     /// Zero, negative, NaN and infinite values fall back to the defaults.
     /// </summary>
     private static float Days(float days, float fallback) =>
-        (float.IsFinite(days) && days > 0f ? days : fallback) * 1440f;
+        (float.IsFinite(days) && days > 0f ? days : fallback) * DependenceRules.DaySeconds;
 
     public float Onset(DependenceStage stage) => stage == DependenceStage.Dependent ? OnsetDependent : OnsetHooked;
 
@@ -42,7 +42,7 @@ internal static class WithdrawalRules
     /// all three when dependent.</summary>
     public static int Steps(DependenceStage from) => from switch
     {
-        DependenceStage.Hooked => 2,
+        DependenceStage.Hooked => Agitated,
         DependenceStage.Dependent => Crazy,
         _ => 0,
     };
@@ -134,7 +134,7 @@ internal static class WithdrawalRules
             _ => 0f,
         };
         // Agitated at perDay 10 over 720 minutes loses 5.
-        return unitsPerDay * dt / 1440f;
+        return unitsPerDay * dt / DependenceRules.DaySeconds;
     }
 
     /// <summary>Clamps the score to one below the limit of the stage withdrawal started from.
@@ -149,7 +149,7 @@ internal static class WithdrawalRules
         };
         // A limit of 10 clamps the score to at most 9; a limit of 0.5 gives 0, never a negative
         // value.
-        return limit > 0f ? (float)Math.Min(score, Math.Max(0f, limit - 1f)) : score;
+        return limit > 0f ? Math.Min(score, Math.Max(0f, limit - 1f)) : score;
     }
 
     /// <summary>The combined premium: the stage premium and the surge multiply rather than one
