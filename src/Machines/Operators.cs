@@ -4,7 +4,6 @@ using HarmonyLib;
 using Il2CppFishNet;
 using UnityEngine;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.Employees;
 using Il2CppScheduleOne.Management;
@@ -130,7 +129,7 @@ internal static partial class Operators
             current = null;
         }
 
-        var pointer = ((Il2CppObjectBase)field).Pointer;
+        var pointer = field.Pointer;
         // Options is only replaced when it is not already the list this method stored for this
         // field (matched by native pointer), so the copy is built once per field and rebuilt only
         // if something else swaps the list back.

@@ -101,7 +101,7 @@ internal static partial class PlacementClearance
     {
         // A collected wrapper is skipped, and seen.Add makes a repeat of the same item return at
         // once.
-        if (other == null || other.WasCollected || !seen.Add(((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)other).Pointer)) return null;
+        if (other == null || other.WasCollected || !seen.Add(other.Pointer)) return null;
         if (UnityEngine.Mathf.Abs(other.transform.position.y - root.position.y) > FloorGap) return null;
         // Overlapping items the game lets share a tile are allowed through.
         if (!AnyOverlap(TileSquares(other), mine) || CanShare(item, other)) return null;
@@ -126,7 +126,7 @@ internal static partial class PlacementClearance
 
     private static Transform FindHolder(Transform under)
     {
-        foreach (Transform t in ((UnityEngine.Component)under).GetComponentsInChildren<Transform>(true))
+        foreach (Transform t in under.GetComponentsInChildren<Transform>(true))
             if (t.name == HolderName) return t;
         return null;
     }
@@ -150,9 +150,9 @@ internal static partial class PlacementClearance
         if (holder != null && VisualKit.MeshBounds(holder, root, _ => false, out UnityEngine.Bounds c))
             Add(c.min.x, c.max.x, c.min.z, c.max.z);
         float h = Half;
-        foreach (FootprintTile tile in ((UnityEngine.Component)root).GetComponentsInChildren<FootprintTile>(true))
+        foreach (FootprintTile tile in root.GetComponentsInChildren<FootprintTile>(true))
         {
-            UnityEngine.Vector3 p = root.InverseTransformPoint(((UnityEngine.Component)tile).transform.position);
+            UnityEngine.Vector3 p = root.InverseTransformPoint(tile.transform.position);
             // Each tile adds a square of side 2·Half about its centre; with 0.5 tiles, a tile at
             // x=1 spans 0.75 to 1.25.
             Add(p.x - h, p.x + h, p.z - h, p.z + h);
@@ -165,8 +165,8 @@ internal static partial class PlacementClearance
     private static Vector2[] PlacedShape(MachineView view)
     {
         GridItem item = view.Station;
-        var root = ((UnityEngine.Component)item).transform;
-        nint key = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)item).Pointer;
+        var root = item.transform;
+        nint key = item.Pointer;
         Rect r;
         if (!placedShapes.TryGetValue(key, out r))
         {
@@ -195,10 +195,10 @@ internal static partial class PlacementClearance
     private static FootprintTile[] Tiles(GridItem item)
     {
         FootprintTile[] array;
-        if (!tilesOf.TryGetValue(((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)item).Pointer, out array))
+        if (!tilesOf.TryGetValue(item.Pointer, out array))
         {
             array = item.GetComponentsInChildren<FootprintTile>(true);
-            tilesOf[((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)item).Pointer] = array;
+            tilesOf[item.Pointer] = array;
         }
         return array;
     }
@@ -214,7 +214,7 @@ internal static partial class PlacementClearance
         foreach (FootprintTile tile in Tiles(item))
         {
             if (tile == null) continue;
-            Vector2 c = Flat(((UnityEngine.Component)tile).transform.position);
+            Vector2 c = Flat(tile.transform.position);
             list.Add(new[] { c - right - forward, c + right - forward, c + right + forward, c - right + forward });
         }
         return list;
@@ -274,9 +274,9 @@ internal static partial class PlacementClearance
             if (handler == null || !Machines.IsMachine(handler.ItemInstance?.Definition?.ID)) return;
             GridItem item = handler.BuildableItemClass;
             if (item == null) return;
-            var root = ((UnityEngine.Component)item).transform;
-            nint handlerPtr = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)handler).Pointer;
-            nint itemPtr = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)item).Pointer;
+            var root = item.transform;
+            nint handlerPtr = handler.Pointer;
+            nint itemPtr = item.Pointer;
 
             // A new handler starts a new round of building; tiles and shapes noted before may belong to
             // items removed since, whose pointers can come back for other objects.
@@ -320,7 +320,7 @@ internal static partial class PlacementClearance
                         Vector2[] theirs = PlacedShape(view);
                         // A machine that can't be measured yet is left to the tile check below.
                         if (theirs == null) continue;
-                        seen.Add(((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)other).Pointer);
+                        seen.Add(other.Pointer);
                         if (Overlap(theirs, mine) && !CanShare(item, other))
                         {
                             lastBlocker = Name(other);

@@ -38,11 +38,11 @@ internal static class StationTitle
     // The heading: Container/Top/Title, found by path, else by its words.
     private static TextMeshProUGUI Find(ChemistryStationInterface ui)
     {
-        var found = ((UnityEngine.Component)ui).transform.Find(TitlePath);
+        var found = ui.transform.Find(TitlePath);
         TextMeshProUGUI title = found != null ? found.GetComponent<TextMeshProUGUI>() : null;
         if (title == null)
         {
-            foreach (TextMeshProUGUI label in ((UnityEngine.Component)ui).GetComponentsInChildren<TextMeshProUGUI>(true))
+            foreach (TextMeshProUGUI label in ui.GetComponentsInChildren<TextMeshProUGUI>(true))
             {
                 string text = label.text ?? string.Empty;
                 // The fallback takes a label reading "Chemistry Station" or already showing a

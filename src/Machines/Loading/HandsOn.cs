@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ObjectScripts;
@@ -174,7 +173,7 @@ namespace OpioidMod.Machines.Loading
 
             // A station destroyed on the native side reads as non-null in managed code, so
             // WasCollected is checked as well.
-            if (station == null || ((Il2CppObjectBase) station).WasCollected || contents.Root == null)
+            if (station == null || station.WasCollected || contents.Root == null)
             {
                 Abort();
                 return;
@@ -348,7 +347,7 @@ namespace OpioidMod.Machines.Loading
             StopTask();
             // When the station is gone there is no screen to reopen, so the camera override is
             // released directly.
-            bool reopen = station != null && !((Il2CppObjectBase) station).WasCollected;
+            bool reopen = station != null && !station.WasCollected;
             End(reopen);
             if (!reopen)
                 try
