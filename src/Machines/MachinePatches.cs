@@ -117,13 +117,13 @@ internal static class Patch_MachineBegin
         try
         {
             var station = __instance.ChemistryStation;
-            bool stationLive = station != null &&
+            bool isMachine = station != null &&
                                Machines.TryGetType(station, out _);
             // The selection is read before and after the fix, so the log can say whether it was
             // switched.
             string before = SelectedId(__instance);
             Machines.FixSelection(__instance);
-            if (stationLive)
+            if (isMachine)
             {
                 string after = SelectedId(__instance);
                 Log.Msg($"{station.ItemInstance?.Definition?.Name}: Begin pressed" +
@@ -136,7 +136,7 @@ internal static class Patch_MachineBegin
             // skipped.
             if (!Machines.SelectedAllowed(__instance))
             {
-                if (stationLive) Log.Msg("Begin refused: the selected recipe belongs to another machine.");
+                if (isMachine) Log.Msg("Begin refused: the selected recipe belongs to another machine.");
                 // Returning false skips the game's BeginTask.
                 return false;
             }

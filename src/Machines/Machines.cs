@@ -642,8 +642,8 @@ internal static class Machines
             for (int s = 0; s < slots.Length && remaining > 0; s++)
             {
                 var slot = slots[s];
-                var def = slot?.ItemInstance;
-                if (def == null || !Matches(ingredient, def.ID)) continue;
+                var item = slot?.ItemInstance;
+                if (item == null || !Matches(ingredient, item.ID)) continue;
                 int take = Math.Min(remaining, slot.Quantity);
                 if (take > 0)
                 {
@@ -765,17 +765,17 @@ internal static class Machines
         var camPos = camera != null ? camera.transform.position : Vector3.zero;
 
         // Whether this instance runs as the server.
-        bool active = false;
+        bool isServer = false;
         // When the network manager isn't ready the lookup may throw; the instance then counts as
         // not the server.
-        try { active = InstanceFinder.IsServer; } catch { }
+        try { isServer = InstanceFinder.IsServer; } catch { }
         foreach (var kv in views)
         {
             try
             {
                 // A view that returns false is gathered and removed after the loop, since the
                 // dictionary can't change while it is being enumerated.
-                if (!kv.Value.Tick(dt, t, camPos, active)) gone.Add(kv.Key);
+                if (!kv.Value.Tick(dt, t, camPos, isServer)) gone.Add(kv.Key);
             }
             catch (Exception ex)
             {

@@ -302,9 +302,9 @@ namespace OpioidMod.Machines
             {
                 // Cast rather than TryCast: op being Botanist is taken to mean the employee is
                 // one.
-                var personally = employee.Cast<Botanist>();
+                var botanist = employee.Cast<Botanist>();
                 foreach (var (station, type) in ready)
-                    if (Stock(personally, station, type, waiting)) return;
+                    if (Stock(botanist, station, type, waiting)) return;
             }
 
             // Dropping the same complaint twice in a row (two machines with the same shortage, say) would
@@ -443,8 +443,8 @@ namespace OpioidMod.Machines
 
                 // Loaded finds what the machine already holds of this ingredient, so Find only
                 // offers stash items of the same quality.
-                var where = Find(supplies.OutputSlots, ingredient, Loaded(station.IngredientSlots, ingredient));
-                if (where == null)
+                var item = Find(supplies.OutputSlots, ingredient, Loaded(station.IngredientSlots, ingredient));
+                if (item == null)
                 {
                     missing.Add(Name(ingredient));
                     continue;
@@ -453,17 +453,17 @@ namespace OpioidMod.Machines
                 var route = new TransitRoute(supplies, machine);
                 // The route is tested for this item before any carry starts; a failure is taken to
                 // mean the machine has no room for it.
-                if (!move.IsTransitRouteValid(route, where.ID))
+                if (!move.IsTransitRouteValid(route, item.ID))
                 {
-                    issues.Add(($"The {type.Name} has no room for {where.Name}.",
+                    issues.Add(($"The {type.Name} has no room for {item.Name}.",
                         $"Take something out of the {type.Name}."));
                     continue;
                 }
 
                 // Only the shortfall is carried: a recipe needing 5 with 2 already loaded brings
                 // 3. Only one ingredient is carried per call; the rest wait for later updates.
-                Carry(botanist, route, where, ingredient.Quantity - have,
-                    $"Botanist: {botanist.FullName} brings {ingredient.Quantity - have} {where.Name} from their supplies to the {type.Name}.");
+                Carry(botanist, route, item, ingredient.Quantity - have,
+                    $"Botanist: {botanist.FullName} brings {ingredient.Quantity - have} {item.Name} from their supplies to the {type.Name}.");
                 return true;
             }
 

@@ -238,8 +238,8 @@ internal sealed class Contents
 
     private void Clear()
     {
-        foreach (Staged spot in staged.Values)
-            foreach (Transform copy in spot.Copies)
+        foreach (Staged entry in staged.Values)
+            foreach (Transform copy in entry.Copies)
                 if (copy != null) UnityEngine.Object.Destroy(copy.gameObject);
         staged.Clear();
         shownKey = "";

@@ -59,7 +59,7 @@ internal static class Props
         Bounds b = new();
         // Stays true until the first mesh corner is found. This keeps a default Bounds at the
         // origin from being merged into the real extent.
-        bool any = true;
+        bool empty = true;
         foreach (MeshFilter filter in holder.GetComponentsInChildren<MeshFilter>(true))
         {
             Mesh? mesh = filter.sharedMesh;
@@ -78,10 +78,10 @@ internal static class Props
                     (i & 1) == 0 ? cb.min.x : cb.max.x,
                     (i & 2) == 0 ? cb.min.y : cb.max.y,
                     (i & 4) == 0 ? cb.min.z : cb.max.z));
-                if (any)
+                if (empty)
                 {
                     b = new Bounds(p, Vector3.zero);
-                    any = false;
+                    empty = false;
                 }
                 else
                 {
@@ -92,7 +92,7 @@ internal static class Props
         float s = Mathf.Max(b.size.x, Mathf.Max(b.size.y, b.size.z));
         // A model with no meshes, or a degenerate one, is destroyed and treated as having no
         // model.
-        if (any || s < 1e-5f)
+        if (empty || s < 1e-5f)
         {
             UnityEngine.Object.Destroy(holder);
             return null;

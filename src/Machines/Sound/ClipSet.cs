@@ -54,12 +54,12 @@ internal static class GameClips
                 Log.Msg("Machine sounds: the game has no \"" + set.Names[0] + "\" sound loaded here, so that one is skipped.");
             return null;
         }
-        AudioClip clip2 = found[set.Random ? UnityEngine.Random.Range(0, found.Count) : 0];
+        AudioClip picked = found[set.Random ? UnityEngine.Random.Range(0, found.Count) : 0];
         // A clip whose audio data isn't loaded yet is loaded before being handed out; a failure
         // still returns the clip.
-        try { if (clip2.loadState == UnityEngine.AudioDataLoadState.Unloaded) clip2.LoadAudioData(); }
+        try { if (picked.loadState == UnityEngine.AudioDataLoadState.Unloaded) picked.LoadAudioData(); }
         catch { }
-        return clip2;
+        return picked;
     }
 
     private static bool Rescan()
