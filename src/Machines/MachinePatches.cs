@@ -281,8 +281,7 @@ internal static class MachineSoundSamples
                     + 0.4 * n2 * (0.5 + 0.5 * Tone(0.5, t)) + 0.15 * white * Pulse(t, 0.25, 12),
                 _ => throw new ArgumentException("Unknown machine audio profile: " + id)
             };
-            double y = v;
-            if (i >= 0) s[i] = (float)y;
+            if (i >= 0) s[i] = (float)v;
         }
         for (int i = 0; i < xf; i++)
         {

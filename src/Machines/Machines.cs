@@ -158,9 +158,6 @@ internal static class Machines
     // station declares none, the model goes under its visible meshes instead.
     public static Transform Place(Transform target, MachineRig rig, Func<Transform, bool> skip)
     {
-        const float baseSize = Machines.BaseSize;
-        const float maxHeight = Machines.MaxHeight;
-
         var holder = new GameObject("OpioidMod_MachineModel");
         holder.transform.SetParent(target, false);
         // The holder takes the yaw so the footprint and mesh bounds below are measured in the
@@ -176,8 +173,8 @@ internal static class Machines
             rig.Root.transform.SetParent(holder.transform, false);
             // The MachineSize setting is passed with bounds 0.5 and 2, on top of the rig's own
             // SizeBoost; at the default 1 and a boost of 1 the base size stays 1.25.
-            VisualKit.FitFootprint(rig.Root, withFront, baseSize * rig.SizeBoost
-                * Cfg.Number("MachineSize", 1f, 0.5f, 2f), b.min.z, maxHeight);
+            VisualKit.FitFootprint(rig.Root, withFront, BaseSize * rig.SizeBoost
+                * Cfg.Number("MachineSize", 1f, 0.5f, 2f), b.min.z, MaxHeight);
             return holder.transform;
         }
 

@@ -71,8 +71,7 @@ internal static class GameClips
         byName.Clear();
         try
         {
-            var all = UnityEngine.Resources.FindObjectsOfTypeAll<AudioClip>();
-            foreach (AudioClip c in all)
+            foreach (AudioClip c in UnityEngine.Resources.FindObjectsOfTypeAll<AudioClip>())
                 if (c != null && !byName.ContainsKey(c.name)) byName[c.name] = c;
         }
         catch (Exception ex) { Log.Warning("Machine sounds: couldn't list the game's sounds (" + ex.Message + ")."); }
