@@ -37,7 +37,7 @@ internal sealed class MachineAudio : IDisposable
         {
             var samples = MachineSoundSamples.Generate(profile);
             // Mono at 22050 Hz, not streamed.
-            clip = AudioClip.Create(profile + "_working", samples.Length, 1, 22050, false);
+            clip = AudioClip.Create(profile + "_working", samples.Length, 1, MachineSoundSamples.Rate, false);
             if (!clip.SetData(samples, 0))
             {
                 // The half-made clip is destroyed so a failed upload leaves nothing behind.

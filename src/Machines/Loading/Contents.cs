@@ -96,7 +96,7 @@ internal sealed class Contents
             // MoveTowards with dt / 0.4 makes a full open or close take 0.4 s whatever the frame
             // rate; the eased value then swings covers up to 110 degrees.
             portsOpen = Mathf.MoveTowards(portsOpen, portsTarget, dt / 0.4f);
-            Quaternion angle = Quaternion.Euler(-110f * Moves.Smooth(portsOpen), 0f, 0f);
+            Quaternion angle = Quaternion.Euler(Port.OpenAngle * Moves.Smooth(portsOpen), 0f, 0f);
             // Covers whose objects have since been destroyed are skipped rather than removed.
             foreach (Transform cover in covers)
                 if (cover != null) cover.localRotation = angle;
