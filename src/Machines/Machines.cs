@@ -158,9 +158,6 @@ internal static class Machines
     // station declares none, the model goes under its visible meshes instead.
     public static Transform Place(Transform target, MachineRig rig, Func<Transform, bool> skip)
     {
-        const float baseSize = Machines.BaseSize;
-        const float maxHeight = Machines.MaxHeight;
-
         var holder = new GameObject("OpioidMod_MachineModel");
         holder.transform.SetParent(target, false);
         // The holder takes the yaw so the footprint and mesh bounds below are measured in the
@@ -176,8 +173,8 @@ internal static class Machines
             rig.Root.transform.SetParent(holder.transform, false);
             // The MachineSize setting is passed with bounds 0.5 and 2, on top of the rig's own
             // SizeBoost; at the default 1 and a boost of 1 the base size stays 1.25.
-            VisualKit.FitFootprint(rig.Root, withFront, baseSize * rig.SizeBoost
-                * Cfg.Number("MachineSize", 1f, 0.5f, 2f), b.min.z, maxHeight);
+            VisualKit.FitFootprint(rig.Root, withFront, BaseSize * rig.SizeBoost
+                * Cfg.Number("MachineSize", 1f, 0.5f, 2f), b.min.z, MaxHeight);
             return holder.transform;
         }
 
@@ -642,8 +639,8 @@ internal static class Machines
             for (int s = 0; s < slots.Length && remaining > 0; s++)
             {
                 var slot = slots[s];
-                var def = slot?.ItemInstance;
-                if (def == null || !Matches(ingredient, def.ID)) continue;
+                var item = slot?.ItemInstance;
+                if (item == null || !Matches(ingredient, item.ID)) continue;
                 int take = Math.Min(remaining, slot.Quantity);
                 if (take > 0)
                 {
@@ -765,17 +762,17 @@ internal static class Machines
         var camPos = camera != null ? camera.transform.position : Vector3.zero;
 
         // Whether this instance runs as the server.
-        bool active = false;
+        bool isServer = false;
         // When the network manager isn't ready the lookup may throw; the instance then counts as
         // not the server.
-        try { active = InstanceFinder.IsServer; } catch { }
+        try { isServer = InstanceFinder.IsServer; } catch { }
         foreach (var kv in views)
         {
             try
             {
                 // A view that returns false is gathered and removed after the loop, since the
                 // dictionary can't change while it is being enumerated.
-                if (!kv.Value.Tick(dt, t, camPos, active)) gone.Add(kv.Key);
+                if (!kv.Value.Tick(dt, t, camPos, isServer)) gone.Add(kv.Key);
             }
             catch (Exception ex)
             {
