@@ -13,19 +13,19 @@ namespace OpioidMod.Effects
     internal static class FxMath
     {
         /// <summary>Strength from the mod's Config. How strongly every opioid effect plays, from 0 (mild) to 2 (strong).</summary>
-        public static float S = 1f;
+        public static float Strength = 1f;
 
         /// <summary>
         /// Reads the setting clamped to 0..2 on every engine tick, so a changed config applies
         /// without a reload.
         /// </summary>
-        public static void ReadSettings() { S = Cfg.Number("EffectStrength", 1f, 0f, 2f); }
+        public static void ReadSettings() { Strength = Cfg.Number("EffectStrength", 1f, 0f, 2f); }
 
         /// <summary>Where a value settles, as far from its normal as the player has chosen.</summary>
-        public static float Toward(float target) { return Mathf.Max(0.05f, 1f + (target - 1f) * S); }
+        public static float Toward(float target) { return Mathf.Max(0.05f, 1f + (target - 1f) * Strength); }
 
         /// <summary>Strength for settings that explode when pushed too far: lost balance, erratic aim, no money.</summary>
-        public static float Capped(float max = 1.25f) { return Mathf.Min(S, max); }
+        public static float Capped(float max = 1.25f) { return Mathf.Min(Strength, max); }
 
         /// <summary>Eases from 0 to 1, flat at both ends.</summary>
         public static float Smooth(float x)

@@ -269,7 +269,7 @@ internal static class NpcEffects
         // still apply.
         bool near = distance < 45f;
 
-        float s = FxMath.S;
+        float s = FxMath.Strength;
         // Pose angles use strength capped at 1.25, so a strong dose does not twist the rig too
         // far.
         float sc = FxMath.Capped(1.25f);
@@ -1170,7 +1170,7 @@ internal static class NpcEffects
         float hear = 1f - ThreatIgnoreChance(st);
         if (st.Active.ContainsKey(Fx.ComfortZone))
         {
-            hear *= 1f - Mathf.Clamp01(0.3f * FxMath.S);
+            hear *= 1f - Mathf.Clamp01(0.3f * FxMath.Strength);
         }
 
         if (st.Active.ContainsKey(Fx.TunnelVision))
@@ -1209,7 +1209,7 @@ internal static class NpcEffects
 
         float notice = 1f;
         // Strength is capped at 1.3 here, so no single effect makes the NPC ignore everything.
-        float strength = Mathf.Min(FxMath.S, 1.3f);
+        float strength = Mathf.Min(FxMath.Strength, 1.3f);
         if (st.Active.ContainsKey(Fx.Carefree))
         {
             notice *= 1f - Mathf.Clamp01(0.75f * strength);

@@ -185,7 +185,7 @@ namespace OpioidMod.Effects
             var root = st.Npc.Avatar != null ? st.Npc.Avatar.transform : st.Npc.transform;
             Vector3 right = root.right, fwd = root.forward, up = root.up;
             // Scale the arm angles, capped so they aren't yanked too far.
-            float h = Mathf.Min(FxMath.S, 1.2f);
+            float h = Mathf.Min(FxMath.Strength, 1.2f);
 
             // Rebase every touched bone off its FINAL LateUpdate rotation before writing
             // anything.

@@ -346,7 +346,7 @@ namespace OpioidMod.Effects
 
             // The chance grows with strength up to a cap of 1.5: 28 % at 1, 42 % at 1.5 or above,
             // at most one slip every 8 s.
-            if (now < slipCooldownUntil || UnityEngine.Random.value >= 0.28f * Mathf.Min((float)FxMath.S, 1.5f))
+            if (now < slipCooldownUntil || UnityEngine.Random.value >= 0.28f * Mathf.Min((float)FxMath.Strength, 1.5f))
             {
                 return null;
             }
@@ -491,7 +491,7 @@ namespace OpioidMod.Effects
 
             // mil scales most effect strengths; a value of zero turns off the jolts, pushes and
             // shakes guarded by mil > 0 below.
-            float mil = FxMath.S;
+            float mil = FxMath.Strength;
             float sharp = FxMath.Capped(1.25f);
             // tame caps the strength at 1 for things that must not run past full, such as overlay
             // darkness and low-pass depth.

@@ -521,16 +521,16 @@ public sealed class RulesTests
     [Fact]
     public void EffectStrengthScalesTowardTheTargetAndHelpersClamp()
     {
-        float saved = FxMath.S;
+        float saved = FxMath.Strength;
         try
         {
-            FxMath.S = 1f;
+            FxMath.Strength = 1f;
             Near(0.7f, FxMath.Toward(0.7f));
             Near(1f, FxMath.Capped());
-            FxMath.S = 0f;
+            FxMath.Strength = 0f;
             Near(1f, FxMath.Toward(0.2f));
             Near(0f, FxMath.Capped());
-            FxMath.S = 2f;
+            FxMath.Strength = 2f;
             Near(0.4f, FxMath.Toward(0.7f));
             Near(0.05f, FxMath.Toward(0.3f));
             Near(1.25f, FxMath.Capped());
@@ -538,7 +538,7 @@ public sealed class RulesTests
         }
         finally
         {
-            FxMath.S = saved;
+            FxMath.Strength = saved;
         }
         Near(2f, FxMath.Boost(0f, 0.5f, 4f));
         Near(1.96f, FxMath.Boost(-0.04f, 0.5f, 4f));
