@@ -433,13 +433,13 @@ namespace OpioidMod.Effects
             float now = UnityEngine.Time.time;
             bool withdrawing = now < withdrawalUntil;
             bool overdosing = overdoseStart >= 0f;
-            bool quiet = now - recoverStart < RecoverSeconds;
+            bool recovering = now - recoverStart < RecoverSeconds;
             bool coming = now - comeRoundStart < ComeRoundSeconds;
             bool blacked = blackoutStart >= 0f;
 
             // Withdrawal, overdose, the post-Narcan and coming-round windows and a blackout all
             // keep the tick running after every registered effect has ended.
-            bool any = active.Count > 0 || withdrawing || overdosing || quiet || coming || blacked;
+            bool any = active.Count > 0 || withdrawing || overdosing || recovering || coming || blacked;
 
             // The ambience fades whenever nothing is asking for it.
             if (!any && !applied)
@@ -489,13 +489,13 @@ namespace OpioidMod.Effects
                 BindCamera(cam);
             }
 
-            // mil scales most effect strengths; a value of zero turns off the jolts, pushes and
-            // shakes guarded by mil > 0 below.
-            float mil = FxMath.Strength;
+            // strength scales most effects; a value of zero turns off the jolts, pushes and
+            // shakes guarded by strength > 0 below.
+            float strength = FxMath.Strength;
             float sharp = FxMath.Capped(1.25f);
             // tame caps the strength at 1 for things that must not run past full, such as overlay
             // darkness and low-pass depth.
-            float tame = Mathf.Min((float)mil, 1f);
+            float tame = Mathf.Min((float)strength, 1f);
             bool walking = move != null && move.IsGrounded && move.CurrentVehicle == null && !move.IsOnLadder && move.CanMove;
 
             float speed = 1f;
@@ -521,8 +521,8 @@ namespace OpioidMod.Effects
                 switch (live.Key)
                 {
                     case Fx.WarmEuphoria:
-                        color = FxMath.Mul(color, FxMath.Tint(new Color(1.0f, 0.94f, 0.82f), mil));
-                        bloom += 0.5f * mil;
+                        color = FxMath.Mul(color, FxMath.Tint(new Color(1.0f, 0.94f, 0.82f), strength));
+                        bloom += 0.5f * strength;
                         // Lerp by tame: at full strength 22000 Hz falls to 7000 Hz, at half to
                         // 14500 Hz.
                         lowPass = Mathf.Min(lowPass, Mathf.Lerp(22000f, 7000f, tame));
@@ -546,7 +546,7 @@ namespace OpioidMod.Effects
                     case Fx.ItchySkin:
                         if (itch.Tick(now) >= 0f)
                         {
-                            if (itch.JustStarted && mil > 0f)
+                            if (itch.JustStarted && strength > 0f)
                             {
                                 cam?.JoltCamera();
                             }
@@ -562,9 +562,9 @@ namespace OpioidMod.Effects
                         break;
 
                     case Fx.Dreamy:
-                        bloom += 0.8f * mil;
-                        color = FxMath.Mul(color, FxMath.Tint(new Color(0.97f, 0.93f, 1.04f), mil));
-                        saturation += 0.1f * mil;
+                        bloom += 0.8f * strength;
+                        color = FxMath.Mul(color, FxMath.Tint(new Color(0.97f, 0.93f, 1.04f), strength));
+                        saturation += 0.1f * strength;
                         break;
 
                     case Fx.DelayedReflexes:
@@ -593,9 +593,9 @@ namespace OpioidMod.Effects
 
                     case Fx.Nauseated:
                         rollDeg += 3.0f * sharp * FxMath.Sin(now, 4.2f);
-                        color = FxMath.Mul(color, FxMath.Tint(new Color(0.94f, 1.0f, 0.9f), mil));
+                        color = FxMath.Mul(color, FxMath.Tint(new Color(0.94f, 1.0f, 0.9f), strength));
 
-                        if (nausea.Tick(now) >= 0f && nausea.JustStarted && walking && mil > 0f)
+                        if (nausea.Tick(now) >= 0f && nausea.JustStarted && walking && strength > 0f)
                         {
                             Push(move, Sideways(cam, move), 2.2f * sharp, 0.35f);
                         }
@@ -620,7 +620,7 @@ namespace OpioidMod.Effects
 
                     case Fx.PinpointPupils:
                         pupils = true;
-                        color = FxMath.Mul(color, FxMath.Tint(new Color(0.92f, 0.92f, 0.92f), mil));
+                        color = FxMath.Mul(color, FxMath.Tint(new Color(0.92f, 0.92f, 0.92f), strength));
                         break;
 
                     case Fx.BodyHeaviness:
@@ -649,7 +649,7 @@ namespace OpioidMod.Effects
                             {
                                 nodOff.Fired = true;
 
-                                if (mil > 0f)
+                                if (strength > 0f)
                                 {
                                     cam?.JoltCamera();
                                 }
@@ -673,9 +673,9 @@ namespace OpioidMod.Effects
                             // beat swings between 0.2 and 1.0, so the warm tint pulses as it
                             // fades.
                             float beat = 0.6f + (0.4f * FxMath.Sin(age, 1.6f));
-                            color = FxMath.Mul(color, FxMath.Tint(new Color(1.0f, 0.85f, 0.7f), 0.6f * fade * mil * beat));
+                            color = FxMath.Mul(color, FxMath.Tint(new Color(1.0f, 0.85f, 0.7f), 0.6f * fade * strength * beat));
                             lowPass = Mathf.Min(lowPass, Mathf.Lerp(22000f, 2500f, fade * tame));
-                            chroma += 0.6f * fade * mil;
+                            chroma += 0.6f * fade * strength;
                             fovDelta += 8f * fade * sharp;
                             rollDeg += 2f * fade * sharp * FxMath.Sin(now, 2.3f);
                         }
@@ -684,8 +684,8 @@ namespace OpioidMod.Effects
                     }
 
                     case Fx.Blissful:
-                        bloom += 0.6f * mil;
-                        saturation += 0.25f * mil;
+                        bloom += 0.6f * strength;
+                        saturation += 0.25f * strength;
                         break;
 
                     case Fx.Nodding:
@@ -702,7 +702,7 @@ namespace OpioidMod.Effects
                             {
                                 nod.Fired = true;
 
-                                if (mil > 0f)
+                                if (strength > 0f)
                                 {
                                     cam?.JoltCamera();
                                 }
@@ -718,7 +718,7 @@ namespace OpioidMod.Effects
                         speed *= FxMath.Toward(0.8f);
                         rollDeg += 2.5f * sharp * (FxMath.Sin(now, 3.1f) + (0.5f * FxMath.Sin(now, 1.7f)));
 
-                        if (stumble.Tick(now) >= 0f && stumble.JustStarted && mil > 0f)
+                        if (stumble.Tick(now) >= 0f && stumble.JustStarted && strength > 0f)
                         {
                             if (walking)
                             {
@@ -731,13 +731,13 @@ namespace OpioidMod.Effects
                         break;
 
                     case Fx.TunnelVision:
-                        tunnel = Mathf.Max(tunnel, Mathf.Min(0.75f, 0.55f * mil));
+                        tunnel = Mathf.Max(tunnel, Mathf.Min(0.75f, 0.55f * strength));
                         fovDelta -= 6f * sharp;
                         break;
 
                     case Fx.DeepSedation:
                         speed *= FxMath.Toward(0.45f);
-                        camSway |= mil > 0f;
+                        camSway |= strength > 0f;
                         rollDeg += 5f * sharp * FxMath.Sin(now, ComeRoundSeconds);
                         vignette = Mathf.Max(vignette, 0.25f * sharp);
                         break;
@@ -749,7 +749,7 @@ namespace OpioidMod.Effects
                         break;
 
                     case Fx.BlueTint:
-                        color = FxMath.Mul(color, FxMath.Tint(new Color(0.8f, 0.88f, 1.06f), mil));
+                        color = FxMath.Mul(color, FxMath.Tint(new Color(0.8f, 0.88f, 1.06f), strength));
                         tone = new Color(0.25f, 0.45f, 1f, 0.08f * tame);
                         tint = Mathf.Max(tint, 0.4f * tame);
                         break;
@@ -762,15 +762,15 @@ namespace OpioidMod.Effects
 
             if (withdrawing)
             {
-                if (shakes.Tick(now) >= 0f && shakes.JustStarted && mil > 0f)
+                if (shakes.Tick(now) >= 0f && shakes.JustStarted && strength > 0f)
                 {
                     cam?.StartCameraShake(0.12f * sharp, 0.6f, true);
                 }
 
                 drainMul *= FxMath.Toward(1.6f);
                 restoreMul *= FxMath.Toward(0.6f);
-                chroma += 0.35f * mil * (0.6f + (0.4f * FxMath.Sin(now, 3f)));
-                saturation -= 0.2f * mil;
+                chroma += 0.35f * strength * (0.6f + (0.4f * FxMath.Sin(now, 3f)));
+                saturation -= 0.2f * strength;
             }
 
             // The blackout: rolls in, holds, and turns the player away.
@@ -784,10 +784,10 @@ namespace OpioidMod.Effects
             if (blackoutStart >= 0f)
             {
                 // Five seconds in all: 0.6 s falling dark, held until 3.2 s, then 1.8 s lifting.
-                const float smackCollapseSeconds = 5f;
+                const float blackoutSeconds = 5f;
                 float age = now - blackoutStart;
 
-                if (age >= smackCollapseSeconds)
+                if (age >= blackoutSeconds)
                 {
                     blackoutStart = -1f;
                 }
@@ -800,7 +800,7 @@ namespace OpioidMod.Effects
                     overlay = Mathf.Max(overlay, fall * tame);
                     vignette = Mathf.Max(vignette, fall * tame);
 
-                    if (fall > 0.5f && mil > 0f)
+                    if (fall > 0.5f && strength > 0f)
                     {
                         lowPass = Mathf.Min(lowPass, 1500f);
                         speed *= 0.2f;
@@ -813,7 +813,7 @@ namespace OpioidMod.Effects
                     {
                         blackoutPushed = true;
 
-                        if (walking && mil > 0f && cam != null)
+                        if (walking && strength > 0f && cam != null)
                         {
                             Vector3 away = cam.transform.forward;
                             away.y = 0f;
@@ -827,7 +827,7 @@ namespace OpioidMod.Effects
 
                         // Not while the camera's transform is overridden or a
                         // UI element is open.
-                        if (mil > 0f && cam != null && walking && !cam.transformOverriden && cam.ActiveUIElementCount == 0)
+                        if (strength > 0f && cam != null && walking && !cam.transformOverriden && cam.ActiveUIElementCount == 0)
                         {
                             PauseRoll(1f);
                             Turn(cam);
@@ -908,7 +908,7 @@ namespace OpioidMod.Effects
 
             // --- clouded judgment ---
 
-            if (clouded && mil > 0f)
+            if (clouded && strength > 0f)
             {
                 UpdateHoverBlock(now, sharp);
             }
