@@ -211,11 +211,11 @@ internal static class NpcEffects
 
                 ExpireOld(st, now);
                 bool overdosing = Overdoses.IsOverdosing(st.Npc);
-                int dose = WithdrawalNet.StepOf(st.Id, out float withdrawalSince);
+                int withdrawal = WithdrawalNet.StepOf(st.Id, out float withdrawalSince);
 
                 // An NPC stays tracked while withdrawal, overdose, a knockout or a ragdoll is
                 // going on, even when no effect is on.
-                if (st.Active.Count == 0 && dose == 0 && !overdosing && !st.KnockedOut && !st.Ragdolled)
+                if (st.Active.Count == 0 && withdrawal == 0 && !overdosing && !st.KnockedOut && !st.Ragdolled)
                 {
                     Restore(st);
                     finished.Add(st.Ptr);
@@ -225,7 +225,7 @@ internal static class NpcEffects
                 // Without a main camera the distance is 0, so every distance check treats the NPC
                 // as near.
                 float distance = haveCam ? (st.Npc.transform.position - camPos).magnitude : 0f;
-                Update(st, now, server, overdosing, dose, withdrawalSince, distance);
+                Update(st, now, server, overdosing, withdrawal, withdrawalSince, distance);
             }
             catch (Exception ex)
             {
@@ -308,17 +308,17 @@ internal static class NpcEffects
         st.Nodded = 0f;
         foreach (KeyValuePair<Fx, float> entry in st.Active)
         {
-            // age counts from the last refresh; dt counts from when the effect first turned on and
+            // age counts from the last refresh; elapsed counts from when the effect first turned on and
             // falls back to age when no start time is stored.
             float age = now - entry.Value;
-            float dt = now - (st.Since.TryGetValue(entry.Key, out float since) ? since : entry.Value);
+            float elapsed = now - (st.Since.TryGetValue(entry.Key, out float since) ? since : entry.Value);
             switch (entry.Key)
             {
                 case Fx.WarmEuphoria:
                     Want(Emotions.Happy, 3);
                     lids = Math.Max(lids, 1);
                     target.HeadForward -= 12f * sc;
-                    target.HeadSide += 4f * sc * FxMath.Sin(dt, 9f, 0f);
+                    target.HeadSide += 4f * sc * FxMath.Sin(elapsed, 9f, 0f);
                     break;
                 case Fx.Carefree:
                     Want(Emotions.Cheery, 2);
@@ -385,7 +385,7 @@ internal static class NpcEffects
                     // glance set is kept.
                     if (!glance.HasValue)
                     {
-                        glance = face + t.forward * 3f + Vector3.up * 2.2f + t.right * (1.5f * FxMath.Sin(dt, 14f, 0f));
+                        glance = face + t.forward * 3f + Vector3.up * 2.2f + t.right * (1.5f * FxMath.Sin(elapsed, 14f, 0f));
                     }
 
                     break;
@@ -443,11 +443,11 @@ internal static class NpcEffects
                     break;
                 case Fx.WeightlessMind:
                     lids = Math.Max(lids, 1);
-                    target.ArmsOut += (22f + 6f * FxMath.Sin(dt, 7f, 0f)) * sc;
-                    target.SpineSide += 6f * sc * FxMath.Sin(dt, 10.5f, 0f);
+                    target.ArmsOut += (22f + 6f * FxMath.Sin(elapsed, 7f, 0f)) * sc;
+                    target.SpineSide += 6f * sc * FxMath.Sin(elapsed, 10.5f, 0f);
                     if (!glance.HasValue)
                     {
-                        glance = face + t.forward * 4f + Vector3.up + t.right * (2f * FxMath.Sin(dt, 8f, 0f));
+                        glance = face + t.forward * 4f + Vector3.up + t.right * (2f * FxMath.Sin(elapsed, 8f, 0f));
                     }
 
                     break;
@@ -515,7 +515,7 @@ internal static class NpcEffects
                     Want(Emotions.Happy, 3);
                     lids = Math.Max(lids, 3);
                     target.HeadForward -= 6f * sc;
-                    target.HeadSide += 6f * sc * FxMath.Sin(dt, 12f, 0f);
+                    target.HeadSide += 6f * sc * FxMath.Sin(elapsed, 12f, 0f);
                     break;
                 case Fx.Nodding:
                 {
@@ -546,7 +546,7 @@ internal static class NpcEffects
                     disoriented = true;
                     targetSpeed *= FxMath.Toward(0.85f);
                     target.ArmsOut += 18f * sc;
-                    target.SpineSide += 7f * sc * (FxMath.Sin(dt, 4.8f, 0f) + 0.4f * FxMath.Sin(dt, 2.1f, 0f));
+                    target.SpineSide += 7f * sc * (FxMath.Sin(elapsed, 4.8f, 0f) + 0.4f * FxMath.Sin(elapsed, 2.1f, 0f));
                     if (st.Stumble.Tick(now) >= 0f && st.Stumble.JustStarted && server && free
                         && npc.Movement != null && npc.Movement.IsMoving)
                     {
@@ -569,7 +569,7 @@ internal static class NpcEffects
                 case Fx.RespiratoryDepression:
                     lids = Math.Max(lids, 3);
                     target.Breathe = Mathf.Max(target.Breathe, sc);
-                    target.BreathClock = dt;
+                    target.BreathClock = elapsed;
                     target.HeadForward += 8f * sc;
                     break;
                 case Fx.BlueTint:
