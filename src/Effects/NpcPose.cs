@@ -205,9 +205,9 @@ namespace OpioidMod.Effects
             // With two spine bones the forward bend is split 0.4 low and 0.6 middle, and the side
             // lean 0.5 and 0.5, so the total still equals the target. With only Lowest, it takes
             // all of it.
-            float uprightWeight = twoSpine ? 0.4f : 1f;
+            float lowPart = twoSpine ? 0.4f : 1f;
             Rotate(rig.Lowest, Quaternion.AngleAxis(rig.SpineSide * (twoSpine ? 0.5f : 1f), fwd) *
-                               Quaternion.AngleAxis(rig.SpineForward * uprightWeight, right));
+                               Quaternion.AngleAxis(rig.SpineForward * lowPart, right));
             Rotate(rig.Middle, Quaternion.AngleAxis(rig.SpineSide * 0.5f + twitch, fwd) *
                                Quaternion.AngleAxis(rig.SpineForward * 0.6f - slump, right) *
                                Quaternion.AngleAxis(twitch * 0.5f, up));
@@ -399,10 +399,10 @@ namespace OpioidMod.Effects
             // A main child that runs less than 60 degrees from the body's up axis (|cos| < 0.5)
             // means the shoulder points sideways and is a clavicle. A zero-length segment never
             // counts.
-            bool raised = seg.sqrMagnitude > 1e-6f &&
-                          Mathf.Abs(Vector3.Dot(seg.normalized, root.up)) < 0.5f;
+            bool sideways = seg.sqrMagnitude > 1e-6f &&
+                            Mathf.Abs(Vector3.Dot(seg.normalized, root.up)) < 0.5f;
 
-            if (raised)
+            if (sideways)
             {
                 clavicle = Add(rig, shoulder);
                 upper = Add(rig, a);
