@@ -82,10 +82,10 @@ namespace OpioidMod.Effects
 
                 // Example: 2 of 4 liked properties matched gives half of PROPERTY_MAX_EFFECT as
                 // the bonus.
-                float spice = (float)hits / liked.Count * Customer.PROPERTY_MAX_EFFECT;
+                float bonus = (float)hits / liked.Count * Customer.PROPERTY_MAX_EFFECT;
                 // The ceiling is 1, or the original score when that already exceeds 1, so the
                 // bonus never lowers a result.
-                __result = UnityEngine.Mathf.Min(__result + spice, UnityEngine.Mathf.Max(1f, __result));
+                __result = UnityEngine.Mathf.Min(__result + bonus, UnityEngine.Mathf.Max(1f, __result));
             }
             catch { }
         }
