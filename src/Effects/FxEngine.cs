@@ -1,12 +1,10 @@
 using HarmonyLib;
-using Il2CppScheduleOne.Core.Items.Framework;
 using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.NPCs.Behaviour;
 using Il2CppScheduleOne.Noise;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.Vision;
-using UnityEngine;
 
 namespace OpioidMod.Effects
 {
@@ -82,11 +80,11 @@ namespace OpioidMod.Effects
             {
                 try
                 {
-                    var customer = ((Component)npc).GetComponent<Customer>();
+                    var customer = npc.GetComponent<Customer>();
                     if (customer != null
-                        && OpioidMod.Systems.Tolerance.Observe(customer, ((BaseItemInstance)product).ID, out var strength))
+                        && OpioidMod.Systems.Tolerance.Observe(customer, product.ID, out var strength))
                     {
-                        OpioidMod.Systems.Overdoses.Roll(customer, ((BaseItemInstance)product).ID, ((BaseItemInstance)product).Name, strength);
+                        OpioidMod.Systems.Overdoses.Roll(customer, product.ID, product.Name, strength);
                     }
                 }
                 catch (System.Exception ex) { Log.Warning("Customer dose tracking: " + ex.Message); }
@@ -139,7 +137,7 @@ namespace OpioidMod.Effects
 
             try
             {
-                var def = ((Il2CppScheduleOne.ItemFramework.ItemInstance)product).Definition?.TryCast<ProductDefinition>();
+                var def = product.Definition?.TryCast<ProductDefinition>();
                 var effects = def?.Properties;
                 if (effects == null) return list;
 

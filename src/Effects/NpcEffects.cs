@@ -1338,7 +1338,7 @@ internal static class NpcEffects
     private static ArmAction Higher(ArmAction a, ArmAction b)
     {
         // Ties keep a, the current action.
-        return (int)b <= (int)a ? a : b;
+        return b <= a ? a : b;
     }
 
     private static void Say(NpcFx st, float distance, string text)

@@ -346,7 +346,7 @@ namespace OpioidMod.Effects
 
             // The chance grows with strength up to a cap of 1.5: 28 % at 1, 42 % at 1.5 or above,
             // at most one slip every 8 s.
-            if (now < slipCooldownUntil || UnityEngine.Random.value >= 0.28f * Mathf.Min((float)FxMath.Strength, 1.5f))
+            if (now < slipCooldownUntil || UnityEngine.Random.value >= 0.28f * Mathf.Min(FxMath.Strength, 1.5f))
             {
                 return null;
             }
@@ -495,7 +495,7 @@ namespace OpioidMod.Effects
             float sharp = FxMath.Capped(1.25f);
             // tame caps the strength at 1 for things that must not run past full, such as overlay
             // darkness and low-pass depth.
-            float tame = Mathf.Min((float)strength, 1f);
+            float tame = Mathf.Min(strength, 1f);
             bool walking = move != null && move.IsGrounded && move.CurrentVehicle == null && !move.IsOnLadder && move.CanMove;
 
             float speed = 1f;
