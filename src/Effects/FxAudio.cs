@@ -187,8 +187,7 @@ internal static class FxAudio
             breath.volume = 0f;
             try
             {
-                Il2CppScheduleOne.Audio.AudioManager am = Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Audio.AudioManager>.Instance;
-                UnityEngine.Audio.AudioMixerGroup? group = am?.MainGameMixer;
+                UnityEngine.Audio.AudioMixerGroup? group = Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Audio.AudioManager>.Instance?.MainGameMixer;
                 if (group != null)
                 {
                     breath.outputAudioMixerGroup = group;
