@@ -45,8 +45,8 @@ internal sealed class FinishingStationRig : MachineRig
             Dictionary<string, Transform> nodes = asset.Instantiate(parent);
             fan = nodes["Fan"];
             // Each hot plate carries its own light and haze once it is lit.
-            ((Renderer)((Component)nodes["GlowLeft"]).GetComponent<MeshRenderer>()).sharedMaterial = heat[0];
-            ((Renderer)((Component)nodes["GlowRight"]).GetComponent<MeshRenderer>()).sharedMaterial = heat[1];
+            nodes["GlowLeft"].GetComponent<MeshRenderer>().sharedMaterial = heat[0];
+            nodes["GlowRight"].GetComponent<MeshRenderer>().sharedMaterial = heat[1];
 
             string[] sides = { "left", "right" };
             for (int i = 0; i < 2; i++)

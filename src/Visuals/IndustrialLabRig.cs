@@ -88,7 +88,7 @@ namespace OpioidMod.Visuals
                 if (cap != null)
                 {
                     cap.localPosition = licensePos;
-                    ((MeshRenderer)cap.GetComponent<MeshRenderer>()).sharedMaterial = pilot.MaterialForPart;
+                    cap.GetComponent<MeshRenderer>().sharedMaterial = pilot.MaterialForPart;
                     NoShadows(cap.gameObject);
                 }
             }
@@ -97,7 +97,7 @@ namespace OpioidMod.Visuals
             if (p.TryGetValue("Screen", out var screen))
             {
                 screenMat = Own(VisualKit.GlowingCopy(model.Material, "OpioidMod_IndustrialLab_Screen"));
-                ((MeshRenderer)screen.GetComponent<MeshRenderer>()).sharedMaterial = screenMat;
+                screen.GetComponent<MeshRenderer>().sharedMaterial = screenMat;
             }
 
             // The LED readout is nine segments spanning left to right across the front panel.
@@ -163,7 +163,7 @@ namespace OpioidMod.Visuals
                 // The flask stages are read as FlaskLiquid01, 02 and so on, and the list stops at
                 // the first missing number. A gap therefore hides every later stage.
                 if (!p.TryGetValue("FlaskLiquid" + i.ToString("00"), out var l)) break;
-                ((MeshRenderer)l.GetComponent<MeshRenderer>()).sharedMaterial = liquidTint;
+                l.GetComponent<MeshRenderer>().sharedMaterial = liquidTint;
                 NoShadows(l.gameObject);
                 // All stages start hidden, and Animate shows at most one.
                 l.gameObject.SetActive(false);
@@ -185,7 +185,7 @@ namespace OpioidMod.Visuals
         private static void Paint(Dictionary<string, Transform> parts, string name, Material material)
         {
             if (parts.TryGetValue(name, out var t))
-                ((MeshRenderer)t.GetComponent<MeshRenderer>()).sharedMaterial = material;
+                t.GetComponent<MeshRenderer>().sharedMaterial = material;
         }
 
         private static Light MakeLight(Transform parent, Vector3 at)
@@ -352,7 +352,7 @@ namespace OpioidMod.Visuals
                 // to flask_full. With no stage shown, or fewer than two stages, it lands 0.02
                 // below flask_low.
                 float fill = level2 < 0 || flaskLevels.Length < 2 ? flaskLow.y - 0.02f
-                    : Mathf.Lerp(flaskLow.y, flaskFull.y, level2 / (float)(flaskLevels.Length - 1f));
+                    : Mathf.Lerp(flaskLow.y, flaskFull.y, level2 / (flaskLevels.Length - 1f));
                 float fall = Mathf.Repeat(time * 0.8f, 1f);
                 // Squaring the phase makes the drop speed up as it falls, then restart at the top
                 // once per 1.25 s.

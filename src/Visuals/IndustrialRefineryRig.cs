@@ -89,7 +89,7 @@ internal sealed class IndustrialRefineryRig : MachineRig
         if (parts.TryGetValue("BeaconDome", out Transform? dome))
         {
             domeMat = Own(VisualKit.AnimatedGlass(Amber, 0.55f, 0.9f));
-            ((Renderer)dome.GetComponent<MeshRenderer>()).sharedMaterial = domeMat;
+            dome.GetComponent<MeshRenderer>().sharedMaterial = domeMat;
             NoShadows(dome.gameObject);
         }
         foreach (string name in new[] { "Glass", "Liner", "Liquid", "Tunnel", "Agitator" })
@@ -100,7 +100,7 @@ internal sealed class IndustrialRefineryRig : MachineRig
         if (parts.TryGetValue("Screen", out Transform? screen))
         {
             screenMat = Own(VisualKit.GlowingCopy(model.Material, "OpioidMod_IndustrialRefinery_Screen"));
-            ((Renderer)screen.GetComponent<MeshRenderer>()).sharedMaterial = screenMat;
+            screen.GetComponent<MeshRenderer>().sharedMaterial = screenMat;
         }
         pressureBar = Bar(model, "pressure", PressureBar);
         tempBar = Bar(model, "temp", TempBar);
@@ -167,7 +167,7 @@ internal sealed class IndustrialRefineryRig : MachineRig
     private static void Paint(Dictionary<string, Transform> parts, string name, Material material)
     {
         if (parts.TryGetValue(name, out Transform? part))
-            ((Renderer)part.GetComponent<MeshRenderer>()).sharedMaterial = material;
+            part.GetComponent<MeshRenderer>().sharedMaterial = material;
     }
 
     private LedBar Bar(ModelAsset model, string name, Color colour)
@@ -206,7 +206,7 @@ internal sealed class IndustrialRefineryRig : MachineRig
         Transform? glass = gauges.InstantiatePart("GaugeGlass", frame);
         if (glass != null)
         {
-            ((Renderer)glass.GetComponent<MeshRenderer>()).sharedMaterial = VisualKit.Glass(new Color(0.92f, 0.96f, 1f), 0.12f, 0.95f);
+            glass.GetComponent<MeshRenderer>().sharedMaterial = VisualKit.Glass(new Color(0.92f, 0.96f, 1f), 0.12f, 0.95f);
             NoShadows(glass.gameObject);
         }
         // The needle is what changes and belongs to the group; the case never does.

@@ -355,7 +355,7 @@ namespace OpioidMod.Visuals
                     contents = UnityEngine.Object.Instantiate(Prototype(look + ":loose", () => DrugModels.Loose(look)), clone.transform, false);
                     FitLoose(contents, look, cocaine);
                 }
-                ((UnityEngine.Object)contents).name = "OpioidMod_Contents";
+                contents.name = "OpioidMod_Contents";
                 contents.SetActive(true);
                 // The first of cocaine's renderers gives the layer, so the new contents are drawn
                 // by the same cameras as what they replace.
@@ -427,7 +427,7 @@ namespace OpioidMod.Visuals
                 // Only the first glass material counts, and a "Body" found later still wins over
                 // it.
                 if (byMaterial == null && material != null && !obj.name.Contains("LOD", System.StringComparison.OrdinalIgnoreCase)
-                    && ((UnityEngine.Object)material).name.Contains("glass", System.StringComparison.OrdinalIgnoreCase))
+                    && material.name.Contains("glass", System.StringComparison.OrdinalIgnoreCase))
                     byMaterial = t;
             }
             return byMaterial;
@@ -519,7 +519,7 @@ namespace OpioidMod.Visuals
             if (cocaine == null) return null;
             // Tried in order: the shelf model first, then the held one; the first with a powder
             // container wins.
-            foreach (var root in new[] { (UnityEngine.Transform)cocaine.StoredItem?.gameObject.transform, cocaine.Equippable?.gameObject.transform })
+            foreach (var root in new[] { cocaine.StoredItem?.gameObject.transform, cocaine.Equippable?.gameObject.transform })
             {
                 if (root == null) continue;
                 var visuals = root.GetComponentInChildren<CocaineVisualsSetter>(true);
@@ -743,7 +743,7 @@ namespace OpioidMod.Visuals
             int n = segments.Length;
             // The peak sweeps 0 to n-1 and back; each segment fades with its distance from it, and
             // a one-segment bar stays at 0.
-            float p = UnityEngine.Mathf.PingPong(time * n * 1.6f, (float)(n - 1));
+            float p = UnityEngine.Mathf.PingPong(time * n * 1.6f, n - 1);
             for (int i = 0; i < n; i++)
                 segments[i].Set(UnityEngine.Mathf.Clamp01(1f - UnityEngine.Mathf.Abs(i - p)));
         }

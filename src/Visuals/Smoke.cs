@@ -171,7 +171,7 @@ internal static class GameSmoke
         {
             var material = renderer != null ? renderer.sharedMaterial : null;
             if (material == null) continue;
-            if (Smoky(((UnityEngine.Object)material).name) || Smoky(renderer.gameObject.name))
+            if (Smoky(material.name) || Smoky(renderer.gameObject.name))
             {
                 look = material;
                 break;
