@@ -9,7 +9,7 @@ namespace OpioidMod.Visuals;
 internal sealed class TabletPressRig : MachineRig
 {
     private readonly Transform[] punches = new Transform[PunchCount];
-    private readonly Transform[] falling = new Transform[4];
+    private readonly Transform[] falling = new Transform[Falling];
     private readonly Transform[] tray = new Transform[TrayTablets];
     private readonly Transform turret;
     private readonly Spinner spin;
