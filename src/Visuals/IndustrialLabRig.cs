@@ -82,12 +82,12 @@ namespace OpioidMod.Visuals
             // The model's Cap is removed and a fresh one, lit as the pilot lamp, is set on the
             // "btn_white" landmark.
             UnityEngine.Object.Destroy(p["Cap"].gameObject);
-            if (model.TryAnchor("btn_white", out var licensePos, out _))
+            if (model.TryAnchor("btn_white", out var whiteButtonAt, out _))
             {
                 var cap = model.InstantiatePart("Cap", root);
                 if (cap != null)
                 {
-                    cap.localPosition = licensePos;
+                    cap.localPosition = whiteButtonAt;
                     cap.GetComponent<MeshRenderer>().sharedMaterial = pilot.MaterialForPart;
                     NoShadows(cap.gameObject);
                 }
@@ -134,11 +134,11 @@ namespace OpioidMod.Visuals
             // The vessel landmarks fix where the bubbles spawn and how high the liquid column
             // reaches.
             model.TryAnchor("vessel_seam", out seam, out _);
-            model.TryAnchor("vessel_full", out var rim, out _);
-            model.TryAnchor("vessel_edge", out var glass, out _);
+            model.TryAnchor("vessel_full", out var full, out _);
+            model.TryAnchor("vessel_edge", out var edge, out _);
             model.TryAnchor("vessel_floor", out floor, out _);
-            columnHeight = rim.y - seam.y;
-            var toRim = glass - seam;
+            columnHeight = full.y - seam.y;
+            var toRim = edge - seam;
             float radius = toRim.magnitude;
             for (int i = 0; i < bubbles.Length; i++)
             {
@@ -337,11 +337,11 @@ namespace OpioidMod.Visuals
             // Only one flask mesh is shown at a time, the stage matching the fill. With 5 stages
             // and filled 0.5, CeilToInt(2.5) - 1 gives stage 2. At or below 0.02, or with no
             // stages, nothing is shown.
-            int level2 = filled <= 0.02f || flaskLevels.Length == 0 ? -1
+            int stage = filled <= 0.02f || flaskLevels.Length == 0 ? -1
                 : Mathf.Clamp(Mathf.CeilToInt(filled * flaskLevels.Length) - 1, 0, flaskLevels.Length - 1);
             for (int i = 0; i < flaskLevels.Length; i++)
             {
-                bool want = i == level2;
+                bool want = i == stage;
                 if (flaskLevels[i].gameObject.activeSelf != want) flaskLevels[i].gameObject.SetActive(want);
             }
             bool dripping = state == MachineState.Running;
@@ -351,8 +351,8 @@ namespace OpioidMod.Visuals
                 // The drop lands on the surface of the shown stage, spread evenly from flask_low
                 // to flask_full. With no stage shown, or fewer than two stages, it lands 0.02
                 // below flask_low.
-                float fill = level2 < 0 || flaskLevels.Length < 2 ? flaskLow.y - 0.02f
-                    : Mathf.Lerp(flaskLow.y, flaskFull.y, level2 / (flaskLevels.Length - 1f));
+                float fill = stage < 0 || flaskLevels.Length < 2 ? flaskLow.y - 0.02f
+                    : Mathf.Lerp(flaskLow.y, flaskFull.y, stage / (flaskLevels.Length - 1f));
                 float fall = Mathf.Repeat(time * 0.8f, 1f);
                 // Squaring the phase makes the drop speed up as it falls, then restart at the top
                 // once per 1.25 s.
