@@ -107,13 +107,13 @@ internal sealed class TabletPressRig : MachineRig
         model.TryAnchor("tray_max", out var trayMax, out _);
         // A small lift keeps tablets from z-fighting with the surfaces they rest on or slide
         // along.
-        const float A = 0.006f;
+        const float Lift = 0.006f;
         path =
         [
-            exit + Vector3.up * A,
-            throat + Vector3.up * A,
-            crossing + Vector3.up * A,
-            pileCenter + Vector3.up * A
+            exit + Vector3.up * Lift,
+            throat + Vector3.up * Lift,
+            crossing + Vector3.up * Lift,
+            pileCenter + Vector3.up * Lift
         ];
         pathLength = new float[path.Length];
         for (var i = 1; i < path.Length; i++)
@@ -141,7 +141,7 @@ internal sealed class TabletPressRig : MachineRig
                          * Mathf.Sqrt((within + 0.5f) / across);
             var at = pileCenter + new Vector3(
                 Mathf.Cos(turn) * spread,
-                A + row * 0.007f,
+                Lift + row * 0.007f,
                 Mathf.Sin(turn) * spread);
             // A 0.02 margin keeps each tablet inside the tray walls whichever corner anchors were
             // given.
@@ -249,12 +249,12 @@ internal sealed class TabletPressRig : MachineRig
         var heading = turret.localEulerAngles.y * Mathf.Deg2Rad; // turret angle now
         for (var i = 0; i < PunchCount; i++)
         {
-            var reference = i * Mathf.PI * 2f / PunchCount;
+            var angle = i * Mathf.PI * 2f / PunchCount;
             // Cosine to the sixth power gives a narrow dip near one heading, and most punches stay
             // at rest.
-            var raised = Mathf.Pow(Mathf.Max(0f, Mathf.Cos(reference + heading)), 6f) * dipDepth;
+            var dip = Mathf.Pow(Mathf.Max(0f, Mathf.Cos(angle + heading)), 6f) * dipDepth;
             punches[i].localPosition = new Vector3(
-                Mathf.Sin(reference) * ringRadius, restY - raised, Mathf.Cos(reference) * ringRadius);
+                Mathf.Sin(angle) * ringRadius, restY - dip, Mathf.Cos(angle) * ringRadius);
         }
 
         // --- Tablets falling out the die, spaced down the path ----------------
