@@ -13,7 +13,7 @@ namespace OpioidMod.Visuals
         private static readonly UnityEngine.Color Yellow = new UnityEngine.Color(1.00f, 0.78f, 0.10f);
         private static readonly UnityEngine.Color Red = new UnityEngine.Color(1.00f, 0.15f, 0.10f);
         private static readonly UnityEngine.Color Segment = new UnityEngine.Color(0.35f, 1f, 0.45f);
-        private const float FullLevel = 0.85f;
+        private const float StandInFloor = 0.85f;
 
         private readonly Transform liquid;
         private readonly Material liquidMat;
@@ -99,7 +99,7 @@ namespace OpioidMod.Visuals
 
                 // bar_left's direction output is the panel's facing. Segments are spaced evenly
                 // between the two anchors and pushed 2 mm out along it.
-                if (mdl.TryAnchor("bar_left", out Vector3 left, out Vector3 right) && mdl.TryAnchor("bar_right", out Vector3 end, out _))
+                if (mdl.TryAnchor("bar_left", out Vector3 left, out Vector3 facing) && mdl.TryAnchor("bar_right", out Vector3 end, out _))
                 {
                     Vector3 span = end - left;
                     // For example, a 0.16 span over 9 lamps gives a pitch of 0.02, so each segment
@@ -107,10 +107,10 @@ namespace OpioidMod.Visuals
                     float pitch = span.magnitude / (lamps.Length - 1);
                     for (int k = 0; k < lamps.Length; k++)
                     {
-                        Vector3 at = Vector3.Lerp(left, end, k / (lamps.Length - 1f)) + right * 0.002f;
+                        Vector3 at = Vector3.Lerp(left, end, k / (lamps.Length - 1f)) + facing * 0.002f;
                         var seg = VisualKit.Part(r, PrimitiveType.Cube, lamps[k].MaterialForPart,
                                                  at, new Vector3(pitch * 0.8f, 0.018f, 0.002f), Vector3.zero);
-                        seg.transform.localRotation = Quaternion.LookRotation(right, Vector3.up);
+                        seg.transform.localRotation = Quaternion.LookRotation(facing, Vector3.up);
                         NoShadows(seg);
                     }
                 }
@@ -119,7 +119,7 @@ namespace OpioidMod.Visuals
             {
                 var stand = BuildStandIn(lamps);
                 liquid = stand.Item1; stirrerT = stand.Item2;
-                chamberFloor = new Vector3(0f, FullLevel, 0f);
+                chamberFloor = new Vector3(0f, StandInFloor, 0f);
                 chamberHeight = 0.35f;
                 bowlR = 0.25f;
                 nut = new Vector3(0f, 1.25f, 0f);
@@ -161,11 +161,11 @@ namespace OpioidMod.Visuals
             UnityEngine.Color steel = new UnityEngine.Color(0.42f, 0.43f, 0.45f);
 
             Box(r, VisualKit.Solid(steel, 0.4f), 0f, 0.42f, 0f, 1.6f, 0.84f, 0.8f);
-            NoShadows(Column(r, VisualKit.Glass(GlassTint, 0.18f, 0.9f), 0f, FullLevel, 0f, 0.5f, 0.36f));
+            NoShadows(Column(r, VisualKit.Glass(GlassTint, 0.18f, 0.9f), 0f, StandInFloor, 0f, 0.5f, 0.36f));
             Transform level = Column(r, liquidMat, 0f, 0f, 0f, 0.48f, 0.35f).transform;
-            Transform liquid = Group(r, "Liquid", new Vector3(0f, FullLevel, 0f));
+            Transform liquid = Group(r, "Liquid", new Vector3(0f, StandInFloor, 0f));
             level.SetParent(liquid, false);
-            Transform arm = Group(r, "Stirrer", new Vector3(0f, FullLevel, 0f));
+            Transform arm = Group(r, "Stirrer", new Vector3(0f, StandInFloor, 0f));
             Column(arm, VisualKit.Solid(new UnityEngine.Color(0.74f, 0.76f, 0.79f), 0.8f), 0f, 0.03f, 0f, 0.02f, 0.32f);
             Box(arm, VisualKit.Solid(new UnityEngine.Color(0.74f, 0.76f, 0.79f), 0.8f), 0f, 0.08f, 0f, 0.30f, 0.01f, 0.04f);
 
