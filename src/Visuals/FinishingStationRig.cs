@@ -59,18 +59,18 @@ internal sealed class FinishingStationRig : MachineRig
                 asset.TryAnchor($"lamp_{sides[i]}_under", out lampUnder[i], out _);
             }
 
-            asset.TryAnchor("bar_left", out Vector3 start, out Vector3 rightward);
+            asset.TryAnchor("bar_left", out Vector3 start, out Vector3 facing);
             asset.TryAnchor("bar_right", out Vector3 end, out _);
             // A small offset along the anchor's second direction keeps the fill from lying flush
             // with the panel.
-            barStart = start + rightward * 0.002f;
+            barStart = start + facing * 0.002f;
             // Along the panel's long axis: the fill grows out from the left end.
             barAxis = (end - start).normalized;
             barLength = (end - start).magnitude;
             // Created at unit scale; Animate sets the real length every frame.
             barFill = VisualKit.Part(parent, PrimitiveType.Cube, bar.MaterialForPart,
                 barStart, Vector3.one).transform;
-            barFill.localRotation = Quaternion.LookRotation(rightward, Vector3.up);
+            barFill.localRotation = Quaternion.LookRotation(facing, Vector3.up);
         }
         else
         {
