@@ -125,7 +125,7 @@ internal sealed class IndustrialRefineryRig : MachineRig
         float radius = new Vector2(wall.x - floor.x, wall.z - floor.z).magnitude;
         // A flat unit vector pointing toward the window, so bubbles gather on the side the player
         // can see.
-        Vector3 rim = new Vector3(sight.x - floor.x, 0f, sight.z - floor.z).normalized;
+        Vector3 toWindow = new Vector3(sight.x - floor.x, 0f, sight.z - floor.z).normalized;
 
         Material bubbleMat = Own(VisualKit.AnimatedGlass(new Color(0.95f, 0.85f, 0.65f), 0.6f, 0.9f));
         boils = new Transform[8];
@@ -135,7 +135,7 @@ internal sealed class IndustrialRefineryRig : MachineRig
             // Spreads the eight bearings evenly over 1.4 radians, centred on the direction toward
             // the window. Index 0 sits at -0.7 rad and index 7 at +0.7 rad.
             float bearing = ((i / (boils.Length - 1f)) - 0.5f) * 1.4f;
-            Vector3 direction = Quaternion.Euler(0f, bearing * Mathf.Rad2Deg, 0f) * rim;
+            Vector3 direction = Quaternion.Euler(0f, bearing * Mathf.Rad2Deg, 0f) * toWindow;
             // The index times 37, mod 10, gives a scattered digit from 0 to 9. This sets each
             // bubble's distance out from the centre at between 45% and 81% of the liquid radius.
             boilSpots[i] = direction * radius * (0.45f + 0.4f * (i * 37 % 10) / 10f);
@@ -382,10 +382,10 @@ internal sealed class IndustrialRefineryRig : MachineRig
         {
             if (boils[i].gameObject.activeSelf != boiling) boils[i].gameObject.SetActive(boiling);
             if (!boiling) continue;
-            const float LifeTime = 0.8f;
+            const float CyclesPerSecond = 0.8f;
             // Each bubble's phase is offset by 0.37 times its index. One full cycle lasts 1 / 0.8
             // = 1.25 seconds of time.
-            float phase = Mathf.Repeat(time * LifeTime + i * 0.37f, 1f);
+            float phase = Mathf.Repeat(time * CyclesPerSecond + i * 0.37f, 1f);
             boils[i].localPosition = centre + boilSpots[i] + new Vector3(0f, surface - floor.y + 0.004f, 0f);
             // A bubble grows linearly to 0.028 over 85% of its cycle, then shrinks to almost
             // nothing for the remaining 15%, which reads as popping and being replaced.
