@@ -45,7 +45,7 @@ internal sealed class IndustrialLabStandIn : MachineRig
         Transform r = Root.transform;
         Material paint = VisualKit.Solid(Graphite, 0.55f);
         Material metal = VisualKit.Solid(Frame, 0.7f);
-        Material limit = VisualKit.Solid(White, 0.5f);
+        Material white = VisualKit.Solid(White, 0.5f);
         Material glass = VisualKit.Glass(new Color(0.8f, 0.92f, 1f), 0.12f, 0.9f);
 
         // base with the lamp strip and the done lamp on its front
@@ -107,7 +107,7 @@ internal sealed class IndustrialLabStandIn : MachineRig
         }
 
         // outlet block with a row of glowing nozzles
-        Box(r, limit, 0.5f, 0.24f, 0.12f, 0.36f, 0.12f, 0.16f);
+        Box(r, white, 0.5f, 0.24f, 0.12f, 0.36f, 0.12f, 0.16f);
         for (int i = 0; i < 4; i++)
         {
             Column(r, VisualKit.Glow(Cyan, 0.8f), 0.38f + i * 0.08f, 0.3f,
@@ -116,15 +116,15 @@ internal sealed class IndustrialLabStandIn : MachineRig
 
         // robot arm: base, yaw, shoulder, elbow and a wrist with two fingers
         Transform armBase = Group(r, "ArmBase", new Vector3(0.15f, 0.18f, -0.08f));
-        Column(armBase, limit, 0f, 0f, 0f, 0.22f, 0.06f);
+        Column(armBase, white, 0f, 0f, 0f, 0.22f, 0.06f);
         yaw = Group(armBase, "Yaw", new Vector3(0f, 0.06f, 0f));
         Column(yaw, metal, 0f, 0f, 0f, 0.14f, 0.1f);
         shoulder = Group(yaw, "Shoulder", new Vector3(0f, 0.1f, 0f));
-        Ball(shoulder, limit, 0f, 0f, 0f, 0.12f);
-        Box(shoulder, limit, 0f, 0.2f, 0f, 0.08f, 0.4f, 0.08f);
+        Ball(shoulder, white, 0f, 0f, 0f, 0.12f);
+        Box(shoulder, white, 0f, 0.2f, 0f, 0.08f, 0.4f, 0.08f);
         elbow = Group(shoulder, "Elbow", new Vector3(0f, 0.4f, 0f));
         Ball(elbow, metal, 0f, 0f, 0f, 0.09f);
-        Box(elbow, limit, 0f, 0.15f, 0f, 0.06f, 0.3f, 0.06f);
+        Box(elbow, white, 0f, 0.15f, 0f, 0.06f, 0.3f, 0.06f);
         Transform wrist = Group(elbow, "Wrist", new Vector3(0f, 0.3f, 0f));
         Column(wrist, VisualKit.Glow(Cyan, 1.2f), 0f, 0f, 0f, 0.07f, 0.02f);
         Box(wrist, metal, 0f, 0.035f, 0f, 0.09f, 0.03f, 0.03f);
@@ -251,8 +251,8 @@ internal sealed class IndustrialLabStandIn : MachineRig
             case MachineState.Running:
                 // Maps the sine to 0..1 so Ease gets an in-range input. The yaw then swings
                 // between -80 and 25 degrees.
-                float cell = (Mathf.Sin(time * 0.7f) + 1f) / 2f;
-                yawDeg = Mathf.Lerp(-80f, 25f, Ease(cell));
+                float swing = (Mathf.Sin(time * 0.7f) + 1f) / 2f;
+                yawDeg = Mathf.Lerp(-80f, 25f, Ease(swing));
                 shoulderDeg = 25f + 12f * Mathf.Sin(time * 1.4f);
                 elbowDeg = -55f + 18f * Mathf.Sin(time * 1.4f + 1.2f);
                 // Finger offset stays between 0.004 and 0.032 from the wrist centre, so the
