@@ -85,7 +85,7 @@ namespace OpioidMod.Visuals
 
         // (centre height, ring radius, rock count, low scale, high scale, tilt)
         // for each mound above the bed. Fill-only: the loose models are one pile.
-        private static readonly (float Centre, float MinRadius, int Count, float Low, float High, float Wavy)[] RockLayers =
+        private static readonly (float Centre, float Radius, int Count, float Low, float High, float Tilt)[] RockLayers =
         {
             (0.13f, 0.25f, 5, 0.24f, 0.30f, 25f),
             (0.27f, 0.12f, 2, 0.22f, 0.28f, 30f),
@@ -287,7 +287,7 @@ namespace OpioidMod.Visuals
             }
             // Each mound's radius is cut so `Reach` of its rock clears the
             // wall edge, and a mound stops once its rocks would top the height.
-            foreach ((float centre, float minimum, int ringCount, float low, float high, float wavy) in RockLayers)
+            foreach ((float centre, float radius, int ringCount, float low, float high, float tilt) in RockLayers)
             {
                 float phase = rng.Range(0f, 6.2832f);
                 for (int ring = 0; ring < ringCount; ring++)
@@ -306,8 +306,8 @@ namespace OpioidMod.Visuals
                     float bearing = phase + ring * 6.2832f / ringCount + rng.Range(-0.25f, 0.25f);
                     // The smaller of the jittered ring radius and the wall limit wins, so a rock's
                     // farthest vertex never passes WallEdge.
-                    float distance = Mathf.Min(minimum * rng.Range(0.8f, 1.15f), Mathf.Max(0f, WallEdge - reach * scale));
-                    Vector3 euler = new Vector3(rng.Range(-wavy, wavy), rng.Range(0f, 360f), rng.Range(-wavy, wavy));
+                    float distance = Mathf.Min(radius * rng.Range(0.8f, 1.15f), Mathf.Max(0f, WallEdge - reach * scale));
+                    Vector3 euler = new Vector3(rng.Range(-tilt, tilt), rng.Range(0f, 360f), rng.Range(-tilt, tilt));
                     Place(asset, t, new Vector3(
                         Mathf.Cos(bearing) * distance * size.x,
                         centre * unit,
@@ -644,9 +644,9 @@ namespace OpioidMod.Visuals
             float bevel = 0.2f * scale.y;
             // The score runs across the short axis, which is z for oblong tablets and x for round
             // ones.
-            Vector3 index = oblong ? new Vector3(0.07f * radius, 0.08f * radius, 1.15f * radius)
-                                   : new Vector3(1.15f * radius, 0.08f * radius, 0.07f * radius);
-            VisualKit.Part(tablet.transform, PrimitiveType.Cube, score, new Vector3(0f, bevel, 0f), index, default(Vector3));
+            Vector3 scoreSize = oblong ? new Vector3(0.07f * radius, 0.08f * radius, 1.15f * radius)
+                                       : new Vector3(1.15f * radius, 0.08f * radius, 0.07f * radius);
+            VisualKit.Part(tablet.transform, PrimitiveType.Cube, score, new Vector3(0f, bevel, 0f), scoreSize, default(Vector3));
         }
 
         private static (Material, Material) TabletMaterials(bool oblong)
