@@ -188,9 +188,9 @@ namespace OpioidMod.Visuals
                     if (ui == null || ui.Destroyed) continue;
                     var instance = ui.itemInstance;
                     // A slot with no item or whose item isn't one just redrawn is left alone.
-                    var icon = instance?.ID;
+                    var id = instance?.ID;
                     var image = ui.IconImg;
-                    if (icon == null || image == null || !ids.Contains(icon)) continue;
+                    if (id == null || image == null || !ids.Contains(id)) continue;
                     // The item's own icon is read again, so it now points at the new picture.
                     image.sprite = instance.Icon;
                     redrawn++;
@@ -383,7 +383,7 @@ namespace OpioidMod.Visuals
         /// <remarks>
         /// With the glass measured the inside is scaled to it; without it, to cocaine's contents.
         /// </remarks>
-        private static (UnityEngine.Vector3 Center, VisualKit.JarInside Inside, bool Jar) JarSpace(UnityEngine.GameObject clone, Bounds cocaine)
+        private static (UnityEngine.Vector3 Center, VisualKit.JarInside Inside, bool InGlass) JarSpace(UnityEngine.GameObject clone, Bounds cocaine)
         {
             var glass = JarGlass(clone.transform);
             if (glass != null
