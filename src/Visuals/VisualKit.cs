@@ -392,7 +392,7 @@ internal static class VisualKit
         var triangles = new List<List<int>>();
         // Every vertex goes into the model's local space, so the baked object lines up when placed
         // where the model was.
-        var localToSurface = model.transform.worldToLocalMatrix;
+        var worldToModel = model.transform.worldToLocalMatrix;
         foreach (var renderer in model.GetComponentsInChildren<MeshRenderer>(true))
         {
             var meshFilter = renderer.GetComponent<MeshFilter>();
@@ -414,10 +414,10 @@ internal static class VisualKit
             }
 
             // Goes from renderer local to world and then to model local, in that order.
-            var localToVial = localToSurface * renderer.transform.localToWorldMatrix;
+            var localToModel = worldToModel * renderer.transform.localToWorldMatrix;
 
             // Normals take the inverse transpose and are re-normalised.
-            var normalToVial = localToVial.inverse.transpose;
+            var normalToModel = localToModel.inverse.transpose;
             // Each Mesh property getter returns a new array, so they are read once per mesh and
             // not inside the loop.
             var sourceVertices = mesh.vertices;
@@ -429,22 +429,22 @@ internal static class VisualKit
             var firstVertex = vertices.Count;
             // A negative determinant means an odd number of axes are mirrored, for example a scale
             // of (-1,1,1).
-            var mirrored = localToVial.determinant < 0f;
+            var mirrored = localToModel.determinant < 0f;
             for (var i = 0; i < sourceVertices.Length; i++)
             {
                 var p = sourceVertices[i];
                 vertices.Add(new Vector3(
-                    localToVial.m00 * p.x + localToVial.m01 * p.y + localToVial.m02 * p.z + localToVial.m03,
-                    localToVial.m10 * p.x + localToVial.m11 * p.y + localToVial.m12 * p.z + localToVial.m13,
-                    localToVial.m20 * p.x + localToVial.m21 * p.y + localToVial.m22 * p.z + localToVial.m23));
+                    localToModel.m00 * p.x + localToModel.m01 * p.y + localToModel.m02 * p.z + localToModel.m03,
+                    localToModel.m10 * p.x + localToModel.m11 * p.y + localToModel.m12 * p.z + localToModel.m13,
+                    localToModel.m20 * p.x + localToModel.m21 * p.y + localToModel.m22 * p.z + localToModel.m23));
 
                 // Meshes with fewer normals, uvs or tangents than vertices get defaults, so all
                 // the lists stay as long as the vertex list.
                 var n = i < sourceNormals.Length ? sourceNormals[i] : Vector3.up;
                 var rotatedNormal = new Vector3(
-                    normalToVial.m00 * n.x + normalToVial.m01 * n.y + normalToVial.m02 * n.z,
-                    normalToVial.m10 * n.x + normalToVial.m11 * n.y + normalToVial.m12 * n.z,
-                    normalToVial.m20 * n.x + normalToVial.m21 * n.y + normalToVial.m22 * n.z);
+                    normalToModel.m00 * n.x + normalToModel.m01 * n.y + normalToModel.m02 * n.z,
+                    normalToModel.m10 * n.x + normalToModel.m11 * n.y + normalToModel.m12 * n.z,
+                    normalToModel.m20 * n.x + normalToModel.m21 * n.y + normalToModel.m22 * n.z);
                 var normalLength = Mathf.Sqrt(rotatedNormal.x * rotatedNormal.x + rotatedNormal.y * rotatedNormal.y + rotatedNormal.z * rotatedNormal.z);
                 // Near-zero lengths, as from a zero scale, fall back to up so there is no divide
                 // by zero.
@@ -456,9 +456,9 @@ internal static class VisualKit
                 {
                     var t = sourceTangents[i];
                     var rotated = new Vector3(
-                        localToVial.m00 * t.x + localToVial.m01 * t.y + localToVial.m02 * t.z,
-                        localToVial.m10 * t.x + localToVial.m11 * t.y + localToVial.m12 * t.z,
-                        localToVial.m20 * t.x + localToVial.m21 * t.y + localToVial.m22 * t.z);
+                        localToModel.m00 * t.x + localToModel.m01 * t.y + localToModel.m02 * t.z,
+                        localToModel.m10 * t.x + localToModel.m11 * t.y + localToModel.m12 * t.z,
+                        localToModel.m20 * t.x + localToModel.m21 * t.y + localToModel.m22 * t.z);
                     var rotatedLength = Mathf.Sqrt(rotated.x * rotated.x + rotated.y * rotated.y + rotated.z * rotated.z);
                     // On a mirroring transform the bitangent sign must flip too, or the shader's reconstructed
                     // basis comes out left-handed and the normal maps invert.
@@ -474,7 +474,7 @@ internal static class VisualKit
             }
 
             // A mirrored transform reverses the triangle winding, or every face points INWARD.
-            var swapWinding = localToVial.determinant < 0f;
+            var swapWinding = localToModel.determinant < 0f;
             var indices = triangles[subMesh];
             // t + 2 stops a trailing partial triangle from reading past the end of the array.
             for (var t = 0; t + 2 < sourceTriangles.Length; t += 3)
