@@ -80,8 +80,7 @@ namespace OpioidMod.Visuals
                 mdl.TryAnchor("chamber_edge", out Vector3 floorEdge, out _);
                 mdl.TryAnchor("chamber_top", out Vector3 topEdge, out _);
                 // Bowl radius is the floor-to-edge anchor distance. Bubbles are placed within it.
-                Vector3 bowl = floorEdge - chamberFloor;
-                bowlR = bowl.magnitude;
+                bowlR = (floorEdge - chamberFloor).magnitude;
                 chamberHeight = topEdge.y - chamberFloor.y;
                 mdl.TryAnchor("nut", out nut, out _);
                 // Reads FlaskLiquid01, FlaskLiquid02 and so on, and stops at the first missing

@@ -212,8 +212,7 @@ namespace OpioidMod.Visuals
             }
             // The head of the pile stays at the origin at full scale; only the three foot rocks
             // are randomised.
-            Vector3 rest = Vector3.zero;
-            Place(asset, t, rest, new Vector3(0f, 25f, 0f), 1f);
+            Place(asset, t, Vector3.zero, new Vector3(0f, 25f, 0f), 1f);
             // The seed depends on the enum's integer value, so renumbering DrugLook changes every
             // modelled pile.
             Rng rockRng = new Rng(600u + (uint)look);
@@ -518,8 +517,7 @@ namespace OpioidMod.Visuals
         // streak and glinting grains on the bed and the chunks.
         private static void Chunks(Transform t, bool laced, float w, float d, bool loose, float height = 1f)
         {
-            Color head = laced ? LacedPowder : HeroinPowder;
-            Material powder = VisualKit.Solid(head, 0.15f);
+            Material powder = VisualKit.Solid(laced ? LacedPowder : HeroinPowder, 0.15f);
             Material[] shades =
             {
                 VisualKit.Solid(laced ? LacedDark : HeroinDark, 0.28f),

@@ -138,8 +138,7 @@ namespace OpioidMod.Visuals
             model.TryAnchor("vessel_edge", out var edge, out _);
             model.TryAnchor("vessel_floor", out floor, out _);
             columnHeight = full.y - seam.y;
-            var toRim = edge - seam;
-            float radius = toRim.magnitude;
+            float radius = (edge - seam).magnitude;
             for (int i = 0; i < bubbles.Length; i++)
             {
                 // Stepping 2.4 rad, rather than an even fraction of a turn, keeps the twelve
