@@ -639,7 +639,7 @@ namespace OpioidMod.Visuals
             // Oblong tablets are stretched 1.75 times along x.
             Vector3 scale = oblong ? new Vector3(radius * 1.75f, radius, radius) : Vector3.one * radius;
             VisualKit.MeshPart(tablet.transform, Shapes.Tablet(), body, Vector3.zero, scale, default(Vector3));
-            float bevel = 0.2f * scale.y;
+            float bevel = Shapes.TabletHalfThickness * scale.y;
             // The score runs across the short axis, which is z for oblong tablets and x for round
             // ones.
             Vector3 scoreSize = oblong ? new Vector3(0.07f * radius, 0.08f * radius, 1.15f * radius)
@@ -692,7 +692,7 @@ namespace OpioidMod.Visuals
                 float fall = 1f - 0.2f * row;
                 // Lifted by a fifth of the radius because the primitive tablet's pivot is at its
                 // middle.
-                float y = 0.2f * radius + row * rise;
+                float y = Shapes.TabletHalfThickness * radius + row * rise;
                 float offsetX = row * pitch * 0.5f;
                 float offsetZ = row * pitch * 0.33f;
                 int ringRows = Mathf.CeilToInt(halfDepth / (pitch * 0.866f)) + 1;
