@@ -85,7 +85,7 @@ namespace OpioidMod.Visuals
 
         // (centre height, ring radius, rock count, low scale, high scale, tilt)
         // for each mound above the bed. Fill-only: the loose models are one pile.
-        private static readonly (float Centre, float MinRadius, int Count, float Low, float High, float Wavy)[] RockLayers =
+        private static readonly (float Centre, float Radius, int Count, float Low, float High, float Tilt)[] RockLayers =
         {
             (0.13f, 0.25f, 5, 0.24f, 0.30f, 25f),
             (0.27f, 0.12f, 2, 0.22f, 0.28f, 30f),
@@ -212,8 +212,7 @@ namespace OpioidMod.Visuals
             }
             // The head of the pile stays at the origin at full scale; only the three foot rocks
             // are randomised.
-            Vector3 rest = Vector3.zero;
-            Place(asset, t, rest, new Vector3(0f, 25f, 0f), 1f);
+            Place(asset, t, Vector3.zero, new Vector3(0f, 25f, 0f), 1f);
             // The seed depends on the enum's integer value, so renumbering DrugLook changes every
             // modelled pile.
             Rng rockRng = new Rng(600u + (uint)look);
@@ -287,7 +286,7 @@ namespace OpioidMod.Visuals
             }
             // Each mound's radius is cut so `Reach` of its rock clears the
             // wall edge, and a mound stops once its rocks would top the height.
-            foreach ((float centre, float minimum, int ringCount, float low, float high, float wavy) in RockLayers)
+            foreach ((float centre, float radius, int ringCount, float low, float high, float tilt) in RockLayers)
             {
                 float phase = rng.Range(0f, 6.2832f);
                 for (int ring = 0; ring < ringCount; ring++)
@@ -306,8 +305,8 @@ namespace OpioidMod.Visuals
                     float bearing = phase + ring * 6.2832f / ringCount + rng.Range(-0.25f, 0.25f);
                     // The smaller of the jittered ring radius and the wall limit wins, so a rock's
                     // farthest vertex never passes WallEdge.
-                    float distance = Mathf.Min(minimum * rng.Range(0.8f, 1.15f), Mathf.Max(0f, WallEdge - reach * scale));
-                    Vector3 euler = new Vector3(rng.Range(-wavy, wavy), rng.Range(0f, 360f), rng.Range(-wavy, wavy));
+                    float distance = Mathf.Min(radius * rng.Range(0.8f, 1.15f), Mathf.Max(0f, WallEdge - reach * scale));
+                    Vector3 euler = new Vector3(rng.Range(-tilt, tilt), rng.Range(0f, 360f), rng.Range(-tilt, tilt));
                     Place(asset, t, new Vector3(
                         Mathf.Cos(bearing) * distance * size.x,
                         centre * unit,
@@ -518,8 +517,7 @@ namespace OpioidMod.Visuals
         // streak and glinting grains on the bed and the chunks.
         private static void Chunks(Transform t, bool laced, float w, float d, bool loose, float height = 1f)
         {
-            Color head = laced ? LacedPowder : HeroinPowder;
-            Material powder = VisualKit.Solid(head, 0.15f);
+            Material powder = VisualKit.Solid(laced ? LacedPowder : HeroinPowder, 0.15f);
             Material[] shades =
             {
                 VisualKit.Solid(laced ? LacedDark : HeroinDark, 0.28f),
@@ -641,12 +639,12 @@ namespace OpioidMod.Visuals
             // Oblong tablets are stretched 1.75 times along x.
             Vector3 scale = oblong ? new Vector3(radius * 1.75f, radius, radius) : Vector3.one * radius;
             VisualKit.MeshPart(tablet.transform, Shapes.Tablet(), body, Vector3.zero, scale, default(Vector3));
-            float bevel = 0.2f * scale.y;
+            float bevel = Shapes.TabletHalfThickness * scale.y;
             // The score runs across the short axis, which is z for oblong tablets and x for round
             // ones.
-            Vector3 index = oblong ? new Vector3(0.07f * radius, 0.08f * radius, 1.15f * radius)
-                                   : new Vector3(1.15f * radius, 0.08f * radius, 0.07f * radius);
-            VisualKit.Part(tablet.transform, PrimitiveType.Cube, score, new Vector3(0f, bevel, 0f), index, default(Vector3));
+            Vector3 scoreSize = oblong ? new Vector3(0.07f * radius, 0.08f * radius, 1.15f * radius)
+                                       : new Vector3(1.15f * radius, 0.08f * radius, 0.07f * radius);
+            VisualKit.Part(tablet.transform, PrimitiveType.Cube, score, new Vector3(0f, bevel, 0f), scoreSize, default(Vector3));
         }
 
         private static (Material, Material) TabletMaterials(bool oblong)
@@ -694,7 +692,7 @@ namespace OpioidMod.Visuals
                 float fall = 1f - 0.2f * row;
                 // Lifted by a fifth of the radius because the primitive tablet's pivot is at its
                 // middle.
-                float y = 0.2f * radius + row * rise;
+                float y = Shapes.TabletHalfThickness * radius + row * rise;
                 float offsetX = row * pitch * 0.5f;
                 float offsetZ = row * pitch * 0.33f;
                 int ringRows = Mathf.CeilToInt(halfDepth / (pitch * 0.866f)) + 1;
