@@ -81,9 +81,8 @@ namespace OpioidMod
         /// </summary>
         public static FullRank? RankFor(string settingKey, Rank fallback)
         {
-            Rank rank = Cfg.RankSetting(settingKey, fallback);
             // The tier is always 1; only the rank comes from the setting.
-            return new FullRank(rank, 1);
+            return new FullRank(Cfg.RankSetting(settingKey, fallback), 1);
         }
 
         /// <summary>Creates the ingredient items (clones of the base game's, own name and icon).</summary>
@@ -191,25 +190,21 @@ namespace OpioidMod
             Looks.ApplyIngredient("opioidmod_syntheticagent", "Synthetic Processing Agent", Models.SyntheticAgent, new Color(0.4f, 0.85f, 0.95f));
 
             // Quality tiers: the cut-rate and pharma-grade ingredients recolor the base models.
-            Color cutRateTint = CutRateTint;
-            Color pharmaGradeTint = PharmaGradeTint;
-            Color purifierTint = PurifierTint;
-
             // The cut-rate and pharma-grade items reuse the base item's model factory through
             // Tinted, so each build gets a fresh recolored copy and the shared base model is left
             // unchanged.
             Looks.ApplyIngredient("opioidmod_pharmabase_low", "Cut-Rate Pharmaceutical Base",
-                Tinted(Models.PharmaBase, cutRateTint), cutRateTint);
+                Tinted(Models.PharmaBase, CutRateTint), CutRateTint);
             Looks.ApplyIngredient("opioidmod_pharmabase_high", "Pharma-Grade Pharmaceutical Base",
-                Tinted(Models.PharmaBase, pharmaGradeTint), pharmaGradeTint);
+                Tinted(Models.PharmaBase, PharmaGradeTint), PharmaGradeTint);
 
             Looks.ApplyIngredient("opioidmod_syntheticfeedstock_low", "Cut-Rate Synthetic Feedstock",
-                Tinted(Models.SyntheticFeedstock, cutRateTint), cutRateTint);
+                Tinted(Models.SyntheticFeedstock, CutRateTint), CutRateTint);
             Looks.ApplyIngredient("opioidmod_syntheticfeedstock_high", "Pharma-Grade Synthetic Feedstock",
-                Tinted(Models.SyntheticFeedstock, pharmaGradeTint), pharmaGradeTint);
+                Tinted(Models.SyntheticFeedstock, PharmaGradeTint), PharmaGradeTint);
 
             Looks.ApplyIngredient("opioidmod_purifyingagent", "Purifying Agent",
-                Models.PurifyingAgent, purifierTint);
+                Models.PurifyingAgent, PurifierTint);
 
             // Opium Poppy also gets its hanging model for the drying rack.
             Looks.ApplyIngredient("opioidmod_opiumpoppy", "Opium Poppy",
@@ -460,8 +455,7 @@ namespace OpioidMod
         {
             // A product that failed to build stays null and is skipped, so callers only ever see
             // the registered opioids.
-            CustomProductDefinition[] all = new[] { Morphine, Heroin, Oxycodone, Percocet, Fentanyl, LacedHeroin };
-            foreach (CustomProductDefinition product in all)
+            foreach (CustomProductDefinition product in new[] { Morphine, Heroin, Oxycodone, Percocet, Fentanyl, LacedHeroin })
                 if (product != null)
                     yield return product;
         }

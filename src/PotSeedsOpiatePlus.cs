@@ -87,8 +87,7 @@ namespace OpioidMod
 
         private static SeedDefinition Seed()
         {
-            var item = Il2CppScheduleOne.Registry.GetItem("opioidmod_poppyseed");
-            return item?.TryCast<SeedDefinition>();
+            return Il2CppScheduleOne.Registry.GetItem("opioidmod_poppyseed")?.TryCast<SeedDefinition>();
         }
     }
 
