@@ -294,10 +294,10 @@ public sealed class DoctorNpc : NPC
 				return;
 			}
 
-			var delta = (doctor.Position - target.Value).sqrMagnitude;
+			var sqrDistance = (doctor.Position - target.Value).sqrMagnitude;
 			// 6.25 is 2.5 squared: he is snapped back once he is more than 2.5 m from his spot.
 			// Comparing squared lengths skips the square root.
-			if (delta > 6.25F)
+			if (sqrDistance > 6.25F)
 			{
 				doctor.Position = target.Value;
 				doctor.Transform.rotation = facing;

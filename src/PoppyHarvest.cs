@@ -32,11 +32,11 @@ namespace OpioidMod
                 // floored at 1 so a harvest never yields an empty stack.
                 int amount = __result != null ? __result.Quantity : quantity;
                 var vanilla = __result?.TryCast<QualityItemInstance>();
-                ItemInstance leaves = def.GetDefaultInstance(System.Math.Max(1, amount));
-                var made = leaves.TryCast<QualityItemInstance>();
+                ItemInstance poppies = def.GetDefaultInstance(System.Math.Max(1, amount));
+                var made = poppies.TryCast<QualityItemInstance>();
                 // Quality is copied only when both items carry one.
                 if (vanilla != null && made != null) made.Quality = vanilla.Quality;
-                __result = leaves;
+                __result = poppies;
             }
             catch (System.Exception e)
             {
