@@ -62,12 +62,12 @@ namespace OpioidMod
         /// <summary>
         /// Read from config "PoppyColdPeak" with default 3 and bounds 1 to 10.
         /// </summary>
-        public static float Peak => Cfg.Number("PoppyColdPeak", 3f, 1f, 10f);
+        public static float Peak => Cfg.Number("PoppyColdPeak", Systems.ClimateRules.DefaultPeak, 1f, 10f);
 
         /// <summary>
         /// Read from config "PoppyHeatHalving" with default 5 and bounds 1 to 40.
         /// </summary>
-        public static float Halving => Cfg.Number("PoppyHeatHalving", 5f, 1f, 40f);
+        public static float Halving => Cfg.Number("PoppyHeatHalving", Systems.ClimateRules.DefaultHalving, 1f, 40f);
 
         /// <summary>
         /// Harmony hooks the native method, and a method a class inherits is the same native
