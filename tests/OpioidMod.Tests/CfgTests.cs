@@ -1,3 +1,4 @@
+using System.Globalization;
 using MelonLoader;
 using Il2CppScheduleOne.NPCs.Relation;
 using S1API.Leveling;
@@ -114,15 +115,15 @@ public sealed class CfgTests
 
         mod.Edit("MorphinePrice", "95.5");
         string point = Cfg.MultiplayerCode();
-        var culture = System.Globalization.CultureInfo.CurrentCulture;
-        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         try
         {
             Assert.Equal(point, Cfg.MultiplayerCode());
         }
         finally
         {
-            System.Globalization.CultureInfo.CurrentCulture = culture;
+            CultureInfo.CurrentCulture = culture;
         }
     }
 }
