@@ -238,11 +238,12 @@ public sealed class CustomerTests : IDisposable
         ListOurProducts();
         var customer = Fresh(new Vector3(38f, 0f, 30f));
         string name = customer.NPC.FullName;
-        Doses(customer, "opioidmod:oxycodone", 8);
         var percs = Product("opioidmod:percocet");
 
+        // The doses are logged too: the customer may order on their own while they take them.
         string log = ModFixture.Capture(() =>
         {
+            Doses(customer, "opioidmod:oxycodone", 8);
             var orderable = customer.GetOrderableProductsWithQuantities(null);
             Assert.DoesNotContain(orderable, t => Opioids.Strength(t.Item1.ID) is 1 or 2);
             Assert.Contains(orderable, t => t.Item1.ID == "opioidmod:heroin");
